@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+
+namespace Bpm.DynamicQL.Common
+{
+    public class StaticColumns
+    {
+        /// <summary>
+        /// Standard audit column names, in the stored spelling.
+        /// </summary>
+        public static readonly List<string> ResourceTableColumns =
+        [
+            "Id",
+            "CreatorUserId",
+            "LastModifierUserId",
+            "DeleterUserId",
+            "CreationTime",
+            "LastModificationTime",
+            "DeletionTime"
+        ];
+
+    }
+
+}

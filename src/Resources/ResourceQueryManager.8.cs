@@ -1,0 +1,131 @@
+using Abp.Domain.Services;
+using System;
+using System.Collections.Generic;
+using Bpm.Resource;
+using Bpm.DynamicQL.QueryBuilder;
+using System.Linq;
+using Bpm.DynamicQL.InputDto;
+using Bpm.DynamicQL.Extensions;
+using Bpm.DynamicQL.OutputDto;
+using Bpm.Helpers.String;
+using Bpm.EntityFramework.Caching;
+using Bpm.Helpers.MemoryCache.Caching;
+using Bpm.DynamicQL.QueryBuilder.Dto;
+using Bpm.Helpers.Extentions;
+using Bpm.Helpers.Runtime.Security;
+using Abp.EntityFramework.Uow;
+using Microsoft.EntityFrameworkCore;
+using Abp.Dependency;
+using Castle.Core.Logging;
+using Bpm.Constants.Constants.StateMachine;
+using System.Collections.Concurrent;
+using Abp.Application.Services.Dto;
+using Abp.Extensions;
+using Bpm.DynamicQL.QueryBuilder.Generator;
+using Bpm.Helpers.ExpressionParse;
+using Abp.Threading;
+using Abp.Runtime.Session;
+using Bpm.Helpers.Exceptions;
+using Bpm.Resource.DynamicEntities;
+using Microsoft.EntityFrameworkCore.Metadata.Internal;
+using Bpm.Helpers.Cloning;
+using Bpm.EntityFrameworkCore.Repositories.BpmRepositories.Resource;
+using Bpm.Core.StateMachine.Manager.Outputs;
+using Microsoft.EntityFrameworkCore.ValueGeneration;
+using Bpm.EntityFramework.Authorization.Users;
+using Bpm.EntityFramework.MultiTenancy;
+using Bpm.DynamicQL.CustomResource;
+using Abp.Threading.BackgroundWorkers;
+using Abp.Collections.Extensions;
+using Abp.BackgroundJobs;
+using Bpm.DynamicQL.Repository;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Bpm.DynamicQL.Fields;
+using Bpm.EntityFramework;
+using System.Text.RegularExpressions;
+using Bpm.DynamicQL.Filter;
+using Bpm.Helpers.Dynamic.Cloner;
+using Bpm.Helpers.ExceptionHandling;
+using Microsoft.VisualBasic;
+using System.Runtime.CompilerServices;
+using Abp.UI;
+using Bpm.EntityFramework.EntityFrameworkCore;
+using Npgsql;
+using System.Threading.Tasks;
+
+namespace Bpm.DynamicQL.Resources;
+
+public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQueryManager
+{
+    /// <summary>
+    /// Runs the query once more as a single-row aggregate and returns one value per usable summary
+    /// descriptor, in the same order as the filtered descriptors.
+    /// </summary>
+    private async Task<List<object>> GetResourceSummaryValuesAsync(ResourceQueryInput input)
+    {
+        if (input.TotalSummary == null || input.TotalSummary.Count == 0)
+        {
+            return new List<object>();
+        }
+
+        // Descriptors with a blank selector or summary type are dropped, so the result lines up
+        // with this filtered list, not with input.TotalSummary.
+        var selectors = input.TotalSummary
+            .Where(s => !string.IsNullOrWhiteSpace(s.Selector) && !string.IsNullOrWhiteSpace(s.SummaryType))
+            .Select(s => s.SummaryType + " " + s.Selector)
+            .ToList();
+
+        if (selectors.Count == 0)
+        {
+            return new List<object>();
+        }
+
+        // A JSON round trip gives a deep copy, so overwriting paging, grouping and sorting below
+        // never changes the caller's input.
+        var summaryInput = JsonConvert.DeserializeObject<ResourceQueryInput>(JsonConvert.SerializeObject(input)) ?? new ResourceQueryInput
+        {
+            Key = input.Key
+        };
+
+        // Each selector such as "sum amount" becomes a projected column, so the single returned
+        // row holds the aggregates.
+        summaryInput.Columns = selectors;
+        summaryInput.Select = selectors;
+        // Clearing the summaries stops the nested Resources call from recursing back into summary
+        // computation.
+        summaryInput.TotalSummary = new List<SummaryDescriptor>();
+        summaryInput.GroupSummary = new List<SummaryDescriptor>();
+        summaryInput.Group = new List<ResourceGroup>();
+        summaryInput.Sort = new List<SortDto>();
+        summaryInput.Skip = 0;
+        // Without grouping, the aggregates collapse to one row, so Take = 1 is enough.
+        summaryInput.Take = 1;
+
+        var pagedResult = await Resources(summaryInput);
+        if (pagedResult.Items.Count == 0)
+        {
+            // No row comes back, so every summary is reported as null and the list length still
+            // matches the selectors.
+            return Enumerable.Repeat<object>(null, selectors.Count).ToList();
+        }
+
+        var valuesRow = pagedResult.Items[0];
+        // Values are matched to selectors by property position, not by name, so the projection has
+        // to keep selector order.
+        var orderedValues = valuesRow
+            .Properties()
+            .Select(p => p.Value.Type == JTokenType.Null ? (object)null : p.Value.ToObject<object>())
+            .ToList();
+
+        // Missing trailing values are padded with nulls and extra ones are cut, so the count
+        // always equals selectors.Count.
+        if (orderedValues.Count < selectors.Count)
+        {
+            orderedValues.AddRange(Enumerable.Repeat<object>(null, selectors.Count - orderedValues.Count));
+        }
+
+        return orderedValues.Take(selectors.Count).ToList();
+    }
+
+}

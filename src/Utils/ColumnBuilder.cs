@@ -1,0 +1,418 @@
+using Abp.UI;
+using Bpm.DynamicQL.Common;
+using Bpm.DynamicQL.QueryBuilder.Dto;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace Bpm.DynamicQL.Utils
+{
+    /// <summary>
+    /// Provides column selection-related logic for the data query builder.
+    /// </summary>
+    internal static class ColumnBuilder
+    {
+        private const string CountRegex =
+             @"^count\s*(.+)?$";
+        private const string SumRegex = @"^sum\s+(.+)$";
+        private const string AvgRegex = @"^avg\s+(.+)$";
+        private const string MaxRegex = @"^max\s+(.+)$";
+        private const string MinRegex = @"^min\s+(.+)$";
+        private const string FunctiondRegex2 = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
+        private const string FunctiondRegex = @"^(.*)\sAS\s(.*)$";
+        #region Column-independent logic
+
+        /// <summary>
+        /// Checks whether the specified column is an aggregate function.
+        /// </summary>
+        internal static bool IsAggregateProjection(string column)
+        {
+            if (String.IsNullOrWhiteSpace(column))
+            {
+                return false;
+            }
+
+            return Regex.IsMatch(column, CountRegex, RegexOptions.IgnoreCase)
+                || Regex.IsMatch(column, SumRegex, RegexOptions.IgnoreCase)
+                || Regex.IsMatch(column, AvgRegex, RegexOptions.IgnoreCase)
+                || Regex.IsMatch(column, MaxRegex, RegexOptions.IgnoreCase)
+                || Regex.IsMatch(column, MinRegex, RegexOptions.IgnoreCase)
+                || Regex.IsMatch(column, FunctiondRegex2, RegexOptions.IgnoreCase);
+        }
+
+
+        /// <summary>
+        /// Checks whether all specified columns are aggregate functions.
+        /// </summary>
+        internal static bool IsAggregateOnlyProjection(IEnumerable<string> columns)
+        {
+            if (columns == null)
+            {
+                return false;
+            }
+
+            var validColumns = columns
+                .Where(x => !String.IsNullOrWhiteSpace(x))
+                .ToList();
+
+            return validColumns.Count > 0 
+                && validColumns.All(IsAggregateProjection);
+        }
+
+        /// <summary>
+        /// Builds the SQL expressions for the specified columns, including aggregate functions like count, sum, avg, max, and min.
+        /// </summary>
+        internal static string ColumnBuild(List<string> columns, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
+        {
+            string sqlTextColumns = string.Empty;
+
+            //Populating and identifying the table and columns mentioned in the select
+            foreach (var column in columns)
+            {
+                if (!String.IsNullOrEmpty(sqlTextColumns))
+                    sqlTextColumns += ",";
+
+                sqlTextColumns += column switch
+                {
+                    _ when Regex.IsMatch(column, CountRegex) =>
+                        PopulateCountColumn(Regex.Match(column, CountRegex), tableNames, ref aggrColumns),
+
+                    _ when Regex.IsMatch(column, SumRegex) =>
+                        PopulateSumColumn(Regex.Match(column, SumRegex), tableNames, ref aggrColumns),
+
+                    _ when Regex.IsMatch(column, AvgRegex) =>
+                        PopulateAvgColumn(Regex.Match(column, AvgRegex), tableNames, ref aggrColumns),
+
+                    _ when Regex.IsMatch(column, MaxRegex) =>
+                        PopulateMaxColumn(Regex.Match(column, MaxRegex), tableNames, ref aggrColumns),
+
+                    _ when Regex.IsMatch(column, MinRegex) =>
+                        PopulateMinColumn(Regex.Match(column, MinRegex), tableNames, ref aggrColumns),
+
+                    _ when Regex.IsMatch(column,  FunctiondRegex) =>
+                        PopulateFunctionColumn(Regex.Match(column, FunctiondRegex), tableNames, ref aggrColumns),
+
+                    _ => PopulateCommonColumn(column, tableNames)
+                };
+            }
+
+            return sqlTextColumns;
+        }
+
+        private static string PopulateFunctionColumn(Match functionMatch, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
+        {
+
+            var functionAs = functionMatch.Groups[2].Success ? functionMatch.Groups[2].Value : null;
+            if (functionAs == null)
+            {
+                throw new UserFriendlyException("Please specify as in the function.");
+            }
+
+            var key = functionAs;
+
+            aggrColumns.TryAdd(key, functionMatch.Groups[1].Value);
+
+            return key switch
+            {
+                _ when key != null => $" '{key}', {functionMatch.Groups[1].Value} ",
+                _ => throw new UserFriendlyException("Please specify as in the function ex: func() AS columnAs' ")
+            };
+        }
+
+        private static string PopulateCountColumn(Match countMatch, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
+        {
+            var match = countMatch.Groups[1].Success ? countMatch.Groups[1].Value : null;
+            if (string.IsNullOrWhiteSpace(match) || match.Trim() == "*")
+            {
+                aggrColumns.TryAdd("count", $"COUNT(*)");
+            
+                return $" 'count', COUNT(*) ";
+            }
+
+            var column = match.Trim();
+            bool isDistinct = false;
+            if (column.StartsWith("distinct ", StringComparison.OrdinalIgnoreCase))
+            {
+                isDistinct = true;
+                column = column.Substring("distinct ".Length).Trim();
+            }
+
+            string tblRequested;
+            string colRequested;
+
+            int dotIdx = column.IndexOf('.');
+            if (dotIdx >= 0)
+            {
+                tblRequested = column.Substring(0, dotIdx).Trim();
+                colRequested = column.Substring(dotIdx + 1).Trim();
+            }
+            else
+            {
+                tblRequested = column;
+                colRequested = "Id";
+
+                if (!isDistinct)
+                    isDistinct = true;
+            }
+
+            string tableName = ExtractAliasOrName(tblRequested);
+            
+            string tableNameKeyContext = RemoveInvalid(tableName);
+
+            string colName = RemoveInvalid(colRequested);
+            string aggregateKey = (isDistinct ? "countdistinct" : "count") + tableNameKeyContext + colName;
+            
+            string aggregateValue = isDistinct
+                ? $"COUNT(DISTINCT \"{tableNameKeyContext}\".\"{colName}\")"
+                : $"COUNT(\"{tableNameKeyContext}\".\"{colName}\")";
+            
+            aggrColumns.TryAdd(aggregateKey, aggregateValue);
+            return $" '{aggregateKey}', {aggregateValue} ";
+        }
+
+        private static string ExtractAliasOrName(string token)
+        {
+            if (string.IsNullOrWhiteSpace(token)) return token;
+
+            var parts = System.Text.RegularExpressions.Regex
+                           .Split(token.Trim(), @"\s+");
+
+            return parts.Length >= 2 ? parts[1] : parts[0];
+        }
+
+        private static string RemoveInvalid(string s)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(s ?? string.Empty, CommonHelper.TextNumberDotUnderline_Regex, string.Empty);
+        }
+
+        private static string PopulateSumColumn(Match sumMatch, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
+        {
+            var sumColumn = sumMatch.Groups[1].Success ? sumMatch.Groups[1].Value : null;
+            if (sumColumn == null)
+            {
+                throw new UserFriendlyException("Please specify the table and column name in the 'sum' function.");
+            }
+
+            var cln = sumColumn;
+            if (cln == null || !cln.Contains('.'))
+                throw new UserFriendlyException("Please follow  Sum function syntax: \n 'sum tableName.ColumnName' ");
+
+            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+
+            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+                throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in sum");
+
+            string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
+            string key = "sum_" + tableAndColumnName.TableName + "_" + dataType;
+            string value = $"SUM((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{"numeric"})";
+
+            if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
+            {
+                columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
+                value = $"SUM(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+            }
+            aggrColumns.TryAdd(key, value);
+
+            return $" '{key}', {value} ";
+
+        }
+
+        private static string PopulateAvgColumn(Match avgMatch, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
+        {
+            var avgColumn = avgMatch.Groups[1].Success ? avgMatch.Groups[1].Value : null;
+            if (avgColumn == null)
+            {
+                throw new UserFriendlyException("Please specify the table and column name in the 'avg' function.");
+            }
+
+            var cln = avgColumn;
+            if (cln == null || !cln.Contains('.'))
+                throw new UserFriendlyException("Please follow  avg function syntax: \n 'avg tableName.ColumnName' ");
+
+            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+
+            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+                throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in avg");
+
+            string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
+            string key = "avg_" + tableAndColumnName.TableName + "_" + dataType;
+            string value = $"AVG((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{"numeric"})";
+
+            if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
+            {
+                columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
+                value = $"AVG(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+            }
+
+            aggrColumns.TryAdd(key, value);
+
+            return $" '{key}', {value} ";
+        }
+
+        private static string PopulateMaxColumn(Match maxMatch, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
+        {
+            var maxColumn = maxMatch.Groups[1].Success ? maxMatch.Groups[1].Value : null;
+            if (maxColumn == null)
+            {
+                throw new UserFriendlyException("Please specify the table and column name in the 'max' function.");
+            }
+
+            var cln = maxColumn;
+            if (cln == null || !cln.Contains('.'))
+                throw new UserFriendlyException("Please follow  max function syntax: \n 'max tableName.ColumnName' ");
+
+
+            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+
+            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+                throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in max");
+
+            string _dataType = "numeric";
+            string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
+
+            if (dataType.ToLower().Equals("date"))
+            {
+                _dataType = "date";
+            }
+            else if (dataType.ToLower().Equals("datetime"))
+            {
+                string key2 = "max_" + tableAndColumnName.TableName + "_" + columnName;
+                string value2;
+
+                if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
+                {
+                    columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
+                    value2 = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH:mm'))";
+                }
+                else
+                {
+                    value2 = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+                }
+                aggrColumns.TryAdd(key2, value2);
+                return $" '{key2}', {value2} ";
+            }
+            string key = "max_" + tableAndColumnName.TableName + "_" + dataType;
+            string value = $"MAX((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{_dataType})";
+
+            if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
+            {
+                columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
+                value = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+            }
+            aggrColumns.TryAdd(key, value);
+
+            return $" '{key}', {value} ";
+        }
+
+        private static string PopulateMinColumn(Match minMatch, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
+        {
+            var minColumn = minMatch.Groups[1].Success ? minMatch.Groups[1].Value : null;
+            if (minColumn == null)
+            {
+                throw new UserFriendlyException("Please specify the table and column name in the 'min' function.");
+            }
+            
+            var cln = minColumn;
+            if (cln == null || !cln.Contains('.'))
+                throw new UserFriendlyException("Please follow  min function syntax: \n 'min tableName.ColumnName' ");
+
+            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+
+            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+                throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in min");
+
+            string _dataType = "numeric";
+            string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
+
+            if (dataType.ToLower().Equals("date"))
+            {
+                _dataType = "date";
+            }
+            else if (dataType.ToLower().Equals("datetime"))
+            {
+                string key2 = "min_" + tableAndColumnName.TableName + "_" + columnName;
+                string value2;
+
+                if (!StaticColumns.ResourceTableColumns.Contains(columnName))  //some native columns such as Id, ApplicationId is not in Document
+                {
+                    value2 = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH:mm'))";
+                }
+                else
+                {
+                    value2 = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+                }
+
+                aggrColumns.TryAdd(key2, value2);
+                return $" '{key2}', {value2} ";
+            }
+            string key = "min_" + tableAndColumnName.TableName + "_" + dataType;
+            string value = $"MIN((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{_dataType})";
+
+            if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
+            {
+                columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
+                value = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+            }
+            aggrColumns.TryAdd(key, value);
+
+            return $" '{key}', {value} ";
+        }
+
+        internal static string PopulateCommonColumn(string column, Dictionary<string, ResourceKey> tableNames)
+        {
+            var tableAndColumnName = SplitTableAndColumnName(column, tableNames);
+
+            if (tableAndColumnName.IsDynamic)
+            {
+                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string DataType);
+                if ("ID".Equals(columnName.ToUpper()))
+                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{"Id"}\" ";
+                else if (Bpm.Common.ColumnNames.DynamicEntityStaticColumns.Contains(columnName))
+                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{columnName}\" ";
+                else
+                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{"Document"}\"->'{columnName}' ";
+            }
+            else
+            {
+                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string DataType);
+                return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{NormalizeHelper.ColumnNames(columnName,tableAndColumnName.Key)}\" ";
+            }
+
+        }
+
+        private static ResourceKey SplitTableAndColumnName(string column, Dictionary<string, ResourceKey> tableNames)
+        {
+            ResourceKey tableInfo;
+            var tableName = string.Empty;
+            var columnName = column;
+
+            var columnNameSplit = column.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+            if (columnNameSplit.Length >= 2)
+            {
+                tableName = columnNameSplit[0];
+                columnName = columnNameSplit[1];
+            }
+
+            if (!string.IsNullOrEmpty(tableName))
+            {
+                if (!tableNames.ContainsKey(tableName))
+                    throw new UserFriendlyException("The table named '" + tableName + "' was not found in the select columns");
+
+                tableInfo = tableNames[tableName];
+            }
+            else
+            {
+                //if it is not prefixed by table name then use the main table
+                tableInfo = tableNames.First().Value;
+                tableName = tableNames.First().Key;
+            }
+
+            tableInfo.TableName = tableName;
+            tableInfo.ColumnName = columnName;
+
+            return tableInfo;
+        }
+        #endregion
+    }
+}
