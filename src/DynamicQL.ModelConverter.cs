@@ -1,13 +1,6 @@
 using System.Linq.Expressions;
 using System.Web;
 
-using Bpm.Core;
-using Bpm.Core.Constants;
-using Bpm.Core.Model;
-using Bpm.Core.PropertyConverter;
-using Bpm.Core.Shared;
-using Bpm.Core.Shared.DynamicData;
-using Bpm.Core.Shared.Enums;
 
 using Castle.Core.Internal;
 

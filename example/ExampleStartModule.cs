@@ -1,0 +1,17 @@
+using Abp.Modules;
+using Bpm.EntityFrameworkCore;
+
+namespace Bpm.DynamicQL.Example
+{
+    /// <summary>
+    /// The host's start module: the DynamicQL module on the product's data module, multi-tenant.
+    /// </summary>
+    [DependsOn(typeof(BpmDynamicQLModule), typeof(BpmEntityFrameworkCoreModule))]
+    public class ExampleStartModule : AbpModule
+    {
+        public override void PreInitialize()
+        {
+            Configuration.MultiTenancy.IsEnabled = true;
+        }
+    }
+}

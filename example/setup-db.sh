@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Starts this machine's PostgreSQL 15 if it is not answering, then (re)creates the database
+# named in src/appsettings.json and applies src/schema.sql.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+DB=bpm_dynamicql
+if ! pg_isready -h 127.0.0.1 -p 5432 -q; then
+    pg_ctlcluster 15 main start
+    for _ in $(seq 1 30); do pg_isready -h 127.0.0.1 -p 5432 -q && break; sleep 1; done
+fi
+psql_postgres() { su postgres -c "PGOPTIONS='-c client_min_messages=warning' psql -v ON_ERROR_STOP=1 -q $*"; }
+psql_postgres "-c \"ALTER USER postgres PASSWORD 'postgres'\""
+psql_postgres "-c 'DROP DATABASE IF EXISTS $DB WITH (FORCE)'"
+psql_postgres "-c 'CREATE DATABASE $DB'"
+PGPASSWORD=postgres psql -h 127.0.0.1 -U postgres -d "$DB" -v ON_ERROR_STOP=1 -q -f src/schema.sql
