@@ -1,4 +1,5 @@
 using Abp.Modules;
+using Castle.MicroKernel.Resolvers.SpecializedResolvers;
 using Bpm.EntityFrameworkCore;
 
 namespace Bpm.DynamicQL.Example
@@ -12,6 +13,9 @@ namespace Bpm.DynamicQL.Example
         public override void PreInitialize()
         {
             Configuration.MultiTenancy.IsEnabled = true;
+            // Constructors that take IEnumerable<T> get every registered T.
+            IocManager.IocContainer.Kernel.Resolver.AddSubResolver(
+                new CollectionResolver(IocManager.IocContainer.Kernel, allowEmptyCollections: true));
         }
     }
 }

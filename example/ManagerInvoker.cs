@@ -68,8 +68,8 @@ namespace Bpm.DynamicQL.Example
                 if (result is Task task)
                 {
                     await task;
-                    result = task.GetType().IsGenericType
-                        ? task.GetType().GetProperty("Result")!.GetValue(task)
+                    result = method.ReturnType.IsGenericType
+                        ? method.ReturnType.GetProperty("Result")!.GetValue(task)
                         : null;
                 }
 

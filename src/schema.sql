@@ -29,3 +29,12 @@ CREATE TABLE "DynamicEntity" (
     "DeletionTime" timestamp NULL
 );
 CREATE INDEX "IX_DynamicEntity_Definition" ON "DynamicEntity" ("DynamicEntityDefinitionId", "TenantId");
+
+-- Uploaded files; a record's save claims its temporary files (IsTemp) by id.
+CREATE TABLE "AppBinaryObjects" (
+    "Id" uuid PRIMARY KEY,
+    "TenantId" integer NULL,
+    "IsTemp" boolean NOT NULL DEFAULT true,
+    "ReferenceId" bigint NULL,
+    "DynamicEntityDefinitionId" integer NULL
+);

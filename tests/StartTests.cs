@@ -1,7 +1,5 @@
-using Abp.Domain.Uow;
-using Abp.EntityFrameworkCore;
-using Bpm.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore;
+using Abp.UI;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Bpm.DynamicQL.Tests
@@ -10,16 +8,19 @@ namespace Bpm.DynamicQL.Tests
     public class StartTests(ModuleFixture fixture)
     {
         [Fact]
-        public async Task Module_boots_and_reaches_postgresql()
+        public async Task The_example_resolves_a_manager_by_name_and_binds_json_arguments()
         {
-            using var unitOfWork = fixture.Ioc.Resolve<IUnitOfWorkManager>().Begin();
-            var dbContext = fixture.Ioc.Resolve<IDbContextProvider<BpmDbContext>>().GetDbContext();
+            var contacts = await fixture.AddDefinitionAsync("contact", Schemas.Contact);
+            var schema = JsonConvert.ToString(contacts.JsonDefinition);
 
-            var count = await dbContext.DynamicEntityDefinitions.CountAsync();
+            var id = await fixture.CallAsync("ResourceOperationManager", "CreateAndGetIdAsync",
+                $$"""[ { "DynamicEntityDefinitionId": {{contacts.Id}}, "Document": { "name": "Ada" } }, 0, {{schema}}, 1 ]""", 1, 1);
+            var deleted = await fixture.CallAsync("ResourceOperationManager", "DeleteAsync", $"[{id}]", 1, 1);
 
-            Assert.True(count >= 0);
-            Assert.Same(dbContext, fixture.Ioc.Resolve<IDbContextProvider<BpmDbContext>>().GetDbContext());
-            await unitOfWork.CompleteAsync();
+            Assert.IsType<long>(id);
+            Assert.Null(deleted);
+            await Assert.ThrowsAsync<UserFriendlyException>(() => fixture.CallAsync("ResourceOperationManager", "CreateAndGetIdAsync",
+                $$"""[ { "DynamicEntityDefinitionId": {{contacts.Id}}, "Document": {} }, 0, {{schema}}, 1 ]""", 1, 1));
         }
     }
 }

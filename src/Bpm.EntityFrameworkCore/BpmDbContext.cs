@@ -1,5 +1,6 @@
 using Bpm.Resource;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -32,7 +33,11 @@ namespace Bpm.EntityFrameworkCore
                     .HasColumnType("jsonb")
                     .HasConversion(
                         v => v == null ? null : v.ToString(Formatting.None),
-                        v => v == null ? null : JObject.Parse(v));
+                        v => v == null ? null : JObject.Parse(v),
+                        new ValueComparer<JObject>(
+                            (a, b) => JToken.DeepEquals(a, b),
+                            v => v == null ? 0 : v.ToString(Formatting.None).GetHashCode(),
+                            v => v == null ? null : (JObject)v.DeepClone()));
             });
 
             modelBuilder.Entity<DynamicEntityDefinition>(b => b.ToTable("DynamicEntityDefinition"));
@@ -49,6 +54,13 @@ namespace Bpm.EntityFrameworkCore
                 b.HasNoKey();
                 b.ToView(null);
             });
+
+            // The tables keep times as timestamp without time zone.
+            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(t => t.GetProperties())
+                         .Where(p => p.ClrType == typeof(DateTime) || p.ClrType == typeof(DateTime?)))
+            {
+                property.SetColumnType("timestamp without time zone");
+            }
         }
     }
 }

@@ -1168,7 +1168,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
                 };
 
                 var paramName = $"p_bk_{i++}";
-                where.Append($" AND \"Document\"#>>'{BuildPgPathLiteral(segments)}' = @{paramName}");
+                where.Append($" AND \"Document\"#>>'{BuildPgRawSqlPathLiteral(segments)}' = @{paramName}");
                 parameters.Add(new NpgsqlParameter(paramName, NpgsqlDbType.Text) { Value = keyValue });
             }
 
@@ -1176,7 +1176,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
 SELECT * FROM ""{nameof(DynamicEntity)}""
 WHERE {where}
 ORDER BY ""{nameof(DynamicEntity.Id)}"" DESC
-LIMIT 1;";
+LIMIT 1";
 
             return await DbContext.DynamicEntities
                 .FromSqlRaw(sql, parameters.ToArray())

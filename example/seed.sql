@@ -1,0 +1,3 @@
+-- Example data: one resource definition, "contact" (Id 1 in a fresh database), for the args files in example/args.
+INSERT INTO "DynamicEntityDefinition" ("Key", "ModuleCode", "JsonDefinition")
+VALUES ('contact', 'crm', '{"components":[{"type":"textfield","key":"name","label":"Name","input":true,"validate":{"required":true}},{"type":"email","key":"email","label":"Email","input":true},{"type":"textfield","key":"code","label":"Code","input":true,"unique":true},{"type":"textfield","key":"secret","label":"Secret","input":true,"encrypted":true},{"type":"select","key":"status","label":"Status","input":true,"defaultValue":"active","data":{"values":[{"label":"Active","value":"active"},{"label":"Closed","value":"closed"}]}}]}');
