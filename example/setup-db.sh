@@ -3,7 +3,7 @@
 # named in src/appsettings.json and applies src/schema.sql.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-DB=bpm_dynamicql
+DB=$(python3 -c 'import json,re; s=json.load(open("src/appsettings.json"))["ConnectionStrings"]["Default"]; print(re.search(r"Database=([^;]+)", s).group(1))')
 if ! pg_isready -h 127.0.0.1 -p 5432 -q; then
     pg_ctlcluster 15 main start
     for _ in $(seq 1 30); do pg_isready -h 127.0.0.1 -p 5432 -q && break; sleep 1; done

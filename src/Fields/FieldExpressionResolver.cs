@@ -34,13 +34,12 @@ namespace Bpm.DynamicQL.Fields
             }
 
             var rowItemSelector = SplitSelector(qualifiedSelector).Item2;
-            var treeName = rowItemSelector
-                .Split('.')[0]
-                .NormalizeDefaultColumnNames();
+            var treeName = NormalizeHelper.NormalizeDefaultColumnNames(rowItemSelector
+                .Split('.')[0]);
 
             if (!tableKey.IsDynamic)
             {
-                var columnName = rowItemSelector.ColumnNames(tableKey.Key);
+                var columnName = NormalizeHelper.ColumnNames(rowItemSelector, tableKey.Key);
                 descriptor = new FieldDescriptor
                 {
                     Key = qualifiedSelector,

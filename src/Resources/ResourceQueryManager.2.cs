@@ -17,14 +17,11 @@ using Bpm.DynamicQL.QueryBuilder;
 using System.Text.RegularExpressions;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Utils;
-using Bpm.DynamicQL.Handler;
 using Bpm.Resources;
 using Npgsql;
 using NpgsqlTypes;
 using System.Text;
 using Bpm.DynamicQL.Fields;
-using Bpm.DynamicQL.Fields.PostgresMetadata;
-using Bpm.DynamicQL.Fields.DefinitionDriven;
 
 namespace Bpm.DynamicQL.Resources
 {

@@ -1,23 +1,12 @@
-using Bpm.Constants.Strings;
-using Bpm.DynamicQL.Parameters;
-using Bpm.DynamicQL.Exceptions;
-using Bpm.DynamicQL.Relations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Abp.Dependency;
 using Abp.Domain.Uow;
 using Castle.Core.Logging;
 using Microsoft.EntityFrameworkCore;
-using Bpm.Constants.Enums;
-using Bpm.Core;
-using Bpm.Utility;
 using Bpm.Configuration;
-using Bpm.DynamicQL.EntityFrameworkCore.Helpers;
-using Bpm.Services.GenericRepository;
 using Newtonsoft.Json.Serialization;
 using Bpm.EntityFrameworkCore;
-using Bpm.DynamicQL.Resources.Queries;
-using Bpm.DomainServices;
 
 namespace Bpm.DynamicQL.Resources
 {

@@ -1,13 +1,10 @@
 using Abp.Domain.Uow;
 using Abp.UI;
-using Bpm.DynamicQL.Enum;
 using Bpm.DynamicQL.Fields;
 using Bpm.DynamicQL.InputDto;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Utils;
 using Bpm.DynamicQL.Validation;
-using Bpm.Resources.Definitions.Dto;
-using Bpm.Resources.Definitions;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -15,7 +12,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Bpm.DynamicQL.Cache;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using NpgsqlTypes;
@@ -169,7 +165,7 @@ namespace Bpm.DynamicQL.Resources
                             SELECT 1
                             FROM ""AbpUserOrganizationUnits"" AS assignedOu
                             WHERE
-                            assignedOu.""{nameof(Abp.Authorization.Users.AbpUserOrganizationUnit.IsDeleted)}"" = false AND
+                            assignedOu.""{nameof(Abp.Authorization.Users.UserOrganizationUnit.IsDeleted)}"" = false AND
                             assignedOu.""UserId"" = (
                                 CASE
                                     WHEN (""{mainKeyAs}"".""Document""->>@p_ou_user_id_field) ~ '^\d+$'

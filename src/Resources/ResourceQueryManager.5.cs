@@ -17,8 +17,6 @@ using System.Threading.Tasks;
 using Bpm.DynamicQL;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.EntityFrameworkCore;
-using Bpm.DynamicQL.Builder.Filtering.Services;
-using Bpm.DynamicQL.Builder.FieldCatalog;
 using Bpm.DynamicQL.Fields;
 using Newtonsoft.Json.Linq;
 using NpgsqlTypes;

@@ -6,10 +6,8 @@ using Bpm.Resource;
 using Bpm.Resources.Cache;
 using static Bpm.DynamicQL.Utils.GetResourceHelper;
 using Npgsql;
-using Bpm.DynamicQL.Enumeration;
 using Bpm.DynamicQL.InputDto;
 using System.Collections.Generic;
-using Bpm.Entities.Resources;
 using System.Linq;
 using Bpm.DynamicQL.Utils;
 using Newtonsoft.Json;
@@ -450,14 +448,14 @@ namespace Bpm.DynamicQL.Resources
                     sql = $"\"User\".\"{nameof(Abp.Domain.Entities.IMayHaveTenant.TenantId)}\"={TenantId} AND \"User\".\"IsDeleted\"=false";
 
                 bool isRoleIncluded = false;
-                var sqlFilterQuery = input.QueryString.ProcessUserQueryString(ref isRoleIncluded, out var filterQueryParams);
+                var sqlFilterQuery = ProcessUserQueryString(input.QueryString, ref isRoleIncluded, out var filterQueryParams);
                 // apply filter query
                 if (!string.IsNullOrWhiteSpace(sqlFilterQuery))
                 {
                     sql = sql + $" AND ( {sqlFilterQuery} )";
                 }
 
-                List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
+                List<NpgsqlParameter> parameters = new List<NpgsqlParameter>(filterQueryParams);
 
                 var rawSql = $@"
                                 SELECT 

@@ -4,26 +4,16 @@ using Abp.Dependency;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
 using Abp.UI;
-using Bpm.Authorization.Roles;
 using Bpm.Configuration;
 using Bpm.DynamicQL.Fields;
 using Bpm.DynamicQL.InputDto;
-using Bpm.DynamicQL.ReadModelQuery;
 using Bpm.DynamicQL.QueryBuilder;
 using Bpm.DynamicQL.QueryBuilder.Dto;
-using Bpm.DynamicQL.ResourceGroup;
-using Bpm.DynamicQL.ResourceSummary;
-using Bpm.DynamicQL.resourceTotalCount;
-using Bpm.DynamicQL.ResourceScalar;
-using Bpm.DynamicQL.ResourceTotalCount;
 using Bpm.DynamicQL.Utils;
-using Bpm.DynamicQL.ResourceLoad;
 using Bpm.EntityFrameworkCore;
-using Bpm.MultiTenancy;
 using Bpm.Resource;
 using Bpm.Resources;
 using Bpm.Resources.Cache;
-using Bpm.Users;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -79,7 +69,7 @@ namespace Bpm.DynamicQL.Resources
             // every matching row while "data" holds one page.
             if (input.TotalSummary is { Count: > 0 })
             {
-                var summaryValues = await CalculateTotalSummaryValues(input);
+                var summaryValues = await GetResourceSummaryValuesAsync(input);
                 payload["summary"] = JArray.FromObject(summaryValues);
             }
 

@@ -1,5 +1,4 @@
 using Bpm.DynamicQL.Fields;
-using Bpm.Npgsql;
 using Bpm.Resource;
 using Castle.Core.Logging;
 using Npgsql;
@@ -550,7 +549,7 @@ namespace Bpm.DynamicQL.Utils
         /// Splits "AbpUsers as u" or "AbpUsers u" into name and alias. With no alias, the cleaned
         /// name itself is the alias, for example "users" becomes "user".
         /// </summary>
-        private static string GetAlternateName(string name, out string alternate)
+        internal static string GetAlternateName(string name, out string alternate)
         {
             name = name.Trim();
             alternate = CleanAlternateName(name);
@@ -585,7 +584,7 @@ namespace Bpm.DynamicQL.Utils
 
             return keyAs;
         }
-        private static string GetJonBuildObject(string Key, string KeyAs)
+        internal static string GetJonBuildObject(string Key, string KeyAs)
         {
             return Key switch
             {
@@ -601,7 +600,7 @@ namespace Bpm.DynamicQL.Utils
                 _ => string.Empty
             };
         }
-        private static string GetJonBuildObjectInsideJoin(string Key, string KeyAs)
+        internal static string GetJonBuildObjectInsideJoin(string Key, string KeyAs)
         {
             return Key switch
             {
@@ -633,7 +632,7 @@ namespace Bpm.DynamicQL.Utils
         /// Splits off a trailing type word such as "age int". The type is taken only if it equals a
         /// JsonbTypes string constant; otherwise it stays "numeric".
         /// </summary>
-        private static string GetKeyTypes(string name, out string type)
+        internal static string GetKeyTypes(string name, out string type)
         {
             type = "numeric";
 

@@ -15,7 +15,7 @@ internal static class SortBuilder
 
         mainAlias ??= tableNames.First().Key;
 
-        var sortMod = sort.Desc ? SortMod.DESC : SortMod.ASC;
+        var sortMod = sort.Desc ? SortMod.desc : SortMod.asc;
 
         if (fieldCatalog is not null)
         {

@@ -1,0 +1,82 @@
+using Bpm.DynamicQL.QueryBuilder.Dto;
+using Bpm.DynamicQL.StaticTables;
+
+namespace Bpm.DynamicQL.Utils
+{
+    /// <summary>
+    /// Parsing of resource keys ("key", "key alias", "key as alias") and the JSON objects of the
+    /// catalog tables, shared by every query manager.
+    /// </summary>
+    public static class CommonHelper
+    {
+        /// <summary>
+        /// Matches every character that is not a letter, digit, dot, underscore or white space;
+        /// inputs are cleaned with Regex.Replace(value, this, "").
+        /// </summary>
+        public const string TextNumberDotUnderline_Regex = @"[^A-Za-z0-9_.\s]";
+
+        /// <summary>
+        /// A catalog table (by table name such as "AbpUsers", or alias such as "users") is static and
+        /// keyed by its table name; any other key is a dynamic resource definition key. The alias is
+        /// the second word, else the singular form of a catalog alias, else the key itself.
+        /// </summary>
+        public static ResourceKey GetKey(this string key, out string keyAs)
+        {
+            var name = GetResourceHelper.GetAlternateName(key, out keyAs);
+            if (StaticTableCatalog.TryGetByTableName(name, out var definition)
+                || StaticTableCatalog.TryGetByAlias(name, out definition))
+            {
+                return new ResourceKey { Key = definition.TableName, IsDynamic = false, TableName = definition.TableName };
+            }
+
+            return new ResourceKey { Key = name, IsDynamic = true };
+        }
+
+        /// <summary>
+        /// The alias GetKey gives for the same text.
+        /// </summary>
+        public static string GetKeyAs(this string key)
+        {
+            GetKey(key, out var keyAs);
+            return keyAs;
+        }
+
+        /// <summary>
+        /// "field" or "field type": the field, and the type when it is a JsonbTypes value
+        /// (default "numeric").
+        /// </summary>
+        public static string GetKeyTypes(string field, out string type)
+            => GetResourceHelper.GetKeyTypes(field, out type);
+
+        /// <summary>
+        /// "column", "column alias" or "column as alias": the column; the alias defaults to it.
+        /// </summary>
+        public static string GetAlternateColumnName(string column, out string alias)
+        {
+            var name = column.Trim();
+            alias = name;
+            var parts = name.Split(new[] { " as ", " AS ", " " }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length >= 2)
+            {
+                name = parts[0];
+                alias = parts[1];
+            }
+
+            return name;
+        }
+
+        /// <summary>
+        /// jsonb_build_object('alias', jsonb_build_object(columns of the catalog table), with the
+        /// outer call left open for the caller to close.
+        /// </summary>
+        public static string GetJonBuildObject(string key, string keyAs)
+            => GetResourceHelper.GetJonBuildObject(key, keyAs);
+
+        /// <summary>
+        /// 'alias', jsonb_build_object(columns of the catalog table): a key/value pair for an
+        /// enclosing jsonb_build_object.
+        /// </summary>
+        public static string GetJonBuildObjectInsideJoin(string tableName, string key)
+            => GetResourceHelper.GetJonBuildObjectInsideJoin(tableName, key);
+    }
+}
