@@ -34,20 +34,34 @@ namespace Bpm.DynamicQL.Example
                 _ => new List<JToken> { arguments }
             };
 
-            var method = managerType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                .Where(m => m.Name == methodName)
-                .Where(m => m.GetParameters().Length >= argumentList.Count
-                            && m.GetParameters().Skip(argumentList.Count).All(p => p.HasDefaultValue))
-                .OrderBy(m => m.GetParameters().Length)
-                .FirstOrDefault()
-                ?? throw new ArgumentException($"{managerClass} has no method {methodName} taking {argumentList.Count} argument(s).");
+            // Overloads with as many parameters are tried in turn until the arguments bind.
+            MethodInfo? method = null;
+            Exception? bindError = null;
+            object?[] values = Array.Empty<object?>();
+            foreach (var candidate in managerType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                         .Where(m => m.Name == methodName)
+                         .Where(m => m.GetParameters().Length >= argumentList.Count
+                                     && m.GetParameters().Skip(argumentList.Count).All(p => p.HasDefaultValue))
+                         .OrderBy(m => m.GetParameters().Length))
+            {
+                try
+                {
+                    values = candidate.GetParameters()
+                        .Select((p, i) => i < argumentList.Count ? argumentList[i].ToObject(p.ParameterType) : p.DefaultValue)
+                        .ToArray();
+                    method = candidate;
+                    break;
+                }
+                catch (Exception e) when (e is Newtonsoft.Json.JsonException or ArgumentException or FormatException)
+                {
+                    bindError = e;
+                }
+            }
 
-            var parameters = method.GetParameters();
-            var values = parameters
-                .Select((p, i) => i < argumentList.Count
-                    ? argumentList[i].ToObject(p.ParameterType)
-                    : p.DefaultValue)
-                .ToArray();
+            if (method == null)
+            {
+                throw new ArgumentException($"{managerClass} has no method {methodName} taking these {argumentList.Count} argument(s).", bindError);
+            }
 
             var session = iocResolver.Resolve<IAbpSession>();
             using (session.Use(tenantId, userId))

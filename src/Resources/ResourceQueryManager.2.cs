@@ -452,6 +452,10 @@ namespace Bpm.DynamicQL.Resources
                         }
                         else if (sortString.Selector == "count")
                         {
+                            if (orderByBuilder.Length > 0)
+                            {
+                                orderByBuilder.Append(',');
+                            }
                             if (sortString.Desc)
                             {
                                 orderByBuilder.Append(" count(*) DESC");
@@ -533,7 +537,9 @@ namespace Bpm.DynamicQL.Resources
 
                 string command;
                 var isGroupQueryEmpty = string.IsNullOrWhiteSpace(groupQuery);
-                if (isGroupQueryEmpty)
+                // An aggregate-only projection is one row over every filtered row, so it is not
+                // limited to the ids of one page.
+                if (isGroupQueryEmpty && !aggregateOnlyProjection)
                 {
                     var pagedIdFilter = ResourceSqlPlanBuilder.BuildPagedIdFilter(mainkeyAs, nameof(DynamicEntity.Id));
                     if (useKeyset && lastId.HasValue)

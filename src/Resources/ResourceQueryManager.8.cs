@@ -22,6 +22,7 @@ using Abp.BackgroundJobs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Bpm.DynamicQL.Fields;
+using Bpm.DynamicQL.Utils;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic;
 using System.Runtime.CompilerServices;
@@ -45,10 +46,14 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
         }
 
         // Descriptors with a blank selector or summary type are dropped, so the result lines up
-        // with this filtered list, not with input.TotalSummary.
+        // with this filtered list, not with input.TotalSummary. Selectors become ColumnBuilder
+        // aggregates on the main alias ("sum o.amount"); "count" counts the rows.
+        var mainAlias = CommonHelper.GetKeyAs(input.Key);
         var selectors = input.TotalSummary
             .Where(s => !string.IsNullOrWhiteSpace(s.Selector) && !string.IsNullOrWhiteSpace(s.SummaryType))
-            .Select(s => s.SummaryType + " " + s.Selector)
+            .Select(s => s.SummaryType.Trim().ToLowerInvariant() == "count"
+                ? "count"
+                : s.SummaryType.Trim().ToLowerInvariant() + " " + (s.Selector.Contains('.') ? s.Selector : mainAlias + "." + s.Selector))
             .ToList();
 
         if (selectors.Count == 0)
@@ -86,21 +91,12 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
         }
 
         var valuesRow = pagedResult.Items[0];
-        // Values are matched to selectors by property position, not by name, so the projection has
-        // to keep selector order.
-        var orderedValues = valuesRow
-            .Properties()
-            .Select(p => p.Value.Type == JTokenType.Null ? (object)null : p.Value.ToObject<object>())
+        // Values are read by the aggregate key ColumnBuilder gives each selector ("sum_o_amount",
+        // "count"), because PostgreSQL reorders the keys of the jsonb row.
+        return selectors
+            .Select(selector => valuesRow[selector.Replace(' ', '_').Replace('.', '_')])
+            .Select(value => value == null || value.Type == JTokenType.Null ? null : value.ToObject<object>())
             .ToList();
-
-        // Missing trailing values are padded with nulls and extra ones are cut, so the count
-        // always equals selectors.Count.
-        if (orderedValues.Count < selectors.Count)
-        {
-            orderedValues.AddRange(Enumerable.Repeat<object>(null, selectors.Count - orderedValues.Count));
-        }
-
-        return orderedValues.Take(selectors.Count).ToList();
     }
 
 }

@@ -183,14 +183,15 @@ namespace Bpm.DynamicQL.Resources
                     where += $" AND ({built.RawExpr} ILIKE @{p.ParameterName})";
                 }
 
-                // DISTINCT and ORDER BY both use the same selector expression, which PostgreSQL
-                // requires for SELECT DISTINCT ordering. Each value is wrapped in a jsonb object
-                // so the row maps onto the Document column of DynamicEntitiesQuery.
+                // PostgreSQL orders SELECT DISTINCT only by what it selects, so the rows are ordered
+                // by the selected jsonb object, which compares by its one value. Each value is
+                // wrapped in a jsonb object so the row maps onto the Document column of
+                // DynamicEntitiesQuery.
                 var sql = $@"
 SELECT DISTINCT jsonb_build_object('value', {selectorExpr}) AS ""Document""
 FROM ""DynamicEntity"" AS ""{mainAlias}""
 WHERE {where}
-ORDER BY {selectorExpr}
+ORDER BY ""Document""
 LIMIT {input.Take} OFFSET {input.Skip}";
 
                 // EscapeForFromSqlRaw is applied before FromSqlRaw, which treats braces as format

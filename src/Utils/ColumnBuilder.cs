@@ -200,7 +200,7 @@ namespace Bpm.DynamicQL.Utils
 
             var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
 
-            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+            if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in sum");
 
             string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
@@ -232,7 +232,7 @@ namespace Bpm.DynamicQL.Utils
 
             var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
 
-            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+            if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in avg");
 
             string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
@@ -265,7 +265,7 @@ namespace Bpm.DynamicQL.Utils
 
             var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
 
-            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+            if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in max");
 
             string _dataType = "numeric";
@@ -319,7 +319,7 @@ namespace Bpm.DynamicQL.Utils
 
             var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
 
-            if (!tableNames.ContainsKey(tableAndColumnName.Key))
+            if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in min");
 
             string _dataType = "numeric";
