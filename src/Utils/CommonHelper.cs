@@ -78,5 +78,67 @@ namespace Bpm.DynamicQL.Utils
         /// </summary>
         public static string GetJonBuildObjectInsideJoin(string tableName, string key)
             => GetResourceHelper.GetJonBuildObjectInsideJoin(tableName, key);
+
+        /// <summary>
+        /// Columns of the record tables ("DynamicEntity", "WorkflowAppInstance", "WorkflowActivityInstance").
+        /// </summary>
+        public const string DocumentColumn = "Document";
+        public const string TenantIdColumn = "TenantId";
+        public const string CreationTimeColumn = "CreationTime";
+
+        /// <summary>
+        /// "appCode", "appCode alias" or "appCode as alias" of an app query: the app code; the alias
+        /// (of "WorkflowAppInstance") defaults to it.
+        /// </summary>
+        public static string GetAlternateTableName(string key, out string keyAs)
+            => GetAlternateColumnName(key, out keyAs);
+
+        /// <summary>
+        /// 'process', the process instance of the app instance under keyAs, which the task and
+        /// activity queries always join as "AbpWorkflowProcessInstance".
+        /// </summary>
+        public static string GetJonBuildObjectAppInstance(string keyAs)
+            => "'process', " + ColumnsObject("AbpWorkflowProcessInstance", "Id", "AppInstanceId", "ProcessGuid",
+                   "ProcessState", "ProcessName", "AppName", "Version")
+               + $" || jsonb_build_object('appCode', \"{keyAs}\".\"AppCode\")";
+
+        /// <summary>
+        /// 'alias', the "WorkflowActivityInstance" row under that alias.
+        /// </summary>
+        public static string GetJonBuildObjectActivity(string activityAs)
+            => $"'{activityAs}', {ActivityObject(activityAs)}";
+
+        /// <summary>
+        /// 'alias', the "WorkflowTasks" row under that alias, then the activity of the task. The
+        /// task queries join the task's creator as "AbpUsers".
+        /// </summary>
+        public static string GetJonBuildObjectTask(string taskAs, string activityAs)
+            => $"'{taskAs}', " + ColumnsObject(taskAs, "Id", "AppInstanceId", "ActivityInstanceId", "ActivityCode",
+                   "ActivityGuid", "ActivityName", "TaskState", "AssignedToUserId", "AssignedToUserName",
+                   "CreatorUserId", "CreationTime")
+               + " || jsonb_build_object('creatorUserName', \"AbpUsers\".\"UserName\"), "
+               + GetJonBuildObjectActivity(activityAs);
+
+        /// <summary>
+        /// 'alias', the array of the activities of the app instance, oldest first: a sub-select of
+        /// its own, matched on the "process" alias the app queries always join (so the app code is
+        /// not needed).
+        /// </summary>
+        public static string GetJonBuildObjectActivities(string activityAs, string appCode)
+            => $"'{activityAs}', (SELECT COALESCE(jsonb_agg({ActivityObject(activityAs)} " +
+               $"ORDER BY \"{activityAs}\".\"CreationTime\", \"{activityAs}\".\"Id\"), '[]'::jsonb) " +
+               $"FROM \"WorkflowActivityInstance\" AS \"{activityAs}\" " +
+               $"WHERE \"{activityAs}\".\"AppInstanceId\" = \"process\".\"AppInstanceId\")";
+
+        private static string ActivityObject(string activityAs)
+            => ColumnsObject(activityAs, "Id", "AppInstanceId", "ActivityType", "ActivityState", "ActivityCode",
+                "ActivityGuid", "ActivityName", "Description", "Tags", "CreationTime");
+
+        /// <summary>
+        /// jsonb_build_object('id', "alias"."Id", 'appInstanceId', "alias"."AppInstanceId", ...).
+        /// </summary>
+        private static string ColumnsObject(string alias, params string[] columns)
+            => "jsonb_build_object(" + string.Join(", ", columns.Select(c =>
+                   $"'{char.ToLowerInvariant(c[0])}{c[1..]}', \"{alias}\".\"{c}\"")) + ")";
     }
 }
