@@ -3,7 +3,6 @@ using Abp.Application.Services.Dto;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
-using Bpm.DynamicQL.FieldMatching;
 using Bpm.DynamicQL.Fields;
 using Bpm.DynamicQL.InputDto;
 using Bpm.DynamicQL.QueryBuilder;
@@ -22,10 +21,10 @@ using System.Text;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 using Bpm.Resources.Cache;
-using Bpm.DynamicQL.QuerySql;
 using Newtonsoft.Json.Linq;
 using Abp.Collections.Extensions;
 using Abp.UI;
+using Bpm.Workflow;
 
 namespace Bpm.DynamicQL.Activities;
 
@@ -174,10 +173,10 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                                     tenantId,
                                     targetId: target.Id.Value,
                                     sourceId: source.Id.Value,
-                                    targetAlias: tidKeyAs,
-                                    sourceAlias: sidKeyAs,
+                                    targetKeyAs: tidKeyAs,
+                                    sourceKeyAs: sidKeyAs,
                                     join: join,
-                                    filterQuery: filterQuery
+                                    extraJoinQuery: filterQuery
                                 );
                             }
                         }
@@ -186,10 +185,10 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                             joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped
                                 (
                                     targetId: target.Id.Value,
-                                    targetAlias: tidKeyAs,
-                                    sourceAlias: sidKeyAs,
+                                    targetKeyAs: tidKeyAs,
+                                    sourceKeyAs: sidKeyAs,
                                     join: join,
-                                    filterQuery: filterQuery
+                                    extraJoinQuery: filterQuery
                                 );
                         }
                     }
@@ -212,15 +211,15 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                             else
                             {
                                 joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(
-                                    tenantId, sourceId: source.Id.Value, targetKey: target.Key, targetAlias: tidKeyAs, sourceAlias: sidKeyAs, join: join,
-                                    filterQuery: filterQuery
+                                    tenantId, sourceId: source.Id.Value, targetKey: target.Key, targetKeyAs: tidKeyAs, sourceKeyAs: sidKeyAs, join: join,
+                                    extraJoinQuery: filterQuery
                                 );
                             }
                         }
                         else
                         {
-                            joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(tenantId, targetKey: target.Key, targetAlias: tidKeyAs,
-                                sourceKey: source.Key, sourceAlias: sidKeyAs, join: join, filterQuery: filterQuery);
+                            joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(tenantId, targetKey: target.Key, targetKeyAs: tidKeyAs,
+                                sourceKey: source.Key, sourceKeyAs: sidKeyAs, join: join, extraJoinQuery: filterQuery);
                         }
                     }
                 }

@@ -7,20 +7,18 @@ using Abp.Domain.Uow;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Utils;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Abp.EntityFrameworkCore;
-using Abp.Zero.EntityFrameworkCore;
 using Abp.Domain.Repositories;
 using Abp.Domain.Entities;
 using Npgsql;
 using Bpm.DynamicQL.QueryBuilder;
 using Bpm.Resource;
-using Bpm.Zero.Customize.AppUser;
 using Bpm.EntityFrameworkCore;
 using Abp.Authorization.Users;
 using Bpm.Resources;
 
 using System.Text.RegularExpressions;
-using Bpm.Zero.Customize.UserGroup;
 using Bpm.Resources.Cache;
 using Abp.Notifications;
 using Abp.UI;
@@ -312,7 +310,7 @@ public AppQueryManager(
             string filter = string.Empty;
             if (input.Filter != null && input.Filter.Length > 0)
             {
-                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainKey: mainkeyAs, sqlParameters: ref parameters);
+                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainkeyAs: mainkeyAs, filterParams: ref parameters);
                 if (!string.IsNullOrWhiteSpace(filterQuery))
                 {
                     filter = " AND (" + filterQuery + ")";
@@ -426,7 +424,7 @@ public AppQueryManager(
                 // Only keys taken from the app's form definition are copied out of Document, so
                 // the listed row holds just those fields instead of the whole stored document.
                 var allowed = FormioSlimFields.ExtractAllowedKeys(webAppDefinition);
-                var allowedKeys = allowed.Select(x => x.Key).ToList();
+                var allowedKeys = allowed.Select(x => x.key).ToList();
 
                 var slimProcessAppData = BuildSlimProcessAppDataJson(mainkeyAs, allowedKeys);
                 jsonBuildObject = $"jsonb_build_object(" +
@@ -663,7 +661,7 @@ public AppQueryManager(
             string filter = string.Empty;
             if (input.Filter != null && input.Filter.Length > 0)
             {
-                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainKey: mainkeyAs, sqlParameters: ref parameters);
+                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainkeyAs: mainkeyAs, filterParams: ref parameters);
                 if (!string.IsNullOrWhiteSpace(filterQuery))
                 {
                     filter = " AND (" + filterQuery + ")";
@@ -970,7 +968,7 @@ public AppQueryManager(
             string filter = string.Empty;
             if (input.Filter != null && input.Filter.Length > 0)
             {
-                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainKey: mainkeyAs, sqlParameters: ref parameters);
+                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainkeyAs: mainkeyAs, filterParams: ref parameters);
                 if (!string.IsNullOrWhiteSpace(filterQuery)) filter = " AND (" + filterQuery + ")";
             }
             // When both Filter and Query are supplied, Query replaces the Filter clause rather
@@ -1056,7 +1054,7 @@ public AppQueryManager(
                 }
 
                 var allowed = FormioSlimFields.ExtractAllowedKeys(webAppDefinition);
-                var allowedKeys = allowed.Select(x => x.Key).ToList();
+                var allowedKeys = allowed.Select(x => x.key).ToList();
 
                 var slimProcessAppData = BuildSlimProcessAppDataJson(mainkeyAs, allowedKeys);
                 jsonBuildObject = $"jsonb_build_object(" +
@@ -1223,7 +1221,7 @@ public AppQueryManager(
             string filter = string.Empty;
             if (input.Filter != null && input.Filter.Length > 0)
             {
-                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainKey: mainkeyAs, sqlParameters: ref parameters);
+                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainkeyAs: mainkeyAs, filterParams: ref parameters);
                 if (!string.IsNullOrWhiteSpace(filterQuery)) filter = " AND (" + filterQuery + ")";
             }
             // When both Filter and Query are supplied, Query replaces the Filter clause rather
@@ -1472,7 +1470,7 @@ public AppQueryManager(
             string filter = string.Empty;
             if (input.Filter != null && input.Filter.Length > 0)
             {
-                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainKey: mainkeyAs, sqlParameters: ref parameters);
+                var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainkeyAs: mainkeyAs, filterParams: ref parameters);
                 if (!string.IsNullOrWhiteSpace(filterQuery))
                 {
                     filter = " AND (" + filterQuery + ")";

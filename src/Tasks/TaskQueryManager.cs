@@ -4,14 +4,11 @@ using Abp.Domain.Services;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
 using Abp.UI;
-using Abp.Zero.Configuration;
-using Bpm.Configurations;
 using Bpm.DynamicQL.InputDto;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Resources;
 using Bpm.DynamicQL.Utils;
 using Bpm.EntityFrameworkCore;
-using Bpm.MultiTenancy;
 using Bpm.Resource;
 using Bpm.Resources;
 using Bpm.Resources.Cache;
@@ -109,7 +106,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (input.Columns == null || input.Columns.Count == 0)
                 {
                     var allowed = FormioSlimFields.ExtractAllowedKeys(webAppDefinition);
-                    var allowedKeys = allowed.Select(x => x.Key).ToList();
+                    var allowedKeys = allowed.Select(x => x.key).ToList();
 
                     var slimProcessAppData = BuildSlimProcessAppDataJson(mainkeyAs, allowedKeys);
 
@@ -789,7 +786,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (input.Columns == null || input.Columns.Count == 0)
                 {
                     var allowed = FormioSlimFields.ExtractAllowedKeys(webAppDefinition);
-                    var allowedKeys = allowed.Select(x => x.Key).ToList();
+                    var allowedKeys = allowed.Select(x => x.key).ToList();
 
                     var slimProcessAppData = BuildSlimProcessAppDataJson(mainkeyAs, allowedKeys);
 
