@@ -48,6 +48,9 @@ namespace Bpm.DynamicQL.Example
                     ? argumentList[i].ToObject(p.ParameterType)
                     : p.DefaultValue)
                 .ToArray();
+            // ABP normalizes the arguments of application-service calls; the managers expect that.
+            foreach (var value in values.OfType<Abp.Runtime.Validation.IShouldNormalize>())
+                value.Normalize();
 
             var session = iocResolver.Resolve<IAbpSession>();
             using (session.Use(tenantId, userId))

@@ -236,9 +236,9 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                                  AND  ""{"WorkflowTasks"}"".""{"CreatorUserId"}"" = {input.ParticipantUserId} ";
             if (input.AssignedToUserId.HasValue)
                 joinClause +=
-                    $@" INNER JOIN ""{"WorkflowTasks"}"" 
-                                 ON ""{appInstanceKey}"".""Id"" = ""{"WorkflowTasks"}"".""{"AppInstanceId"}"" 
-                                 AND  ""{"WorkflowTasks"}"".""{"AssignedToUserId"}"" = {input.AssignedToUserId} ";
+                    $@" INNER JOIN ""{"WorkflowTasks"}"" AS ""assignedTask""
+                                 ON ""{appInstanceKey}"".""Id"" = ""assignedTask"".""{"AppInstanceId"}"" 
+                                 AND  ""assignedTask"".""{"AssignedToUserId"}"" = {input.AssignedToUserId} ";
 
             string sortClause = string.Empty;
             Dictionary<string, string> columnAliasMap = new Dictionary<string, string>();

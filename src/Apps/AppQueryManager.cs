@@ -560,7 +560,7 @@ public AppQueryManager(
                                         ELSE NULL
                                     END
                                 )
-                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value}
+                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value} AND ""userOu"".""IsDeleted"" = false
                         ";
                 }
             }
@@ -649,10 +649,10 @@ public AppQueryManager(
                             ELSE NULL
                         END
                     )
-                    AND {assignedOuAs}.""OrganizationUnitId"" IN (
+                    AND NOT {assignedOuAs}.""IsDeleted"" AND {assignedOuAs}.""OrganizationUnitId"" IN (
                         SELECT {myOuAs}.""OrganizationUnitId""
                         FROM ""AbpUserOrganizationUnits"" AS {myOuAs}
-                        WHERE {myOuAs}.""UserId"" = @p_my_user_id
+                        WHERE {myOuAs}.""UserId"" = @p_my_user_id AND NOT {myOuAs}.""IsDeleted""
                     )
                 )
             ";
@@ -941,7 +941,7 @@ public AppQueryManager(
                                         ELSE NULL
                                     END
                                 )
-                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value}
+                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value} AND ""userOu"".""IsDeleted"" = false
                         ";
                 }
             }

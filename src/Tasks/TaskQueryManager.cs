@@ -60,7 +60,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (!string.IsNullOrEmpty(input.Key))
                 {
                     var app = await _processAppManager.GetAppAsync(input.Key, true);
-                    webAppDefinition = app.WebFormDefinition;
+                    webAppDefinition = app?.WebFormDefinition;
                 }
 
                 // Parameters 
@@ -281,7 +281,7 @@ namespace Bpm.DynamicQL.Tasks
                    $"INNER JOIN \"{DbConsts.ProcessInstanceTable}\" AS \"{processInstanceAs}\" ON \"{processInstanceAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.TaskTable}\" AS \"{taskAs}\" ON \"{taskAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.ActivityInstanceTable}\" AS \"{activityInstanceAs}\" ON \"{taskAs}\".\"{DbConsts.ActivityInstanceId}\" = \"{activityInstanceAs}\".\"{DbConsts.IdString}\" " +
-                   (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" "
+                   (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" AND \"{DbConsts.OrganizationUnitUserTableAs}\".\"IsDeleted\" = false "
                    : string.Empty) +
                    $"INNER JOIN \"{DbConsts.UserTable}\" ON \"{taskAs}\".\"{DbConsts.CreatorUserId}\" = \"{DbConsts.UserTable}\".\"{DbConsts.IdString}\" " +
                    $"LEFT JOIN \"{DbConsts.TenantTable}\" ON \"{DbConsts.UserTable}\".\"{DbConsts.TenantId}\" = \"{DbConsts.TenantTable}\".\"{DbConsts.IdString}\" ";
@@ -319,7 +319,7 @@ namespace Bpm.DynamicQL.Tasks
                         first = false;
                     }
                 }
-                else
+                else if (string.IsNullOrEmpty(groupQuery))
                     orderBy = $"ORDER BY \"{taskAs}\".\"{DbConsts.CreationTime}\" DESC";
 
                 if (input.Key != null!)
@@ -681,7 +681,7 @@ namespace Bpm.DynamicQL.Tasks
                         first = false;
                     }
                 }
-                else
+                else if (string.IsNullOrEmpty(groupQuery))
                     orderBy = $"ORDER BY \"{taskAs}\".\"{DbConsts.CreationTime}\" DESC";
 
                 if (input.Key != null!)
@@ -740,7 +740,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (!string.IsNullOrEmpty(input.Key))
                 {
                     var app = await _processAppManager.GetAppAsync(input.Key, true);
-                    webAppDefinition = app.WebFormDefinition;
+                    webAppDefinition = app?.WebFormDefinition;
                 }
 
                 // Parameters 
@@ -956,7 +956,7 @@ namespace Bpm.DynamicQL.Tasks
                    $"INNER JOIN \"{DbConsts.ProcessInstanceTable}\" AS \"{processInstanceAs}\" ON \"{processInstanceAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.TaskTable}\" AS \"{taskAs}\" ON \"{taskAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.ActivityInstanceTable}\" AS \"{activityInstanceAs}\" ON \"{taskAs}\".\"{DbConsts.ActivityInstanceId}\" = \"{activityInstanceAs}\".\"{DbConsts.IdString}\" " +
-                    (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" "
+                    (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" AND \"{DbConsts.OrganizationUnitUserTableAs}\".\"IsDeleted\" = false "
                    : string.Empty) +
                    $"INNER JOIN \"{DbConsts.UserTable}\" ON \"{taskAs}\".\"{DbConsts.CreatorUserId}\" = \"{DbConsts.UserTable}\".\"{DbConsts.IdString}\" " +
                    $"LEFT JOIN \"{DbConsts.TenantTable}\" ON \"{DbConsts.UserTable}\".\"{DbConsts.TenantId}\" = \"{DbConsts.TenantTable}\".\"{DbConsts.IdString}\" ";
