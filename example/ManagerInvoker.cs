@@ -63,6 +63,10 @@ namespace Bpm.DynamicQL.Example
                 throw new ArgumentException($"{managerClass} has no method {methodName} taking these {argumentList.Count} argument(s).", bindError);
             }
 
+            // ABP normalizes the arguments of application-service calls; the managers expect that.
+            foreach (var value in values.OfType<Abp.Runtime.Validation.IShouldNormalize>())
+                value.Normalize();
+
             var session = iocResolver.Resolve<IAbpSession>();
             using (session.Use(tenantId, userId))
             using (var manager = iocResolver.ResolveAsDisposable(managerType))

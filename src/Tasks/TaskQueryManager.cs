@@ -4,14 +4,11 @@ using Abp.Domain.Services;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
 using Abp.UI;
-using Abp.Zero.Configuration;
-using Bpm.Configurations;
 using Bpm.DynamicQL.InputDto;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Resources;
 using Bpm.DynamicQL.Utils;
 using Bpm.EntityFrameworkCore;
-using Bpm.MultiTenancy;
 using Bpm.Resource;
 using Bpm.Resources;
 using Bpm.Resources.Cache;
@@ -63,7 +60,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (!string.IsNullOrEmpty(input.Key))
                 {
                     var app = await _processAppManager.GetAppAsync(input.Key, true);
-                    webAppDefinition = app.WebFormDefinition;
+                    webAppDefinition = app?.WebFormDefinition;
                 }
 
                 // Parameters 
@@ -109,7 +106,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (input.Columns == null || input.Columns.Count == 0)
                 {
                     var allowed = FormioSlimFields.ExtractAllowedKeys(webAppDefinition);
-                    var allowedKeys = allowed.Select(x => x.Key).ToList();
+                    var allowedKeys = allowed.Select(x => x.key).ToList();
 
                     var slimProcessAppData = BuildSlimProcessAppDataJson(mainkeyAs, allowedKeys);
 
@@ -284,7 +281,7 @@ namespace Bpm.DynamicQL.Tasks
                    $"INNER JOIN \"{DbConsts.ProcessInstanceTable}\" AS \"{processInstanceAs}\" ON \"{processInstanceAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.TaskTable}\" AS \"{taskAs}\" ON \"{taskAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.ActivityInstanceTable}\" AS \"{activityInstanceAs}\" ON \"{taskAs}\".\"{DbConsts.ActivityInstanceId}\" = \"{activityInstanceAs}\".\"{DbConsts.IdString}\" " +
-                   (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" "
+                   (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" AND \"{DbConsts.OrganizationUnitUserTableAs}\".\"IsDeleted\" = false "
                    : string.Empty) +
                    $"INNER JOIN \"{DbConsts.UserTable}\" ON \"{taskAs}\".\"{DbConsts.CreatorUserId}\" = \"{DbConsts.UserTable}\".\"{DbConsts.IdString}\" " +
                    $"LEFT JOIN \"{DbConsts.TenantTable}\" ON \"{DbConsts.UserTable}\".\"{DbConsts.TenantId}\" = \"{DbConsts.TenantTable}\".\"{DbConsts.IdString}\" ";
@@ -322,7 +319,7 @@ namespace Bpm.DynamicQL.Tasks
                         first = false;
                     }
                 }
-                else
+                else if (string.IsNullOrEmpty(groupQuery))
                     orderBy = $"ORDER BY \"{taskAs}\".\"{DbConsts.CreationTime}\" DESC";
 
                 if (input.Key != null!)
@@ -684,7 +681,7 @@ namespace Bpm.DynamicQL.Tasks
                         first = false;
                     }
                 }
-                else
+                else if (string.IsNullOrEmpty(groupQuery))
                     orderBy = $"ORDER BY \"{taskAs}\".\"{DbConsts.CreationTime}\" DESC";
 
                 if (input.Key != null!)
@@ -743,7 +740,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (!string.IsNullOrEmpty(input.Key))
                 {
                     var app = await _processAppManager.GetAppAsync(input.Key, true);
-                    webAppDefinition = app.WebFormDefinition;
+                    webAppDefinition = app?.WebFormDefinition;
                 }
 
                 // Parameters 
@@ -789,7 +786,7 @@ namespace Bpm.DynamicQL.Tasks
                 if (input.Columns == null || input.Columns.Count == 0)
                 {
                     var allowed = FormioSlimFields.ExtractAllowedKeys(webAppDefinition);
-                    var allowedKeys = allowed.Select(x => x.Key).ToList();
+                    var allowedKeys = allowed.Select(x => x.key).ToList();
 
                     var slimProcessAppData = BuildSlimProcessAppDataJson(mainkeyAs, allowedKeys);
 
@@ -959,7 +956,7 @@ namespace Bpm.DynamicQL.Tasks
                    $"INNER JOIN \"{DbConsts.ProcessInstanceTable}\" AS \"{processInstanceAs}\" ON \"{processInstanceAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.TaskTable}\" AS \"{taskAs}\" ON \"{taskAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.ActivityInstanceTable}\" AS \"{activityInstanceAs}\" ON \"{taskAs}\".\"{DbConsts.ActivityInstanceId}\" = \"{activityInstanceAs}\".\"{DbConsts.IdString}\" " +
-                    (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" "
+                    (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" AND \"{DbConsts.OrganizationUnitUserTableAs}\".\"IsDeleted\" = false "
                    : string.Empty) +
                    $"INNER JOIN \"{DbConsts.UserTable}\" ON \"{taskAs}\".\"{DbConsts.CreatorUserId}\" = \"{DbConsts.UserTable}\".\"{DbConsts.IdString}\" " +
                    $"LEFT JOIN \"{DbConsts.TenantTable}\" ON \"{DbConsts.UserTable}\".\"{DbConsts.TenantId}\" = \"{DbConsts.TenantTable}\".\"{DbConsts.IdString}\" ";
