@@ -1,3 +1,4 @@
+using Bpm.MultiTenancy;
 using Bpm.Resource;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -16,6 +17,7 @@ namespace Bpm.EntityFrameworkCore
         public DbSet<DynamicEntityDefinition> DynamicEntityDefinitions { get; set; }
         public DbSet<DynamicEntityQuery> DynamicEntitiesQuery { get; set; }
         public DbSet<DynamicEntityQueryCount> DynamicEntitiesCountQuery { get; set; }
+        public DbSet<Tenant> Tenants { get; set; }
 
         public BpmDbContext(DbContextOptions<BpmDbContext> options)
             : base(options)
@@ -41,6 +43,7 @@ namespace Bpm.EntityFrameworkCore
             });
 
             modelBuilder.Entity<DynamicEntityDefinition>(b => b.ToTable("DynamicEntityDefinition"));
+            modelBuilder.Entity<Tenant>(b => b.ToTable("AbpTenants"));
 
             modelBuilder.Entity<DynamicEntityQuery>(b =>
             {

@@ -9,25 +9,16 @@ using Bpm.DynamicQL.QueryBuilder;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Utils;
 using System.Text;
-using Bpm.DynamicEntities;
-using Bpm.DynamicEntityProperties.DynamicEntityParameters;
 using Bpm.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using Microsoft.EntityFrameworkCore;
 using Bpm.Resources.Cache;
-using Bpm.Paging;
 using Bpm.Resource;
-using Bpm.DynamicQL.Authorization.Users;
-using Bpm.Extensions;
 using Npgsql;
-using Bpm.DynamicEntityProperties.DynamicEntityPropertyValues;
 using Bpm.Resources;
-using Bpm.Resources.Dto;
 using Abp.Json;
 using Bpm.Common;
 using Abp.Application.Services.Dto;
-using Bpm.DynamicEntityParameters;
-using Bpm.DynamicEntityParameters.Dtos;
 using Bpm.MultiTenancy;
 namespace Bpm.DynamicQL.GlobalResources
 {
@@ -294,6 +285,7 @@ namespace Bpm.DynamicQL.GlobalResources
                         {
                             if (sortString.Selector == "count")
                             {
+                                if (orderByBuilder.Length > 0) orderByBuilder.Append(',');
                                 if (sortString.Desc)
                                 {
                                     orderByBuilder.Append(" count(*) DESC");

@@ -15,7 +15,7 @@ namespace Bpm.DynamicQL.InputDto
     /// </summary>
     public class QueryCondition : IShouldNormalize
     {
-        public object Filter { get; set; }
+        public dynamic Filter { get; set; }
 
         public string Field { get; set; }
 

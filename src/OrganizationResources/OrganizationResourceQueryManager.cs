@@ -2,17 +2,11 @@ using Abp.Application.Services.Dto;
 using Abp.Domain.Entities;
 using Abp.Domain.Uow;
 using Abp.UI;
-using Bpm.DynamicEntities.Dto;
-using Bpm.DynamicEntities.Mappers;
-using Bpm.DynamicEntities.Migrations;
-using Bpm.DynamicQL.Caching;
-using Bpm.DynamicQL.Features;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Utils;
 using Bpm.DynamicQL.Fields;
 using Bpm.EntityFrameworkCore;
 using Bpm.MultiTenancy;
-using Bpm.OrganizationUnits;
 using Bpm.Resources;
 using Bpm.Resources.Cache;
 using Newtonsoft.Json;
@@ -20,13 +14,10 @@ using Newtonsoft.Json.Linq;
 using Npgsql;
 using System.Text;
 using System.Text.RegularExpressions;
-using Bpm.DynamicQL.Permissions;
 using Abp.EntityFrameworkCore;
 using Abp.Runtime.Security;
-using Bpm.Authorization;
 using Bpm.Resource;
 using Microsoft.EntityFrameworkCore;
-using Bpm.Features;
 using Bpm.DynamicQL.InputDto;
 using System;
 using System.Collections.Generic;
@@ -34,7 +25,6 @@ using System.Threading.Tasks;
 using Abp.Dependency;
 using Abp.Domain.Services;
 using Abp.Extensions;
-using Bpm.Extensions;
 using System.Linq;
 using Abp.Runtime.Validation;
 
@@ -497,8 +487,8 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
                 foreach (var sortString in input.Sort)
                 {
                     // Under GROUP BY, a sort on a column that is not grouped is dropped, except
-                    // for "count". A count sort is appended without a comma separator.
-                    if (string.IsNullOrEmpty(groupQuery) || sortString.Selector.IsSortColumnInGroup(input.Group))
+                    // for "count".
+                    if (string.IsNullOrEmpty(groupQuery) || GroupBuilder.IsSortColumnInGroup(sortString.Selector, input.Group))
                     {
                         if (orderByBuilder.Length > 0)
                             orderByBuilder.Append(',');
@@ -506,6 +496,8 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
                     }
                     else if (sortString.Selector == "count")
                     {
+                        if (orderByBuilder.Length > 0)
+                            orderByBuilder.Append(',');
                         if (sortString.Desc)
                             orderByBuilder.Append(" count(*) DESC");
                         else

@@ -180,7 +180,7 @@ public class ResourceVisibilityQueryManager : BpmDomainServiceBase, ITransientDe
         }))
         {
             using (_unitOfWorkManager.Current.SetTenantId(null))
-            using (_unitOfWorkManager.Current.DisableFilter(Abp.Domain.Entities.AbpDataFilters.MayHaveTenant))
+            using (_unitOfWorkManager.Current.DisableFilter(Abp.Domain.Uow.AbpDataFilters.MayHaveTenant))
             using (new DbCommandTimeoutScope(DbContext.Database, _resourceQueryCommandTimeoutSeconds))
             {
                 // hostOnly restricts the lookup to definitions whose TenantId is null, so a tenant

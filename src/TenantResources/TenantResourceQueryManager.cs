@@ -6,14 +6,11 @@ using Abp.EntityFrameworkCore;
 using Abp.UI;
 using Bpm.Configuration;
 using Bpm.DynamicQL.Fields;
-using Bpm.DynamicQL.Fields.GeneratedFields;
 using Bpm.DynamicQL.InputDto;
-using Bpm.DynamicQL.Projections;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.EntityFrameworkCore;
 using Bpm.Resources;
 using Bpm.Resources.Cache;
-using Bpm.Resources.Dto;
 using Bpm.DynamicQL.Utils;
 using Bpm.Resource;
 using Microsoft.EntityFrameworkCore;
@@ -356,6 +353,7 @@ namespace Bpm.DynamicQL.TenantResources
                         }
                         else if (sortString.Selector == "count")
                         {
+                            if (orderByBuilder.Length > 0) orderByBuilder.Append(',');
                             if (sortString.Desc)
                             {
                                 orderByBuilder.Append(" count(*) DESC");

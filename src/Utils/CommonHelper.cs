@@ -78,5 +78,48 @@ namespace Bpm.DynamicQL.Utils
         /// </summary>
         public static string GetJonBuildObjectInsideJoin(string tableName, string key)
             => GetResourceHelper.GetJonBuildObjectInsideJoin(tableName, key);
+
+        /// <summary>
+        /// The OU scope of a query on main alias mainAlias, as " AND ..." to append to its WHERE, or ""
+        /// when neither userId nor ouId is given. userId: rows in one of that user's units; else ouId:
+        /// rows in that unit, or with includeChildren in it or any unit below it (by Code prefix).
+        /// Units and memberships must be in the tenant (tenantId null: the host) and not deleted.
+        /// The values are added to parameters under names not used before.
+        /// </summary>
+        public static string BuildOuScopeClause(string mainAlias, long? tenantId, List<Npgsql.NpgsqlParameter> parameters,
+            long? ouId, bool includeChildren, long? userId)
+        {
+            if (userId == null && ouId == null)
+            {
+                return string.Empty;
+            }
+
+            string AddParameter(string name, long value)
+            {
+                var parameter = new Npgsql.NpgsqlParameter($"p_ou_scope_{name}_{parameters.Count}", NpgsqlTypes.NpgsqlDbType.Bigint) { Value = value };
+                parameters.Add(parameter);
+                return "@" + parameter.ParameterName;
+            }
+
+            var tenant = tenantId.HasValue ? "= " + AddParameter("tenant", tenantId.Value) : "IS NULL";
+            var column = $@"""{mainAlias}"".""OrganizationUnitId""";
+            if (userId.HasValue)
+            {
+                return $@" AND {column} IN (SELECT uou.""OrganizationUnitId"" FROM ""AbpUserOrganizationUnits"" uou
+                    WHERE uou.""UserId"" = {AddParameter("user", userId.Value)} AND uou.""TenantId"" {tenant} AND uou.""IsDeleted"" = false)";
+            }
+
+            var unit = AddParameter("unit", ouId.Value);
+            if (!includeChildren)
+            {
+                return $@" AND {column} IN (SELECT ou.""Id"" FROM ""AbpOrganizationUnits"" ou
+                    WHERE ou.""Id"" = {unit} AND ou.""TenantId"" {tenant} AND ou.""IsDeleted"" = false)";
+            }
+
+            return $@" AND {column} IN (SELECT ou.""Id"" FROM ""AbpOrganizationUnits"" ou
+                    JOIN ""AbpOrganizationUnits"" root ON starts_with(ou.""Code"", root.""Code"")
+                    WHERE root.""Id"" = {unit} AND root.""TenantId"" {tenant} AND root.""IsDeleted"" = false
+                      AND ou.""TenantId"" {tenant} AND ou.""IsDeleted"" = false)";
+        }
     }
 }
