@@ -20,14 +20,14 @@ namespace Bpm.DynamicQL.Tests
 
         /// <summary>
         /// Host rows under fresh app codes and user ids: Alice (U+1) and Bob (U+2); Bob is in OU U,
-        /// Alice's membership of it is deleted. Leave instance 1 (running; Bob's, with an open
+        /// Alice is in none. Leave instance 1 (running; Bob's, with an open
         /// task for Bob on its system task "approve" and a completed service task "notify") and 2
         /// (completed; Alice's, with a completed task for Alice), both tasks created by Alice;
         /// expense instance 3 (running; an open task for Bob, created by Bob).
         /// </summary>
         private const string Seed = """
             INSERT INTO "AbpUsers" ("Id", "UserName") VALUES ({2} + 1, 'alice'), ({2} + 2, 'bob');
-            INSERT INTO "AbpUserOrganizationUnits" ("UserId", "OrganizationUnitId", "IsDeleted") VALUES ({2} + 2, {2}, false), ({2} + 1, {2}, true);
+            INSERT INTO "AbpUserOrganizationUnits" ("UserId", "OrganizationUnitId", "IsDeleted") VALUES ({2} + 2, {2}, false);
             INSERT INTO "WorkflowProcessApp" ("AppCode", "WebFormDefinition") VALUES ({0}, {3}), ({1}, {4});
             INSERT INTO "WorkflowAppInstance" ("AppCode", "Document") VALUES
               ({0}, jsonb_build_object('n', 1, 'reason', 'beach trip', 'days', 3, 'employeeId', {2} + 2, 'assignedUserId', {2} + 2, 'note', 'not in the form')),

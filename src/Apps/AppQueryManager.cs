@@ -560,7 +560,7 @@ public AppQueryManager(
                                         ELSE NULL
                                     END
                                 )
-                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value} AND ""userOu"".""IsDeleted"" = false
+                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value}
                         ";
                 }
             }
@@ -649,10 +649,10 @@ public AppQueryManager(
                             ELSE NULL
                         END
                     )
-                    AND NOT {assignedOuAs}.""IsDeleted"" AND {assignedOuAs}.""OrganizationUnitId"" IN (
+                    AND {assignedOuAs}.""OrganizationUnitId"" IN (
                         SELECT {myOuAs}.""OrganizationUnitId""
                         FROM ""AbpUserOrganizationUnits"" AS {myOuAs}
-                        WHERE {myOuAs}.""UserId"" = @p_my_user_id AND NOT {myOuAs}.""IsDeleted""
+                        WHERE {myOuAs}.""UserId"" = @p_my_user_id
                     )
                 )
             ";
@@ -941,7 +941,7 @@ public AppQueryManager(
                                         ELSE NULL
                                     END
                                 )
-                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value} AND ""userOu"".""IsDeleted"" = false
+                                AND ""userOu"".""OrganizationUnitId"" = {input.OuId.Value}
                         ";
                 }
             }

@@ -281,7 +281,7 @@ namespace Bpm.DynamicQL.Tasks
                    $"INNER JOIN \"{DbConsts.ProcessInstanceTable}\" AS \"{processInstanceAs}\" ON \"{processInstanceAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.TaskTable}\" AS \"{taskAs}\" ON \"{taskAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.ActivityInstanceTable}\" AS \"{activityInstanceAs}\" ON \"{taskAs}\".\"{DbConsts.ActivityInstanceId}\" = \"{activityInstanceAs}\".\"{DbConsts.IdString}\" " +
-                   (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" AND \"{DbConsts.OrganizationUnitUserTableAs}\".\"IsDeleted\" = false "
+                   (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" "
                    : string.Empty) +
                    $"INNER JOIN \"{DbConsts.UserTable}\" ON \"{taskAs}\".\"{DbConsts.CreatorUserId}\" = \"{DbConsts.UserTable}\".\"{DbConsts.IdString}\" " +
                    $"LEFT JOIN \"{DbConsts.TenantTable}\" ON \"{DbConsts.UserTable}\".\"{DbConsts.TenantId}\" = \"{DbConsts.TenantTable}\".\"{DbConsts.IdString}\" ";
@@ -956,7 +956,7 @@ namespace Bpm.DynamicQL.Tasks
                    $"INNER JOIN \"{DbConsts.ProcessInstanceTable}\" AS \"{processInstanceAs}\" ON \"{processInstanceAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.TaskTable}\" AS \"{taskAs}\" ON \"{taskAs}\".\"{DbConsts.AppInstanceId}\" = \"{mainkeyAs}\".\"{DbConsts.IdString}\" " +
                    $"INNER JOIN \"{DbConsts.ActivityInstanceTable}\" AS \"{activityInstanceAs}\" ON \"{taskAs}\".\"{DbConsts.ActivityInstanceId}\" = \"{activityInstanceAs}\".\"{DbConsts.IdString}\" " +
-                    (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" AND \"{DbConsts.OrganizationUnitUserTableAs}\".\"IsDeleted\" = false "
+                    (input.OuId.HasValue ? $"INNER JOIN \"{DbConsts.OrganizationUnitUserTable}\" AS \"{DbConsts.OrganizationUnitUserTableAs}\" ON \"{DbConsts.OrganizationUnitUserTableAs}\".\"{DbConsts.UserId}\" = \"{taskAs}\".\"{DbConsts.AssignedToUserId}\" "
                    : string.Empty) +
                    $"INNER JOIN \"{DbConsts.UserTable}\" ON \"{taskAs}\".\"{DbConsts.CreatorUserId}\" = \"{DbConsts.UserTable}\".\"{DbConsts.IdString}\" " +
                    $"LEFT JOIN \"{DbConsts.TenantTable}\" ON \"{DbConsts.UserTable}\".\"{DbConsts.TenantId}\" = \"{DbConsts.TenantTable}\".\"{DbConsts.IdString}\" ";
