@@ -48,13 +48,9 @@ namespace Bpm.EntityFrameworkCore
             IocManager.IocContainer.Register(
                 Castle.MicroKernel.Registration.Component
                     .For<DbContextOptions<BpmDbContext>>()
-                    .UsingFactoryMethod(kernel =>
-                    {
-                        var configuration = kernel.Resolve<IAppConfigurationAccessor>().Configuration;
-                        return new DbContextOptionsBuilder<BpmDbContext>()
-                            .UseNpgsql(configuration.GetConnectionString(BpmConsts.ConnectionStringName))
-                            .Options;
-                    })
+                    .UsingFactoryMethod(() => new DbContextOptionsBuilder<BpmDbContext>()
+                        .UseNpgsql(Configuration.DefaultNameOrConnectionString)
+                        .Options)
                     .LifestyleSingleton());
         }
     }

@@ -105,15 +105,13 @@ namespace Bpm.DynamicQL.Utils
             return op switch
             {
                 "=" or "<>" or ">" or ">=" or "<" or "<=" => $"{left} {op} {literal}",
-                "contains" => $"{text} ILIKE {Quote("%" + Like(value.ToString()) + "%")}",
-                "notcontains" => $"{text} NOT ILIKE {Quote("%" + Like(value.ToString()) + "%")}",
-                "startswith" => $"{text} ILIKE {Quote(Like(value.ToString()) + "%")}",
-                "endswith" => $"{text} ILIKE {Quote("%" + Like(value.ToString()))}",
+                "contains" => $"{text} ILIKE {Quote("%" + GetResourceHelper.EscapeLikePattern(value.ToString()) + "%")}",
+                "notcontains" => $"{text} NOT ILIKE {Quote("%" + GetResourceHelper.EscapeLikePattern(value.ToString()) + "%")}",
+                "startswith" => $"{text} ILIKE {Quote(GetResourceHelper.EscapeLikePattern(value.ToString()) + "%")}",
+                "endswith" => $"{text} ILIKE {Quote("%" + GetResourceHelper.EscapeLikePattern(value.ToString()))}",
                 _ => throw new FormatException($"Unknown operator: {op}")
             };
         }
-
-        private static string Like(string value) => value.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 
         private static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
     }

@@ -533,7 +533,7 @@ namespace Bpm.DynamicQL.Utils
         /// so that arbitrary user input can be embedded inside a `%value%` pattern
         /// without enabling pattern injection.
         /// </summary>
-        private static string EscapeLikePattern(string? value)
+        internal static string EscapeLikePattern(string? value)
         {
             if (value is null)
             {
