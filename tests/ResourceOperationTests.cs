@@ -1,3 +1,4 @@
+using Abp.Domain.Entities;
 using Abp.UI;
 using Bpm.DynamicQL.Resources;
 using Bpm.Resource;
@@ -258,6 +259,10 @@ namespace Bpm.DynamicQL.Tests
                 JObject.Parse("""{ "name": "C" }"""), null, EntityStateEnum.Default, contacts.JsonDefinition, User,
                 row.LastModificationTime!.Value.AddMinutes(-5)), Tenant, User));
             Assert.Contains("modified by another request", stale.Message);
+
+            var missing = await Assert.ThrowsAsync<UserFriendlyException>(() => fixture.RunAsync<IResourceOperationManager>(m => m.PatchDocumentAsync(987654,
+                JObject.Parse("""{ "name": "x" }"""), [], EntityStateEnum.Default, contacts.JsonDefinition, User), Tenant, User));
+            Assert.Equal("Resource not found.", missing.Message);
         }
 
         [Fact]
@@ -273,7 +278,7 @@ namespace Bpm.DynamicQL.Tests
             Assert.NotNull(row.DeletionTime);
 
             await fixture.RunAsync<IResourceOperationManager>(m => m.TryDeleteAsync(id), Tenant, User);
-            await Assert.ThrowsAnyAsync<Exception>(() => fixture.RunAsync<IResourceOperationManager>(m => m.DeleteAsync(id), Tenant, User));
+            await Assert.ThrowsAsync<EntityNotFoundException>(() => fixture.RunAsync<IResourceOperationManager>(m => m.DeleteAsync(id), Tenant, User));
         }
 
         [Fact]

@@ -10,13 +10,13 @@ namespace Bpm.Resources
         Task UpdateAsync(DynamicEntity dynamicEntity);
 
         /// <summary>
-        /// The record with this id under the unit of work's tenant and soft-delete filters; throws
+        /// The record with this id under the unit of work's tenant and soft-delete filters; null
         /// when there is none.
         /// </summary>
         Task<DynamicEntity> GetAsync(long id);
 
         /// <summary>
-        /// Like GetAsync, but null when there is no such record.
+        /// Same as GetAsync.
         /// </summary>
         Task<DynamicEntity> FindByIdAsync(long id);
 

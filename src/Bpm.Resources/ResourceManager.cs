@@ -54,7 +54,7 @@ namespace Bpm.Resources
 
         public async Task<DynamicEntity> GetAsync(long id)
         {
-            return await FindByIdAsync(id) ?? throw new EntityNotFoundException(typeof(DynamicEntity), id);
+            return await FindByIdAsync(id);
         }
 
         public async Task<DynamicEntity> FindByIdAsync(long id)
@@ -77,7 +77,7 @@ namespace Bpm.Resources
 
         public async Task DeleteAsync(long id)
         {
-            await SoftDeleteAsync(await GetAsync(id));
+            await SoftDeleteAsync(await GetAsync(id) ?? throw new EntityNotFoundException(typeof(DynamicEntity), id));
         }
 
         public async Task TryDeleteAsync(long id)
