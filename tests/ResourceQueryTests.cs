@@ -162,13 +162,22 @@ namespace Bpm.DynamicQL.Tests
         [Fact]
         public async Task GetIndexRecommendations_gives_index_ddl_for_the_definition()
         {
-            var (_, orders) = await DataAsync();
+            var invoices = await fixture.AddDefinitionAsync("invoice", """
+                { "components": [ { "type": "number", "key": "amount" }, { "type": "textfield", "key": "status" }, { "type": "checkbox", "key": "paid" },
+                                  { "type": "date", "key": "dueOn" }, { "type": "datetime", "key": "issuedOn" } ] }
+                """);
 
-            var byKey = (List<string>)(await fixture.CallAsync("ResourceQueryManager", "GetIndexRecommendations", $"[\"{orders}\"]", Tenant, 1))!;
-            var byInput = (List<string>)(await fixture.CallAsync("ResourceQueryManager", "GetIndexRecommendations", $$"""[ { "key": "{{orders}}" } ]""", Tenant, 1))!;
+            var byKey = (List<string>)(await fixture.CallAsync("ResourceQueryManager", "GetIndexRecommendations", $"[\"{invoices.Key}\"]", Tenant, 1))!;
+            var byInput = (List<string>)(await fixture.CallAsync("ResourceQueryManager", "GetIndexRecommendations", $$"""[ { "definitionId": {{invoices.Id}} } ]""", Tenant, 1))!;
 
+            Assert.Equal(byKey, byInput);
             Assert.Contains(byKey, ddl => ddl.Contains("((\"Document\"->>'amount')::numeric)"));
-            Assert.Contains(byInput, ddl => ddl.Contains("USING gin ((\"Document\"->>'status') gin_trgm_ops)"));
+            Assert.Contains(byKey, ddl => ddl.Contains("USING gin ((\"Document\"->>'status') gin_trgm_ops)"));
+            Assert.Contains(byKey, ddl => ddl.Contains("ON \"DynamicEntity\" ((\"Document\"->>'issuedOn'))"));
+            foreach (var ddl in byKey)
+            {
+                await fixture.DbAsync(db => db.Database.ExecuteSqlRawAsync(ddl));
+            }
         }
 
         [Fact]

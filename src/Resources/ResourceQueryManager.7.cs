@@ -76,7 +76,8 @@ namespace Bpm.DynamicQL.Resources
             {
                 var fieldName = pair.Key.Replace("'", "''", StringComparison.Ordinal);
                 var runtimeType = RuntimeFieldCatalog.FromSchemaType(pair.Value.Type);
-                var cast = RuntimeFieldCatalog.GetSqlCast(runtimeType);
+                // Text-to-date and text-to-timestamp casts are not immutable, so those index the text.
+                var cast = runtimeType is FieldDataType.Date or FieldDataType.DateTime ? string.Empty : RuntimeFieldCatalog.GetSqlCast(runtimeType);
                 var expression = string.IsNullOrWhiteSpace(cast)
                     ? $"(\"Document\"->>'{fieldName}')"
                     : $"((\"Document\"->>'{fieldName}'){cast})";
