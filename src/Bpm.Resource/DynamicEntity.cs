@@ -5,9 +5,9 @@ namespace Bpm.Resource
 {
     /// <summary>
     /// One record of a resource definition; its fields live in the jsonb Document column of
-    /// the "DynamicEntity" table.
+    /// the "DynamicEntity" table, with the audited, multi-tenant, soft-deleted columns of Entity.
     /// </summary>
-    public class DynamicEntity
+    public class DynamicEntity : Bpm.Entities.Entity
     {
         public const string TableName = "DynamicEntity";
         public const string DocumentColumn = "Document";
@@ -15,8 +15,6 @@ namespace Bpm.Resource
         public const string IsDeletedColumn = "IsDeleted";
         public const string DynamicEntityDefinitionIdColumn = "DynamicEntityDefinitionId";
 
-        public long Id { get; set; }
-        public int? TenantId { get; set; }
         public int DynamicEntityDefinitionId { get; set; }
         public JObject Document { get; set; }
         public string DocumentHash { get; set; }
@@ -24,12 +22,5 @@ namespace Bpm.Resource
         public EntityStateEnum EntityState { get; set; }
         public long? ReferenceId { get; set; }
         public long? OrganizationUnitId { get; set; }
-        public DateTime CreationTime { get; set; }
-        public long? CreatorUserId { get; set; }
-        public DateTime? LastModificationTime { get; set; }
-        public long? LastModifierUserId { get; set; }
-        public bool IsDeleted { get; set; }
-        public long? DeleterUserId { get; set; }
-        public DateTime? DeletionTime { get; set; }
     }
 }
