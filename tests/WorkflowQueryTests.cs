@@ -77,6 +77,10 @@ namespace Bpm.DynamicQL.Tests
             => (await CallAsync<PagedResultDto<DynamicEntityQuery>>("ActivityQueryManager", "Activities", input)).Items
                 .Select(x => x.DocumentObject).ToList();
 
+        /// <summary>Query rules that both leave reasons ("beach trip", "doctor") pass.</summary>
+        private static object ReasonHasT(string alias)
+            => new { glue = "and", rules = new[] { new { field = alias + ".reason", type = "text", condition = new { type = "contains", filter = "t" } } } };
+
         /// <summary>The values of one field of the rows, sorted.</summary>
         private static List<string?> Values(IEnumerable<JObject> rows, string path)
             => rows.Select(r => (string?)r.SelectToken(path)).OrderBy(v => v).ToList();
@@ -127,6 +131,7 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(1, await Count(new { key = w.Leave, processState = "Running" }));
             Assert.Equal(1, await Count(new { key = w.Leave, ouId = w.Ou }));
             Assert.Equal(1, await Count(new { key = w.Leave, filter = """["days", ">", 2]""" }));
+            Assert.Equal(1, await Count(new { key = w.Leave, filter = """["days", ">", 2]""", query = ReasonHasT(w.Leave) }));
         }
 
         [Fact]
@@ -224,6 +229,7 @@ namespace Bpm.DynamicQL.Tests
             Assert.Empty(await Reasons(new { key = w.Leave, participantUserId = w.Bob }));
             Assert.Equal(["doctor"], await Reasons(new { key = w.Leave, assignedToUserId = w.Alice }));
             Assert.Equal(["beach trip"], await Reasons(new { key = w.Leave, participantUserId = w.Alice, assignedToUserId = w.Bob }));
+            Assert.Equal(["beach trip"], await Reasons(new { key = w.Leave, filter = new object[] { "days", ">", 2 }, query = ReasonHasT("processAppData") }));
         }
 
         [Fact]

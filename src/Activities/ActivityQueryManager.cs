@@ -342,7 +342,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             {
                 var filterBuilderResult = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
 
-                filterClause = $" AND ({filterBuilderResult})";
+                filterClause += $" AND ({filterBuilderResult})";
             }
 
             string sortDataWithQuery = string.Empty;

@@ -316,12 +316,10 @@ public AppQueryManager(
                     filter = " AND (" + filterQuery + ")";
                 }
             }
-            // When both Filter and Query are supplied, Query replaces the Filter clause rather
-            // than being added to it.
             if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
             {
                 var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
-                filter = $" AND ({filterQuery})";
+                filter += $" AND ({filterQuery})";
             }
             string orderBy = string.Empty;
             // Sort entries are joined with commas in the order the caller gives them. Without any
@@ -667,12 +665,10 @@ public AppQueryManager(
                     filter = " AND (" + filterQuery + ")";
                 }
             }
-            // When both Filter and Query are supplied, Query replaces the Filter clause rather
-            // than being added to it.
             if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
             {
                 var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
-                filter = $" AND ({filterQuery})";
+                filter += $" AND ({filterQuery})";
             }
 
             if (!string.IsNullOrWhiteSpace(input.Search))
@@ -971,12 +967,10 @@ public AppQueryManager(
                 var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainkeyAs: mainkeyAs, filterParams: ref parameters);
                 if (!string.IsNullOrWhiteSpace(filterQuery)) filter = " AND (" + filterQuery + ")";
             }
-            // When both Filter and Query are supplied, Query replaces the Filter clause rather
-            // than being added to it.
             if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
             {
                 var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
-                filter = $" AND ({filterQuery})";
+                filter += $" AND ({filterQuery})";
             }
 
             string groupQuery = string.Empty;
@@ -1224,12 +1218,10 @@ public AppQueryManager(
                 var filterQuery = FilterBuilder.Convert(input.Filter, tableNames, aggrColumns, false, mainkeyAs: mainkeyAs, filterParams: ref parameters);
                 if (!string.IsNullOrWhiteSpace(filterQuery)) filter = " AND (" + filterQuery + ")";
             }
-            // When both Filter and Query are supplied, Query replaces the Filter clause rather
-            // than being added to it.
             if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
             {
                 var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
-                filter = $" AND ({filterQuery})";
+                filter += $" AND ({filterQuery})";
             }
 
             string orderBy = string.Empty;
@@ -1476,12 +1468,10 @@ public AppQueryManager(
                     filter = " AND (" + filterQuery + ")";
                 }
             }
-            // When both Filter and Query are supplied, Query replaces the Filter clause rather
-            // than being added to it.
             if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
             {
                 var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
-                filter = $" AND ({filterQuery})";
+                filter += $" AND ({filterQuery})";
             }
             string orderBy = string.Empty;
             if (input.Sort != null && input.Sort.Count > 0)

@@ -300,7 +300,7 @@ namespace Bpm.DynamicQL.Tasks
                 {
                     var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
 
-                    filter = $" AND ({filterQuery})";
+                    filter += $" AND ({filterQuery})";
                 }
 
                 var orderBy = string.Empty;
@@ -662,7 +662,7 @@ namespace Bpm.DynamicQL.Tasks
                 {
                     var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
 
-                    filter = $" AND ({filterQuery})";
+                    filter += $" AND ({filterQuery})";
                 }
 
                 var orderBy = string.Empty;
@@ -975,7 +975,7 @@ namespace Bpm.DynamicQL.Tasks
                 {
                     var filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
 
-                    filter = $" AND ({filterQuery})";
+                    filter += $" AND ({filterQuery})";
                 }
 
                 var orderBy = string.Empty;
