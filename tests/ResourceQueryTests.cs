@@ -103,6 +103,9 @@ namespace Bpm.DynamicQL.Tests
             var next = await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "take": 2, "userData": { "useKeyset": true, "lastId": {{lastId}} } }""");
 
             Assert.Equal(new[] { 20m, 10m }, next["Items"]!.Select(i => (decimal)i["o"]!["amount"]!));
+            Assert.Equal(4, (int)next["TotalCount"]!);
+            var farSorted = await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "skip": 10001, "sort": [ { "selector": "o.amount" } ], "userData": { "lastId": {{lastId}} } }""");
+            Assert.Empty(farSorted["Items"]!);
         }
 
         [Fact]

@@ -416,11 +416,15 @@ namespace Bpm.DynamicQL.Resources
 
                 var useKeyset = ReadUserDataBool(input.UserData, "useKeyset");
                 var lastId = ReadUserDataLong(input.UserData, "lastId");
-                if (!useKeyset && skip > KeysetSwitchThreshold && lastId.HasValue && string.IsNullOrWhiteSpace(groupQuery))
+                // The keyset cut is "Id below the last id", so it is switched on here only for the
+                // default order, Id descending.
+                if (!useKeyset && skip > KeysetSwitchThreshold && lastId.HasValue && string.IsNullOrWhiteSpace(groupQuery) && input.Sort is not { Count: > 0 })
                 {
                     useKeyset = true;
                 }
 
+                // The count covers every filtered row, not only those past the keyset cut.
+                var countFilter = filter;
                 if (string.IsNullOrWhiteSpace(groupQuery) && useKeyset && lastId.HasValue)
                 {
                     parameters.Add(new NpgsqlParameter("p_keyset_last_id", NpgsqlDbType.Bigint)
@@ -509,7 +513,7 @@ namespace Bpm.DynamicQL.Resources
                     }
 
                     var countCommand = ResourceSqlPlanBuilder.BuildCountSql(
-                        baseFromWhereSql,
+                        ResourceSqlPlanBuilder.BuildBaseFromWhere(mainFromClause, joins, mainWhere, countFilter),
                         groupQuery,
                         havingQuery,
                         useLimitedCount,

@@ -4,7 +4,7 @@ internal static class ResourceSqlPlanBuilder
 {
     /// <summary>
     /// Shared FROM/JOIN/WHERE tail, reused by the count, page-id and projection queries so that all
-    /// of them filter the same rows.
+    /// of them filter the same rows; the count leaves out the keyset cut.
     /// </summary>
     internal static string BuildBaseFromWhere(string fromClause, string joins, string whereClause, string filterClause)
     {
