@@ -12,7 +12,7 @@ namespace Bpm.DynamicQL.Tests
         private static Task<(string Customers, string Orders)>? _data;
 
         /// <summary>
-        /// Two customers and five orders of tenant 11 (one order soft-deleted), and one order of
+        /// Two customers and five orders of tenant 11 (one order soft-deleted), and three orders of
         /// tenant 12, under fresh definition keys.
         /// </summary>
         private Task<(string Customers, string Orders)> DataAsync() => _data ??= SeedAsync();
@@ -38,6 +38,8 @@ namespace Bpm.DynamicQL.Tests
                 await Add(db, orders.Id, $$"""{ "customerId": {{bob}}, "amount": 40.5, "placed": "2024-03-01T10:00:00", "status": "open" }""");
                 await Add(db, orders.Id, $$"""{ "customerId": {{bob}}, "amount": 1000, "status": "open" }""", deleted: true);
                 await Add(db, orders.Id, """{ "customerId": 1, "amount": 500, "status": "open" }""", tenant: Tenant + 1);
+                await Add(db, orders.Id, """{ "customerId": 2, "amount": 1.5, "status": "open" }""", tenant: Tenant + 1);
+                await Add(db, orders.Id, """{ "customerId": 3, "amount": 1.12, "status": "open" }""", tenant: Tenant + 1);
                 return true;
             });
             return (customers.Key, orders.Key);
@@ -141,6 +143,10 @@ namespace Bpm.DynamicQL.Tests
                 """);
             var grouped = await CallAsync("LoadData", $$"""{ "key": "{{orders}} o", "group": [ { "selector": "o.status", "isExpanded": false } ] }""");
             var far = await CallAsync("LoadData", $$"""{ "key": "{{orders}}", "skip": 10001, "take": 1 }""");
+            var minimum = JObject.FromObject((await fixture.CallAsync("ResourceQueryManager", "LoadData", $$"""
+                { "key": "{{orders}} o", "group": [ { "selector": "o.status" }, { "selector": "o.customerId" } ],
+                  "groupSummary": [ { "selector": "o.amount", "summaryType": "min" } ] }
+                """, Tenant + 1, 1))!);
 
             Assert.Equal(new[] { 80.5m, 40.5m, 3m }, totals["summary"]!.Select(v => (decimal)v));
             Assert.Equal(3, (int)totals["totalCount"]!);
@@ -148,6 +154,7 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(2, (int)grouped["groupCount"]!);
             Assert.Equal(new[] { "closed", "open" }, grouped["data"]!.Select(g => (string)g["key"]!));
             Assert.True((bool)far["userData"]!["suggestedUseKeyset"]!);
+            Assert.Equal(1.12m, (decimal)minimum["data"]![0]!["summary"]![0]!);
         }
 
         [Fact]

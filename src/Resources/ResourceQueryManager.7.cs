@@ -334,11 +334,11 @@ namespace Bpm.DynamicQL.Resources
 
         private static int CompareSummaryToken(JToken left, JToken right)
         {
-            if (TryGetDateTime(left, out var leftDate) && TryGetDateTime(right, out var rightDate))
-                return DateTime.Compare(leftDate, rightDate);
-
             if (TryGetDecimal(left, out var leftDecimal) && TryGetDecimal(right, out var rightDecimal))
                 return decimal.Compare(leftDecimal, rightDecimal);
+
+            if (TryGetDateTime(left, out var leftDate) && TryGetDateTime(right, out var rightDate))
+                return DateTime.Compare(leftDate, rightDate);
 
             var leftText = left.ToString();
             var rightText = right.ToString();
