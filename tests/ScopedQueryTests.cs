@@ -122,6 +122,9 @@ namespace Bpm.DynamicQL.Tests
             var item = Assert.Single(items);
             Assert.Equal("Desk", (string?)item.SelectToken($"{definition.Key}.name"));
             Assert.Equal(tenant, (int)item["tenant"]!["Id"]!);
+            await SqlAsync("""INSERT INTO "AbpUsers" ("TenantId", "UserName") VALUES ({0}, {1}), ({2}, {1})""", tenant, "keeper" + tenant, deletedTenant);
+            var users = await CallAsync("GlobalResourcesQueryManager", "GlobalResources", $$"""{ "Key": "users u", "Filter": ["u.UserName", "=", "keeper{{tenant}}"] }""", tenant);
+            Assert.Equal(tenant, (int)Assert.Single(users)["tenant"]!["Id"]!);
         }
 
         [Fact]

@@ -223,10 +223,10 @@ namespace Bpm.DynamicQL.GlobalResources
                          AS ""{ColumnNames.Document}"" FROM ";
                 else
                     selectQuery += $"jsonb_build_object({columns}) AS \"{ColumnNames.Document}\" FROM ";
-                var where = $" WHERE \"{mainkeyAs}\".\"IsDeleted\"=false" +
+                var where = $" WHERE \"{mainkeyAs}\".\"IsDeleted\"=false" + (mainKey.IsDynamic ?
                 $@"
-                             AND ""{mainkeyAs}"".""{ColumnNames.DynamicEntityDefinitionId}"" ={mainKey.Id} ";
-                selectQuery += $"\"{TablesNames.DynamicEntity}\" AS \"{mainkeyAs}\"";
+                             AND ""{mainkeyAs}"".""{ColumnNames.DynamicEntityDefinitionId}"" ={mainKey.Id} " : string.Empty);
+                selectQuery += mainKey.IsDynamic ? $"\"{TablesNames.DynamicEntity}\" AS \"{mainkeyAs}\"" : $"\"{mainKey.Key}\" AS \"{mainkeyAs}\"";
                 selectQuery += $@"
                             INNER JOIN ""{TablesNames.AbpTenants}"" AS ""{tenantAs}"" 
                             ON ""{mainkeyAs}"".""{SqlSequences.TenantId}"" = ""{tenantAs}"".""{SqlSequences.Id}""
