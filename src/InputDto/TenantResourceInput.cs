@@ -29,9 +29,8 @@ namespace Bpm.DynamicQL.InputDto
         public ResourceQuery Query { get; set; }
         public void Normalize()
         {
-            // Throws if a client sends "columns": null, since Columns is then null; null entries
-            // are kept.
-            Columns = Columns.Select(column => column != null ? Regex.Replace(column, CommonHelper.TextNumberDotUnderline_Regex, string.Empty) : column).ToList();
+            // "columns": null stays null (no columns); null entries are kept.
+            Columns = Columns?.Select(column => column != null ? Regex.Replace(column, CommonHelper.TextNumberDotUnderline_Regex, string.Empty) : column).ToList();
             // Key is cleaned only when not blank. Joins, Sort and Group clean themselves through
             // their own hooks.
             if (!string.IsNullOrWhiteSpace(Key))

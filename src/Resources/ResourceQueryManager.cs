@@ -270,7 +270,7 @@ LIMIT {input.Take} OFFSET {input.Skip}";
                     return await GetFormApiUsersData(input);
                 }
                 var whereQuery = string.Empty;
-                var resourceDef = await _resourceDefinitionManager.GetByKeyAsync(input.Id);
+                var resourceDef = await _resourceDefinitionManager.GetByKeyAsync(input.Id) ?? throw new UserFriendlyException(L("ResourceNotFound{0}", input.Id));
                 if (TenantId == null)
                     whereQuery = $@"
                     ""{AppConsts.DynamicEntity.TenantId}"" IS NULL AND
