@@ -97,6 +97,11 @@ namespace Bpm.DynamicQL.Tests
             var tooLong = await Assert.ThrowsAsync<UserFriendlyException>(() => CreateAsync(contacts,
                 $$"""{ "name": "{{new string('n', 41)}}" }"""));
             Assert.Contains("name: Length must be at most 40.", tooLong.Message);
+            var huge = await Assert.ThrowsAsync<UserFriendlyException>(() => CreateAsync(contacts, """{ "name": "A", "age": 1e300 }"""));
+            Assert.Contains("age: Expected a number.", huge.Message);
+            var counters = await fixture.AddDefinitionAsync("counter", """{ "components": [ { "type": "integer", "key": "visits", "input": true } ] }""");
+            var big = await Assert.ThrowsAsync<UserFriendlyException>(() => CreateAsync(counters, """{ "visits": 100000000000000000000 }"""));
+            Assert.Contains("visits: Expected an integer.", big.Message);
         }
 
         [Fact]

@@ -279,8 +279,16 @@ public static class FormioDocumentValidator
     {
         if (token.Type == JTokenType.Integer || token.Type == JTokenType.Float)
         {
-            value = token.Value<decimal>();
-            return true;
+            try
+            {
+                value = (decimal)token;
+                return true;
+            }
+            catch (OverflowException)
+            {
+                value = 0;
+                return false;
+            }
         }
 
         var text = TokenToString(token);
@@ -293,12 +301,20 @@ public static class FormioDocumentValidator
     {
         if (token.Type == JTokenType.Integer)
         {
-            value = token.Value<long>();
-            return true;
+            try
+            {
+                value = (long)token;
+                return true;
+            }
+            catch (OverflowException)
+            {
+                value = 0;
+                return false;
+            }
         }
 
         var text = TokenToString(token);
-        // Strings like "12.0" fail with NumberStyles.Any, while integer JSON tokens always pass.
+        // Strings like "12.0" fail with NumberStyles.Any, while integer JSON tokens pass within the long range.
         return long.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
     }
 
