@@ -175,6 +175,9 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal("B", (string?)afterDocument.Document["name"]);
             Assert.Equal("closed", (string?)afterDocument.Document["status"]);
             Assert.Equal("a@example.com", (string?)afterDocument.Document["email"]);
+            var missing = await Assert.ThrowsAsync<UserFriendlyException>(() => fixture.RunAsync<IResourceOperationManager>(m => m.UpdateDocumentAsync(
+                id + 1_000_000, JObject.Parse("""{ "name": "D" }"""), EntityStateEnum.Default, contacts.JsonDefinition, User), Tenant, User));
+            Assert.Equal("Resource not found.", missing.Message);
 
             await fixture.RunAsync<IResourceManager>(async resources =>
             {

@@ -274,6 +274,11 @@ namespace Bpm.DynamicQL.Resources
                         }
                     }
 
+                    if (existingEntity == null)
+                    {
+                        throw new UserFriendlyException(L("ResourceNotFound"));
+                    }
+
                     if (existingEntity != null)
                     {
                         existingEntity.EntityState = entityState;
