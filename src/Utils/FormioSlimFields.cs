@@ -39,7 +39,7 @@ public static class FormioSlimFields
     /// underscore pass. Unlike the DQL field-name rule, a leading digit is allowed and there is no
     /// length cap.
     /// </summary>
-    private static readonly Regex SafeKeyRegex = new("^[A-Za-z0-9_]+$", RegexOptions.Compiled);
+    private static readonly Regex SafeKeyRegex = new(@"^[A-Za-z0-9_]+\z", RegexOptions.Compiled);
 
     public static List<(string key, string type)> ExtractAllowedKeys(string webFormDefinitionJson)
     {
