@@ -1,3 +1,4 @@
+using System.Globalization;
 using Abp;
 using Bpm.Common;
 using Newtonsoft.Json.Linq;
@@ -26,7 +27,7 @@ public static class ResourceOperationHelper
             default:
                 return type switch
                 {
-                    "number" or "currency" => double.Parse(value),
+                    "number" or "currency" => double.Parse(value, CultureInfo.InvariantCulture),
                     "checkbox" => bool.Parse(value),
                     _ => value,
                 };
