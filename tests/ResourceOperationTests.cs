@@ -97,6 +97,11 @@ namespace Bpm.DynamicQL.Tests
             var tooLong = await Assert.ThrowsAsync<UserFriendlyException>(() => CreateAsync(contacts,
                 $$"""{ "name": "{{new string('n', 41)}}" }"""));
             Assert.Contains("name: Length must be at most 40.", tooLong.Message);
+            var huge = await Assert.ThrowsAsync<UserFriendlyException>(() => CreateAsync(contacts, """{ "name": "A", "age": 1e300 }"""));
+            Assert.Contains("age: Expected a number.", huge.Message);
+            var counters = await fixture.AddDefinitionAsync("counter", """{ "components": [ { "type": "integer", "key": "visits", "input": true } ] }""");
+            var big = await Assert.ThrowsAsync<UserFriendlyException>(() => CreateAsync(counters, """{ "visits": 100000000000000000000 }"""));
+            Assert.Contains("visits: Expected an integer.", big.Message);
         }
 
         [Fact]
@@ -170,6 +175,9 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal("B", (string?)afterDocument.Document["name"]);
             Assert.Equal("closed", (string?)afterDocument.Document["status"]);
             Assert.Equal("a@example.com", (string?)afterDocument.Document["email"]);
+            var missing = await Assert.ThrowsAsync<UserFriendlyException>(() => fixture.RunAsync<IResourceOperationManager>(m => m.UpdateDocumentAsync(
+                id + 1_000_000, JObject.Parse("""{ "name": "D" }"""), EntityStateEnum.Default, contacts.JsonDefinition, User), Tenant, User));
+            Assert.Equal("Resource not found.", missing.Message);
 
             await fixture.RunAsync<IResourceManager>(async resources =>
             {
