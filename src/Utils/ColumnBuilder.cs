@@ -14,7 +14,7 @@ namespace Bpm.DynamicQL.Utils
     internal static class ColumnBuilder
     {
         private const string CountRegex =
-             @"^count\s*(.+)?$";
+             @"^count(?:\s+(.+))?$";
         private const string SumRegex = @"^sum\s+(.+)$";
         private const string AvgRegex = @"^avg\s+(.+)$";
         private const string MaxRegex = @"^max\s+(.+)$";
@@ -75,20 +75,20 @@ namespace Bpm.DynamicQL.Utils
 
                 sqlTextColumns += column switch
                 {
-                    _ when Regex.IsMatch(column, CountRegex) =>
-                        PopulateCountColumn(Regex.Match(column, CountRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, CountRegex, RegexOptions.IgnoreCase) =>
+                        PopulateCountColumn(Regex.Match(column, CountRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, SumRegex) =>
-                        PopulateSumColumn(Regex.Match(column, SumRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, SumRegex, RegexOptions.IgnoreCase) =>
+                        PopulateSumColumn(Regex.Match(column, SumRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, AvgRegex) =>
-                        PopulateAvgColumn(Regex.Match(column, AvgRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, AvgRegex, RegexOptions.IgnoreCase) =>
+                        PopulateAvgColumn(Regex.Match(column, AvgRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, MaxRegex) =>
-                        PopulateMaxColumn(Regex.Match(column, MaxRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, MaxRegex, RegexOptions.IgnoreCase) =>
+                        PopulateMaxColumn(Regex.Match(column, MaxRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, MinRegex) =>
-                        PopulateMinColumn(Regex.Match(column, MinRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, MinRegex, RegexOptions.IgnoreCase) =>
+                        PopulateMinColumn(Regex.Match(column, MinRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
                     _ when Regex.IsMatch(column,  FunctiondRegex) =>
                         PopulateFunctionColumn(Regex.Match(column, FunctiondRegex), tableNames, ref aggrColumns),
@@ -282,11 +282,11 @@ namespace Bpm.DynamicQL.Utils
 
                 if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
-                    value2 = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH:mm'))";
+                    value2 = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
+                    columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
                     value2 = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
                 aggrColumns.TryAdd(key2, value2);
@@ -334,12 +334,13 @@ namespace Bpm.DynamicQL.Utils
                 string key2 = "min_" + tableAndColumnName.TableName + "_" + columnName;
                 string value2;
 
-                if (!StaticColumns.ResourceTableColumns.Contains(columnName))  //some native columns such as Id, ApplicationId is not in Document
+                if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    value2 = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH:mm'))";
+                    value2 = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
+                    columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
                     value2 = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
 
