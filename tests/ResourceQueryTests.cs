@@ -65,6 +65,8 @@ namespace Bpm.DynamicQL.Tests
 
             var country = await CallAsync("Resources", $$"""{ "key": "{{customers}}", "columns": ["name", "country"], "sort": [ { "selector": "name" } ] }""");
             var totals = (await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "columns": ["MAX o.amount", "max o.placed datetime", "min o.creationTime datetime"] }"""))["Items"]![0]!;
+            var named = await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "columns": ["o.amount AS total"], "sort": [ { "selector": "o.amount" } ] }""");
+            Assert.Equal(10m, (decimal)named["Items"]![0]!["total"]!);
             Assert.Equal("UK", (string?)country["Items"]![0]!["country"]);
             Assert.Equal(40.5m, (decimal)totals["max_o_amount"]!);
             Assert.Equal("2024-03-01 10:00", (string?)totals["max_o_placed"]);

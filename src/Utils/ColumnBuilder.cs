@@ -111,12 +111,15 @@ namespace Bpm.DynamicQL.Utils
 
             var key = functionAs;
 
-            aggrColumns.TryAdd(key, functionMatch.Groups[1].Value);
+            // The expression is built as one of the columns above (an aggregate or a column), not taken as SQL text.
+            var innerColumns = new Dictionary<string, string>();
+            var value = Regex.Replace(ColumnBuild(new List<string> { functionMatch.Groups[1].Value }, tableNames, ref innerColumns), @"^\s*'(?:[^']|'')*',", string.Empty);
+            aggrColumns.TryAdd(key, value);
 
             return key switch
             {
-                _ when key != null => $" '{key}', {functionMatch.Groups[1].Value} ",
-                _ => throw new UserFriendlyException("Please specify as in the function ex: func() AS columnAs' ")
+                _ when key != null => $" '{key.Replace("'", "''")}', {value} ",
+                _ => throw new UserFriendlyException("Please specify as in the function ex: tableName.ColumnName AS columnAs' ")
             };
         }
 
