@@ -232,7 +232,7 @@ namespace Bpm.DynamicQL.Utils
             if (!string.IsNullOrWhiteSpace(groupInterval))
             {
                 var normalizedInterval = groupInterval.Trim().Replace(" ", string.Empty, StringComparison.Ordinal)
-                    .Replace("-", "_", StringComparison.Ordinal);
+                    .Replace("-", "_", StringComparison.Ordinal).Replace("'", "''", StringComparison.Ordinal);
                 projectionKey = $"{projectionKey}_{normalizedInterval}";
             }
 

@@ -31,7 +31,7 @@ internal static class SortBuilder
 
             // Explicit cast from request still applies.
             if (!string.IsNullOrWhiteSpace(sort.Type))
-                sortExpr = $@"({expr.RawExpr})::{sort.Type}";
+                sortExpr = $@"({expr.RawExpr})::{CastType(sort.Type)}";
 
             return $@"{sortExpr} {sortMod}";
         }
@@ -43,6 +43,7 @@ internal static class SortBuilder
                 throw new UserFriendlyException(items[0] + " table name not found in sort");
 
             var column = items[1]; //column
+            var key = column.Replace("'", "''");
 
             var resource = tableNames[items[0]];
             var tAlias = items[0];  //Alias name
@@ -51,13 +52,13 @@ internal static class SortBuilder
             if (resource.IsDynamic && isCustom)
             {
                 if (string.IsNullOrEmpty(sort.Type))
-                    return $@"""{tAlias}"".""{DynamicEntity.DocumentColumn}"" ->> '{column}' {sortMod}";
+                    return $@"""{tAlias}"".""{DynamicEntity.DocumentColumn}"" ->> '{key}' {sortMod}";
                 else
-                    return $@"(""{tAlias}"".""{DynamicEntity.DocumentColumn}"" ->> '{column}')::{sort.Type} {sortMod}";
+                    return $@"(""{tAlias}"".""{DynamicEntity.DocumentColumn}"" ->> '{key}')::{CastType(sort.Type)} {sortMod}";
             }
             else
             {
-                var keyName = NormalizeHelper.ColumnNames(column, resource.Key);
+                var keyName = NormalizeHelper.ColumnNames(column, resource.Key).Replace("\"", "\"\"");
                 return $@"""{tAlias}"".""{keyName}"" {sortMod}";
             }
         }
@@ -67,15 +68,22 @@ internal static class SortBuilder
         if (ksort.Value.IsDynamic && isCustomColumn)
         {
             if (string.IsNullOrEmpty(sort.Type))
-                return $@"""{DynamicEntity.DocumentColumn}"" ->> '{sort.Selector}' {sortMod}";
+                return $@"""{DynamicEntity.DocumentColumn}"" ->> '{sort.Selector.Replace("'", "''")}' {sortMod}";
             else
-                return $@"(""{DynamicEntity.DocumentColumn}"" ->> '{sort.Selector}')::{sort.Type} {sortMod}";
+                return $@"(""{DynamicEntity.DocumentColumn}"" ->> '{sort.Selector.Replace("'", "''")}')::{CastType(sort.Type)} {sortMod}";
         }
         else
         {
-            var keyName = NormalizeHelper.ColumnNames(sort.Selector, ksort.Value.Key);
+            var keyName = NormalizeHelper.ColumnNames(sort.Selector, ksort.Value.Key).Replace("\"", "\"\"");
             return $@"""{keyName}"" {sortMod}";
         }
+    }
+
+    // A cast is taken only from the types a key may be cast to (JsonbTypes).
+    private static string CastType(string type)
+    {
+        var cast = typeof(JsonbTypes).GetFields().Select(f => (string)f.GetRawConstantValue()).FirstOrDefault(t => t.Equals(type.Trim(), StringComparison.OrdinalIgnoreCase));
+        return cast ?? throw new UserFriendlyException(type + " is not a sort type");
     }
 
     private static bool IsNotStaticColumn(string columnName)
