@@ -88,7 +88,7 @@ namespace Bpm.DynamicQL.Common
                 "CREATIONTIME" => "CreationTime",
                 "LASTMODIFIERUSERID" => "LastModifierUserId",
                 "LASTMODIFICATIONTIME" => "LastModificationTime",
-                "DELETORUSERID" => "DeletorUserId",
+                "DELETERUSERID" => "DeleterUserId",
                 "DELETIONTIME" => "DeletionTime",
                 "ISDELETED" => "IsDeleted",
                 _ => Column,
