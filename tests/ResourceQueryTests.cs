@@ -124,6 +124,15 @@ namespace Bpm.DynamicQL.Tests
 
             Assert.Equal(1, (int)page["TotalCount"]!);
             Assert.Equal("cy@example.com", (string?)page["Items"]![0]!["emailAddress"]);
+
+            var cards = await fixture.AddDefinitionAsync("card", """{ "components": [] }""");
+            await fixture.DbAsync(db => db.Database.ExecuteSqlRawAsync(
+                "INSERT INTO \"DynamicEntity\" (\"TenantId\", \"DynamicEntityDefinitionId\", \"Document\") SELECT t, {0}, jsonb_build_object('title', 'Card ' || t, 'userId', u.\"Id\") FROM \"AbpUsers\" u, (VALUES (21), (22)) v(t) WHERE u.\"UserName\" = 'cy'",
+                cards.Id));
+            var joined = JObject.FromObject((await fixture.CallAsync("ResourceQueryManager", "Resources", $$"""
+                { "key": "users u", "columns": ["u.name", "c.title"], "joins": [ { "sid": "users u", "tid": "{{cards.Key}} c", "sf": "Id", "tf": "userId" } ] }
+                """, 21, 1))!);
+            Assert.Equal(new[] { "Card 21" }, joined["Items"]!.Select(i => (string)i["title"]!));
         }
 
         [Fact]

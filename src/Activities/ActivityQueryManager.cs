@@ -184,6 +184,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                         {
                             joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped
                                 (
+                                    tenantId: tenantId,
                                     targetId: target.Id.Value,
                                     targetKeyAs: tidKeyAs,
                                     sourceKeyAs: sidKeyAs,

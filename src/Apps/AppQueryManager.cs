@@ -212,7 +212,7 @@ public AppQueryManager(
 
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
 
                     }
                     else
@@ -508,7 +508,7 @@ public AppQueryManager(
 
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
 
                     }
                     else
@@ -899,7 +899,7 @@ public AppQueryManager(
                                 joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(TenantId, tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                     }
                     else
                     {
@@ -1118,7 +1118,7 @@ public AppQueryManager(
                                 joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(TenantId, tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                     }
                     else
                     {
@@ -1383,7 +1383,7 @@ public AppQueryManager(
 
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
 
                     }
                     else

@@ -235,6 +235,7 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
                         else
                         {
                             joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(
+                                TenantId,
                                 tidKey.Id!.Value,
                                 tidKeyAs,
                                 sidKeyAs,

@@ -179,6 +179,7 @@ namespace Bpm.DynamicQL.Resources
                                 );
                             else // join with dynamic target and mapped source
                                 joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(
+                                    TenantId,
                                     tidKey.Id.Value,
                                     tidKeyAs,
                                     sidKeyAs,

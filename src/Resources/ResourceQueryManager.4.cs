@@ -109,7 +109,7 @@ namespace Bpm.DynamicQL.Resources
                             if (sidKey.IsDynamic)
                                 joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(tenantId, tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                         }
                         else
                         {

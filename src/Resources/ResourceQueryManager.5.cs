@@ -162,7 +162,7 @@ namespace Bpm.DynamicQL.Resources
                                     TenantId, tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
                                 joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(
-                                    tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                    TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
 
                         }
 

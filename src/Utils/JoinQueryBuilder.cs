@@ -8,6 +8,7 @@ namespace Bpm.DynamicQL.Utils
     {
         internal static string JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(int? tenantId, int targetId, int sourceId, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var haveTenant = $"\"{targetKeyAs}\".\"{ColumnNames.DynamicEntityCommon.TenantId}\" IS NULL";
             if (tenantId != null) {
                 if (targetKeyAs.Equals("processAppData"))
@@ -61,6 +62,7 @@ namespace Bpm.DynamicQL.Utils
 
         internal static string JoinQueryBuilder_TargetIsDynamicSourceIsAppInstance(int? tenantId, int targetId, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var haveTenant = $@"
                                   ""{targetKeyAs}"".""{ColumnNames.DynamicEntityCommon.TenantId}"" IS NULL";
 
@@ -99,8 +101,10 @@ namespace Bpm.DynamicQL.Utils
 
             return  joinQuery;
         }
-        internal static string JoinQueryBuilder_TargetIsDynamicSourceIsMapped(int targetId, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
+        internal static string JoinQueryBuilder_TargetIsDynamicSourceIsMapped(int? tenantId, int targetId, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
+            var haveTenant = tenantId != null ? $"\"{targetKeyAs}\".\"{ColumnNames.DynamicEntityCommon.TenantId}\" ={tenantId}" : $"\"{targetKeyAs}\".\"{ColumnNames.DynamicEntityCommon.TenantId}\" IS NULL";
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
             string jsonArrowOperator = targetType.Equals("text") ? "->>" : "->>";
@@ -110,13 +114,14 @@ namespace Bpm.DynamicQL.Utils
 
             string isDeletedCondition = join.Type.ToUpper().Contains("LEFT") ? $" AND (\"{targetKeyAs}\".\"{ColumnNames.DynamicEntityCommon.IsDeleted}\"=false OR \"{targetKeyAs}\" is null)" : $" AND \"{targetKeyAs}\".\"{ColumnNames.DynamicEntityCommon.IsDeleted}\"=false";
 
-            string joinQuery = $"{join.Type} \"{ResourceTypeNames.DynamicEntity}\" AS \"{targetKeyAs}\" ON {joinKeys} {extraJoinQuery} AND \"{targetKeyAs}\".\"{ColumnNames.DynamicEntityCommon.DynamicEntityDefinitionId}\"={targetId} {isDeletedCondition}";
+            string joinQuery = $"{join.Type} \"{ResourceTypeNames.DynamicEntity}\" AS \"{targetKeyAs}\" ON {joinKeys} {extraJoinQuery} AND {haveTenant} AND \"{targetKeyAs}\".\"{ColumnNames.DynamicEntityCommon.DynamicEntityDefinitionId}\"={targetId} {isDeletedCondition}";
 
             return joinQuery;
         }
 
         internal static string JoinQueryBuilder_TargetIsMappedSourceIdDynamic(int? tenantId, int sourceId,string targetKey, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
             string jsonArrowOperator = sourceType.Equals("text") ? "->>" : "->>";
@@ -130,6 +135,7 @@ namespace Bpm.DynamicQL.Utils
         }
         internal static string JoinQueryBuilder_TargetIsMappedSourceIdMapped(int? tenantId, string targetKey, string targetKeyAs, string sourceKey, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
 

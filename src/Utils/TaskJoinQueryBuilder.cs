@@ -49,6 +49,7 @@ internal class TaskJoinQueryBuilder
         string sourceKeyAs,
         ResourceJoin join)
     {
+        join.Normalize(); // Type and On from the known join types and operators
         appCode = appCode?.Replace("'", "''");
         var joinQuery = new StringBuilder();
         var tenantWhereAppData = $"\"{sourceKeyAs}\".\"{DynamicEntity.TenantIdColumn}\" IS NULL";
@@ -87,6 +88,7 @@ internal static string JoinQueryBuilder_TargetIsMappedSourceIsProcessTask(
     string sourceKeyAs,
     ResourceJoin join)
 {
+    join.Normalize(); // Type and On from the known join types and operators
     appCode = appCode?.Replace("'", "''");
     var keyFromSource = CommonHelper.GetKeyTypes(join.Sf, out var keyFromType);
     var keyToTarget = CommonHelper.GetKeyTypes(join.Tf, out var keyToType);
