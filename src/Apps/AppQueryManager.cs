@@ -212,7 +212,7 @@ public AppQueryManager(
 
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
 
                     }
                     else
@@ -506,7 +506,7 @@ public AppQueryManager(
 
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
 
                     }
                     else
@@ -895,7 +895,7 @@ public AppQueryManager(
                                 joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(TenantId, tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                     }
                     else
                     {
@@ -1112,7 +1112,7 @@ public AppQueryManager(
                                 joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(TenantId, tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                     }
                     else
                     {
@@ -1375,7 +1375,7 @@ public AppQueryManager(
 
                         }
                         else
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(TenantId, tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
 
                     }
                     else

@@ -14,7 +14,7 @@ namespace Bpm.DynamicQL.Utils
     internal static class ColumnBuilder
     {
         private const string CountRegex =
-             @"^count\s*(.+)?$";
+             @"^count(?:\s+(.+))?$";
         private const string SumRegex = @"^sum\s+(.+)$";
         private const string AvgRegex = @"^avg\s+(.+)$";
         private const string MaxRegex = @"^max\s+(.+)$";
@@ -75,20 +75,20 @@ namespace Bpm.DynamicQL.Utils
 
                 sqlTextColumns += column switch
                 {
-                    _ when Regex.IsMatch(column, CountRegex) =>
-                        PopulateCountColumn(Regex.Match(column, CountRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, CountRegex, RegexOptions.IgnoreCase) =>
+                        PopulateCountColumn(Regex.Match(column, CountRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, SumRegex) =>
-                        PopulateSumColumn(Regex.Match(column, SumRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, SumRegex, RegexOptions.IgnoreCase) =>
+                        PopulateSumColumn(Regex.Match(column, SumRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, AvgRegex) =>
-                        PopulateAvgColumn(Regex.Match(column, AvgRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, AvgRegex, RegexOptions.IgnoreCase) =>
+                        PopulateAvgColumn(Regex.Match(column, AvgRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, MaxRegex) =>
-                        PopulateMaxColumn(Regex.Match(column, MaxRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, MaxRegex, RegexOptions.IgnoreCase) =>
+                        PopulateMaxColumn(Regex.Match(column, MaxRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column, MinRegex) =>
-                        PopulateMinColumn(Regex.Match(column, MinRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column, MinRegex, RegexOptions.IgnoreCase) =>
+                        PopulateMinColumn(Regex.Match(column, MinRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
                     _ when Regex.IsMatch(column,  FunctiondRegex) =>
                         PopulateFunctionColumn(Regex.Match(column, FunctiondRegex), tableNames, ref aggrColumns),
@@ -111,12 +111,15 @@ namespace Bpm.DynamicQL.Utils
 
             var key = functionAs;
 
-            aggrColumns.TryAdd(key, functionMatch.Groups[1].Value);
+            // The expression is built as one of the columns above (an aggregate or a column), not taken as SQL text.
+            var innerColumns = new Dictionary<string, string>();
+            var value = Regex.Replace(ColumnBuild(new List<string> { functionMatch.Groups[1].Value }, tableNames, ref innerColumns), @"^\s*'(?:[^']|'')*',", string.Empty);
+            aggrColumns.TryAdd(key, value);
 
             return key switch
             {
-                _ when key != null => $" '{key}', {functionMatch.Groups[1].Value} ",
-                _ => throw new UserFriendlyException("Please specify as in the function ex: func() AS columnAs' ")
+                _ when key != null => $" '{key.Replace("'", "''")}', {value} ",
+                _ => throw new UserFriendlyException("Please specify as in the function ex: tableName.ColumnName AS columnAs' ")
             };
         }
 
@@ -282,11 +285,11 @@ namespace Bpm.DynamicQL.Utils
 
                 if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
-                    value2 = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH:mm'))";
+                    value2 = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
+                    columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
                     value2 = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
                 aggrColumns.TryAdd(key2, value2);
@@ -334,12 +337,13 @@ namespace Bpm.DynamicQL.Utils
                 string key2 = "min_" + tableAndColumnName.TableName + "_" + columnName;
                 string value2;
 
-                if (!StaticColumns.ResourceTableColumns.Contains(columnName))  //some native columns such as Id, ApplicationId is not in Document
+                if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    value2 = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH:mm'))";
+                    value2 = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
+                    columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
                     value2 = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
 
