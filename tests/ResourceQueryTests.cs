@@ -30,7 +30,7 @@ namespace Bpm.DynamicQL.Tests
                     => await context.Database.SqlQueryRaw<long>(
                         "INSERT INTO \"DynamicEntity\" (\"TenantId\", \"DynamicEntityDefinitionId\", \"Document\", \"IsDeleted\") VALUES ({0}, {1}, {2}::jsonb, {3}) RETURNING \"Id\" AS \"Value\"",
                         tenant, definition, document, deleted).AsAsyncEnumerable().FirstAsync();
-                var ada = await Add(db, customers.Id, """{ "name": "Ada", "city": "London", "country": "UK" }""");
+                var ada = await Add(db, customers.Id, """{ "name": "Ada", "city": "London", "country": "UK", "nick'name": "Addie" }""");
                 var bob = await Add(db, customers.Id, """{ "name": "Bob", "city": "Paris" }""");
                 await Add(db, orders.Id, $$"""{ "customerId": {{ada}}, "amount": 10, "placed": "2024-01-05T10:00:00", "status": "open" }""");
                 await Add(db, orders.Id, $$"""{ "customerId": {{ada}}, "amount": 20, "placed": "2024-02-05T10:00:00", "status": "closed" }""");
@@ -65,11 +65,12 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { 30m, 20m }, Amounts(page));
             Assert.Equal(new[] { "Bob", "Ada" }, page["Items"]!.Select(i => (string)i["name"]!));
 
-            var country = await CallAsync("Resources", $$"""{ "key": "{{customers}}", "columns": ["name", "country"], "sort": [ { "selector": "name" } ] }""");
+            var country = await CallAsync("Resources", $$"""{ "key": "{{customers}}", "columns": ["name", "country", "nick'name"], "sort": [ { "selector": "name" } ] }""");
             var totals = (await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "columns": ["MAX o.amount", "max o.placed datetime", "min o.creationTime datetime"] }"""))["Items"]![0]!;
             var named = await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "columns": ["o.amount AS total"], "sort": [ { "selector": "o.amount" } ] }""");
             Assert.Equal(10m, (decimal)named["Items"]![0]!["total"]!);
             Assert.Equal("UK", (string?)country["Items"]![0]!["country"]);
+            Assert.Equal("Addie", (string?)country["Items"]![0]!["nick'name"]);
             Assert.Equal(40.5m, (decimal)totals["max_o_amount"]!);
             Assert.Equal("2024-03-01 10:00", (string?)totals["max_o_placed"]);
             Assert.NotEqual(JTokenType.Null, totals["min_o_creationTime"]!.Type);

@@ -380,7 +380,7 @@ namespace Bpm.DynamicQL.Utils
             else
             {
                 string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string DataType);
-                return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{NormalizeHelper.ColumnNames(columnName,tableAndColumnName.Key)}\" ";
+                return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{NormalizeHelper.ColumnNames(columnName,tableAndColumnName.Key).Replace("\"", "\"\"")}\" ";
             }
 
         }
@@ -413,7 +413,8 @@ namespace Bpm.DynamicQL.Utils
             }
 
             tableInfo.TableName = tableName;
-            tableInfo.ColumnName = columnName;
+            // The column name lands in SQL string literals ('key', ->>'key'): quotes are doubled.
+            tableInfo.ColumnName = columnName.Replace("'", "''");
 
             return tableInfo;
         }
