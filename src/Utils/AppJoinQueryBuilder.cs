@@ -8,6 +8,7 @@ namespace Bpm.DynamicQL.Utils
     {
         internal static string JoinQueryBuilder_TargetIsMappedSourceApp(int? tenantId, string targetKey, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
             string jsonArrowOperator = sourceType.Equals("text") ? "->>" : "->>";

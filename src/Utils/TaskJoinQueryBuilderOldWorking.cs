@@ -12,6 +12,7 @@ internal class TaskJoinQueryBuilderOldWorking
         string sourceKeyAs,
         ResourceJoin join)
     {
+        join.Normalize(); // Type and On from the known join types and operators
         appCode = appCode?.Replace("'", "''");
         var joinQuery = new StringBuilder();
 
@@ -86,6 +87,7 @@ internal class TaskJoinQueryBuilderOldWorking
         string sourceKeyAs,
         ResourceJoin join)
     {
+        join.Normalize(); // Type and On from the known join types and operators
         appCode = appCode?.Replace("'", "''");
         var keyFromSource = CommonHelper.GetKeyTypes(join.Sf, out var keyFromType);
         var keyToTarget = CommonHelper.GetKeyTypes(join.Tf, out var keyToType);

@@ -8,6 +8,7 @@ namespace Bpm.DynamicQL.Utils
     {
         internal static string JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(int? targetId, int? sourceId, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
             string jsonArrowOperator = (sourceType == "text" || targetType == "text") ? "->>" : "->>";
@@ -49,6 +50,7 @@ namespace Bpm.DynamicQL.Utils
 
         internal static string JoinQueryBuilder_TargetIsDynamicSourceIsAppInstance(int targetId, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
             string jsonArrowOperator = (sourceType == "text" || targetType == "text") ? "->>" : "->>";
@@ -74,6 +76,7 @@ namespace Bpm.DynamicQL.Utils
         }
         internal static string JoinQueryBuilder_TargetIsDynamicSourceIsMapped(int targetId, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
             string jsonArrowOperator = targetType.Equals("text") ? "->>" : "->>";
@@ -90,6 +93,7 @@ namespace Bpm.DynamicQL.Utils
 
         internal static string JoinQueryBuilder_TargetIsMappedSourceIdDynamic(int sourceId, string targetKey, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
             string jsonArrowOperator = sourceType.Equals("text") ? "->>" : "->>";
@@ -103,6 +107,7 @@ namespace Bpm.DynamicQL.Utils
         }
         internal static string JoinQueryBuilder_TargetIsMappedSourceIdMapped(string targetKey, string targetKeyAs, string sourceKey, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
+            join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             var targetTableColumnName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
 
