@@ -185,7 +185,7 @@ namespace Bpm.DynamicQL.Tests
         {
             var (_, orders) = await DataAsync();
             await fixture.DbAsync(db => db.Database.ExecuteSqlRawAsync("""
-                INSERT INTO "AbpUsers" ("Id", "TenantId", "UserName", "Name") VALUES (9101, 11, 'eve', 'Eve'), (9102, 11, 'fay', 'Fay');
+                INSERT INTO "AbpUsers" ("Id", "TenantId", "UserName", "Name") VALUES (9101, 11, 'eve', 'Eve'), (9102, 11, 'fay', 'Fay'), (9103, 11, 'gus', 'Gus Lee');
                 INSERT INTO "AbpRoles" ("Id", "TenantId", "Name", "DisplayName") VALUES (9101, 11, 'Admin', 'Admin');
                 INSERT INTO "AbpUserRoles" ("TenantId", "UserId", "RoleId") VALUES (11, 9102, 9101);
                 """));
@@ -196,6 +196,10 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { 40.5m, 30m }, (await Get(orders, """filter=[["amount",">",15],"and",["status","=","open"]]""")).Select(r => (decimal)r["data"]!["amount"]!));
             Assert.Equal("Eve", (string?)(await Get("users", "Name=Eve")).Single()["data"]!["name"]);
             Assert.Equal("Fay", (string?)(await Get("users", "role=Admin")).Single()["data"]!["name"]);
+            Assert.Equal("Gus Lee", (string?)(await Get("users", "Name=Gus%20Lee")).Single()["data"]!["name"]);
+            Assert.Equal(new[] { 40.5m, 30m, 10m }, (await Get(orders, "status=open&amount=")).Select(r => (decimal)r["data"]!["amount"]!));
+            Assert.Equal(4, (await Get(orders, "status__in=open%2Cclosed")).Count);
+            Assert.Empty(await Get(orders, "amount__gt=abc"));
         }
 
         [Fact]

@@ -121,8 +121,6 @@ namespace Bpm.DynamicQL.Utils
 
 
 
-                        // This raw, still-encoded value is what the ne, in and nin cases bind. The
-                        // default and regex cases use the decoded form.
                         var value = keyValue[1];
                         var key = NormalizeFieldName(argName);
                         var decodeValue = HttpUtility.UrlDecode(value);
@@ -132,8 +130,8 @@ namespace Bpm.DynamicQL.Utils
 
 
 
-                        // The AND separator is appended before the switch runs, so a case that
-                        // adds nothing leaves a trailing " AND " behind.
+                        // The AND separator is appended before the switch runs; a case that adds
+                        // nothing has it taken off again after the switch.
                         if (!string.IsNullOrWhiteSpace(ppCondition))
                         {
                             ppCondition += " AND ";
@@ -150,7 +148,7 @@ namespace Bpm.DynamicQL.Utils
                                         // repeated filters on one field get distinct names, for
                                         // example qs_age_0 and qs_age_2.
                                         var neParameterName = NextParameterName(key, parameters.Count);
-                                        parameters.Add(new NpgsqlParameter(neParameterName, value));
+                                        parameters.Add(new NpgsqlParameter(neParameterName, decodeValue));
                                         ppCondition += $" (\"Document\"->>'{key}') != @{neParameterName}";
                                     }
                                     else
@@ -162,9 +160,15 @@ namespace Bpm.DynamicQL.Utils
                             case "gt":
                                 {
 
-                                    if (IsValidFieldName(key))
+                                    if (!isNumber)
                                     {
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric > '{number}'";
+                                        ppCondition += " 1=0";
+                                    }
+                                    else if (IsValidFieldName(key))
+                                    {
+                                        var gtParameterName = NextParameterName(key, parameters.Count);
+                                        parameters.Add(new NpgsqlParameter(gtParameterName, number));
+                                        ppCondition += $" (\"Document\"->>'{key}')::numeric > @{gtParameterName}";
                                     }
                                     else
                                     {
@@ -175,9 +179,15 @@ namespace Bpm.DynamicQL.Utils
                             case "gte":
                                 {
 
-                                    if (IsValidFieldName(key))
+                                    if (!isNumber)
                                     {
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric >= '{number}'";
+                                        ppCondition += " 1=0";
+                                    }
+                                    else if (IsValidFieldName(key))
+                                    {
+                                        var gteParameterName = NextParameterName(key, parameters.Count);
+                                        parameters.Add(new NpgsqlParameter(gteParameterName, number));
+                                        ppCondition += $" (\"Document\"->>'{key}')::numeric >= @{gteParameterName}";
                                     }
                                     else
                                     {
@@ -188,9 +198,15 @@ namespace Bpm.DynamicQL.Utils
                             case "lt":
                                 {
 
-                                    if (IsValidFieldName(key))
+                                    if (!isNumber)
                                     {
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric < '{number}'";
+                                        ppCondition += " 1=0";
+                                    }
+                                    else if (IsValidFieldName(key))
+                                    {
+                                        var ltParameterName = NextParameterName(key, parameters.Count);
+                                        parameters.Add(new NpgsqlParameter(ltParameterName, number));
+                                        ppCondition += $" (\"Document\"->>'{key}')::numeric < @{ltParameterName}";
                                     }
                                     else
                                     {
@@ -201,9 +217,15 @@ namespace Bpm.DynamicQL.Utils
                             case "lte":
                                 {
 
-                                    if (IsValidFieldName(key))
+                                    if (!isNumber)
                                     {
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric <= '{number}'";
+                                        ppCondition += " 1=0";
+                                    }
+                                    else if (IsValidFieldName(key))
+                                    {
+                                        var lteParameterName = NextParameterName(key, parameters.Count);
+                                        parameters.Add(new NpgsqlParameter(lteParameterName, number));
+                                        ppCondition += $" (\"Document\"->>'{key}')::numeric <= @{lteParameterName}";
                                     }
                                     else
                                     {
@@ -220,7 +242,7 @@ namespace Bpm.DynamicQL.Utils
                                         // The list is bound as a text[] array parameter, which
                                         // keeps the number of placeholders fixed however many
                                         // values are given.
-                                        parameters.Add(new NpgsqlParameter(inParameterName, SplitListValue(value)));
+                                        parameters.Add(new NpgsqlParameter(inParameterName, SplitListValue(decodeValue)));
                                         ppCondition += $" (\"Document\"->>'{key}') = ANY(@{inParameterName})";
                                     }
                                     else
@@ -235,7 +257,7 @@ namespace Bpm.DynamicQL.Utils
                                     if (IsValidFieldName(key))
                                     {
                                         var ninParameterName = NextParameterName(key, parameters.Count);
-                                        parameters.Add(new NpgsqlParameter(ninParameterName, SplitListValue(value)));
+                                        parameters.Add(new NpgsqlParameter(ninParameterName, SplitListValue(decodeValue)));
                                         // "<> ALL" of an empty array is true, so an empty or
                                         // all-comma list matches every row.
                                         ppCondition += $" (\"Document\"->>'{key}') <> ALL(@{ninParameterName})";
@@ -295,6 +317,9 @@ namespace Bpm.DynamicQL.Utils
 
 
                         }
+
+                        if (ppCondition.EndsWith(" AND "))
+                            ppCondition = ppCondition[..^" AND ".Length];
                     }
                 }
 
@@ -484,19 +509,19 @@ namespace Bpm.DynamicQL.Utils
         }
         /// <summary>
         /// The invariant culture is tried first, so "1.5" always parses the same way. Current
-        /// culture is only a fallback. NumberStyles.Any also accepts currency symbols and thousands
-        /// separators.
+        /// culture is only a fallback, for a decimal comma. NumberStyles.Float takes no thousands
+        /// separators, so a comma is never read as one and a comma-separated list is not a number.
         /// </summary>
         private static bool TryParseDecimal(string value, out decimal number)
         {
             return decimal.TryParse(
                 value,
-                NumberStyles.Any,
+                NumberStyles.Float,
                 CultureInfo.InvariantCulture,
                 out number)
                 || decimal.TryParse(
                 value,
-                NumberStyles.Any,
+                NumberStyles.Float,
                 CultureInfo.CurrentCulture,
                 out number);
         }
@@ -699,7 +724,7 @@ namespace Bpm.DynamicQL.Utils
                             }
                         }
 
-                        var value = keyValue[1];
+                        var value = HttpUtility.UrlDecode(keyValue[1]);
 
 
                         switch (op)
@@ -787,7 +812,7 @@ namespace Bpm.DynamicQL.Utils
         /// <summary>
         /// Reflects over const string fields of JsonbTypes. Matching is exact and case-sensitive.
         /// </summary>
-        private static bool IsTypeAllowed(string type)
+        internal static bool IsTypeAllowed(string type)
         {
             var fields = typeof(JsonbTypes).GetFields();
             foreach (var field in fields)
