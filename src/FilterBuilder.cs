@@ -36,9 +36,10 @@ namespace Bpm.DynamicQL
             // reached.
             if (string.IsNullOrWhiteSpace(filterExpression)) return string.Empty;
 
-            // JToken.Parse throws a JsonReaderException on malformed JSON. Nothing here catches
-            // it, so it reaches the caller.
-            var token = JToken.Parse(filterExpression);
+            // The reader throws a JsonReaderException on malformed JSON. Nothing here catches it,
+            // so it reaches the caller. Date-like strings stay strings, as sent; the column's type
+            // decides whether they bind as dates.
+            var token = JToken.ReadFrom(new JsonTextReader(new System.IO.StringReader(filterExpression)) { DateParseHandling = DateParseHandling.None });
 
             // filterParams is passed by ref all the way down because every parameter name takes
             // its ordinal from the list's current count.
@@ -308,8 +309,9 @@ namespace Bpm.DynamicQL
                         if (value.Type == JTokenType.Null)
                             return $"{expression} {op.ToUpperInvariant()} NULL";
 
+                        // IS takes no parameter, so a value is compared null-safely instead.
                         var p = CreateParameter(selector, value, descriptor?.DataType ?? FieldDataType.String, ref filterParams, out var pName);
-                        return $"{expression} {op.ToUpperInvariant()} @{pName}";
+                        return $"{expression} {(op == "is" ? "IS NOT DISTINCT FROM" : "IS DISTINCT FROM")} @{pName}";
                     }
 
                 default:
@@ -373,11 +375,11 @@ namespace Bpm.DynamicQL
 
             // Raw expression case (relation resolved as string)
             if (notBlank)
-                return $"({expression} IS NOT NULL AND btrim({expression}) <> '')";
+                return $"({expression} IS NOT NULL AND btrim(({expression})::text) <> '')";
 
-            // With no descriptor, the column is treated as text, so whitespace-only values count
-            // as blank as well as NULL.
-            return $"({expression} IS NULL OR btrim({expression}) = '')";
+            // With no descriptor (an aggregate), the value is read as text, so whitespace-only
+            // values count as blank as well as NULL.
+            return $"({expression} IS NULL OR btrim(({expression})::text) = '')";
         }
 
         private static string BuildInCondition(
@@ -469,7 +471,7 @@ namespace Bpm.DynamicQL
         {
             parameterName = NextParamName(selector, filterParams);
 
-            // For a JValue, the CLR value is kept, such as long, double, bool or DateTime. Arrays
+            // For a JValue, the CLR value is kept, such as long, double or bool. Arrays
             // and objects are passed as their JSON text.
             var raw = token.Type == JTokenType.Null ? null : (token as JValue)?.Value ?? token.ToString();
 

@@ -75,6 +75,7 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { 20m, 30m, 40.5m }, Amounts(await Query("""  "filter": ["o.placed", ">=", "2024-02-01"] """)));
             Assert.Equal(new[] { 20m }, Amounts(await Query("""  "query": { "glue": "and", "rules": [ { "field": "o.status", "type": "text", "condition": { "type": "equal", "filter": "closed" } } ] } """)));
             Assert.Equal(new[] { 20m }, Amounts(await Query("""  "searchExpr": ["o.status"], "searchValue": "LOS" """)));
+            Assert.Equal(new[] { 20m }, Amounts(await Query("""  "filter": ["o.status", "is", "closed"] """)));
         }
 
         [Fact]
@@ -91,6 +92,8 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { "open", "closed" }, groups.Select(g => (string)g["status"]!));
             Assert.Equal(new[] { 3, 1 }, groups.Select(g => (int)g["__dx_group_count"]!));
             Assert.Equal(80.5m, (decimal)groups[0]["__gs_0"]!);
+            var counted = await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "columns": ["count"], "filter": ["count", "isnotblank"] }""");
+            Assert.Equal(4, (int)counted["Items"]![0]!["count"]!);
         }
 
         [Fact]
