@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Abp.Localization;
@@ -51,15 +52,15 @@ internal static class FilterQueryBuilder
                             break;
 
                         case QueryRuleType.date:
-                            filter.Append(GetOperandDateInclude(rule.Field, rule.Includes));
+                            filter.Append(GetOperandDateInclude(rule.Field, rule.Includes, tableNames));
                             break;
                         
                         case QueryRuleType.timestamp:
-                            filter.Append(GetOperandTimeStampInclude(rule.Field, rule.Includes));
+                            filter.Append(GetOperandTimeStampInclude(rule.Field, rule.Includes, tableNames));
                             break;
                         
                         case QueryRuleType.timestamptz:
-                            filter.Append(GetOperandTimeStampTzInclude(rule.Field, rule.Includes));
+                            filter.Append(GetOperandTimeStampTzInclude(rule.Field, rule.Includes, tableNames));
                             break;
                         
                         default:
@@ -148,9 +149,9 @@ internal static class FilterQueryBuilder
                             {
                                 if (!useNullType)
                                 {
-                                    var param = new NpgsqlParameter(parameterName, NpgsqlDbType.Bigint)
+                                    var param = new NpgsqlParameter(parameterName, NpgsqlDbType.Numeric)
                                     {
-                                        Value = long.Parse(rule.Condition.Filter.ToString())
+                                        Value = decimal.Parse(rule.Condition.Filter.ToString(), CultureInfo.InvariantCulture)
                                     };
 
                                     filterParams.Add(param);
@@ -361,7 +362,12 @@ internal static class FilterQueryBuilder
                             break;
 
                        case QueryRuleType.year:
-                            if (!useNullType)
+                            if (rule.Condition.Type.Equals("between") || rule.Condition.Type.Equals("not between"))
+                            {
+                                filterParams.Add(new NpgsqlParameter(rule.Field + "_paramStart", NpgsqlDbType.Integer) { Value = int.Parse(rule.Condition.Filter.start.ToString()) });
+                                filterParams.Add(new NpgsqlParameter(rule.Field + "_paramEnd", NpgsqlDbType.Integer) { Value = int.Parse(rule.Condition.Filter.end.ToString()) });
+                            }
+                            else if (!useNullType)
                             {
                                 var param = new NpgsqlParameter(parameterName, NpgsqlDbType.Integer)
                                 {
@@ -471,7 +477,7 @@ internal static class FilterQueryBuilder
             stringSeparator = ",";
         }
 
-        list += ")";
+        list += includes.Count == 0 ? "NULL)" : ")";
         
         if (resourceKey.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(normalizedField))
             return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::bigint IN {list}";
@@ -481,11 +487,11 @@ internal static class FilterQueryBuilder
         return $"(\"{alias}\".\"{columnName}\")::bigint IN {list}";
     }
 
-    private static string GetOperandDateInclude(string field, List<string> includes)
+    private static string GetOperandDateInclude(string field, List<string> includes,
+        IDictionary<string, ResourceKey> tableNames)
     {
         var list = "(";
         var stringSeparator = string.Empty;
-        var item1 = field.Split('.');
             
         foreach (var include in includes)
         {
@@ -496,18 +502,17 @@ internal static class FilterQueryBuilder
             stringSeparator = ",";
         }
 
-        list += ")";
+        list += includes.Count == 0 ? "NULL)" : ")";
 
-        return "(\"" + item1[0] + "\".\"" + StaticColumns.JsonbFieldName + "\"->>'" + item1[1] + "')::date IN " +
-               list;
+        return "(" + GetIncludeColumn(field, tableNames) + ")::date IN " + list;
     }
     
         
-    private static string GetOperandTimeStampInclude(string field, List<string> includes)
+    private static string GetOperandTimeStampInclude(string field, List<string> includes,
+        IDictionary<string, ResourceKey> tableNames)
     {
         var list = "(";
         var stringSeparator = string.Empty;
-        var item1 = field.Split('.');
             
         foreach (var include in includes)
         {
@@ -518,18 +523,17 @@ internal static class FilterQueryBuilder
             stringSeparator = ",";
         }
 
-        list += ")";
+        list += includes.Count == 0 ? "NULL)" : ")";
 
-        return "(\"" + item1[0] + "\".\"" + StaticColumns.JsonbFieldName + "\"->>'" + item1[1] + "')::timestamp IN " +
-               list;
+        return "(" + GetIncludeColumn(field, tableNames) + ")::timestamp IN " + list;
     }
     
     
-    private static string GetOperandTimeStampTzInclude(string field, List<string> includes)
+    private static string GetOperandTimeStampTzInclude(string field, List<string> includes,
+        IDictionary<string, ResourceKey> tableNames)
     {
         var list = "(";
         var stringSeparator = string.Empty;
-        var item1 = field.Split('.');
             
         foreach (var include in includes)
         {
@@ -540,10 +544,41 @@ internal static class FilterQueryBuilder
             stringSeparator = ",";
         }
 
-        list += ")";
+        list += includes.Count == 0 ? "NULL)" : ")";
 
-        return "(\"" + item1[0] + "\".\"" + StaticColumns.JsonbFieldName + "\"->>'" + item1[1] + "')::timestamp IN " +
-               list;
+        return "(" + GetIncludeColumn(field, tableNames) + ")::timestamp IN " + list;
+    }
+
+    /// <summary>
+    /// The column an include list is matched against: a key of the jsonb document, or a static
+    /// column, of the table the field's alias names (the first table when it names none).
+    /// </summary>
+    private static string GetIncludeColumn(string field, IDictionary<string, ResourceKey> tableNames)
+    {
+        var alias = tableNames.First().Key;
+        var fieldName = field;
+        var resourceKey = tableNames.First().Value;
+
+        if (field.Contains('.'))
+        {
+            var item = field.Split('.');
+            alias = item[0];
+            fieldName = item[1];
+
+            if (!tableNames.ContainsKey(alias))
+            {
+                throw new Abp.UI.UserFriendlyException(alias + " table name not found in filter");
+            }
+
+            resourceKey = tableNames[alias];
+        }
+
+        var normalizedField = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+
+        if (resourceKey.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(normalizedField))
+            return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}'";
+
+        return $"\"{alias}\".\"{char.ToUpper(normalizedField[0]) + normalizedField.Substring(1)}\"";
     }
 
     private static string GetOperandTextValue(string field, string conditionType,
@@ -604,11 +639,11 @@ internal static class FilterQueryBuilder
                 case "not ends with":
                     return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' NOT LIKE {filterValue}";
                 case "is":
-                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' is {filterValue}";
+                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' IS NOT DISTINCT FROM {filterValue}";
                 case "is not":
-                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' is not {filterValue}";
+                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' IS DISTINCT FROM {filterValue}";
                 default:
-                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' {conditionType} {filterValue}";
+                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' {SqlOperator(conditionType)} {filterValue}";
             }
         }
         
@@ -639,11 +674,11 @@ internal static class FilterQueryBuilder
             case "not ends with":
                 return $"\"{alias}\".\"{column}\" NOT LIKE {filterValue}";
             case "is":
-                return $"\"{alias}\".\"{column}\" IS {filterValue}";
+                return $"\"{alias}\".\"{column}\" IS NOT DISTINCT FROM {filterValue}";
             case "is not":
-                return $"\"{alias}\".\"{column}\" IS NOT {filterValue}";
+                return $"\"{alias}\".\"{column}\" IS DISTINCT FROM {filterValue}";
             default:
-                return $"\"{alias}\".\"{column}\" {conditionType} {filterValue}";
+                return $"\"{alias}\".\"{column}\" {SqlOperator(conditionType)} {filterValue}";
         }
     }
 
@@ -698,6 +733,7 @@ internal static class FilterQueryBuilder
             var indexToPartAwayFrom = pathField.Length + 1;
             pathortionToAdd = normalizedFieldPath.Substring(indexToPartAwayFrom,
                 normalizedFieldPath.Length - indexToPartAwayFrom);
+            pathortionToAdd = Utils.GetResourceHelper.IsTypeAllowed(pathortionToAdd) ? "::" + pathortionToAdd : string.Empty;
         }
         
         if (fieldPathresourceKey.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(pathField))
@@ -742,12 +778,12 @@ internal static class FilterQueryBuilder
                     return
                         $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' NOT LIKE {fieldPath}";
                 case "is":
-                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' is {fieldPath}";
+                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' IS NOT DISTINCT FROM {fieldPath}";
                 case "is not":
                     return
-                        $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' is not {fieldPath}";
+                        $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' IS DISTINCT FROM {fieldPath}";
                 default:
-                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' {conditionType} {fieldPath}";
+                    return $"\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}' {SqlOperator(conditionType)} {fieldPath}";
             }
         }
 
@@ -778,11 +814,11 @@ internal static class FilterQueryBuilder
             case "not ends with":
                 return $"\"{alias}\".\"{column2}\" NOT LIKE {fieldPath}";
             case "is":
-                return $"\"{alias}\".\"{column2}\" IS {fieldPath}";
+                return $"\"{alias}\".\"{column2}\" IS NOT DISTINCT FROM {fieldPath}";
             case "is not":
-                return $"\"{alias}\".\"{column2}\" IS NOT {fieldPath}";
+                return $"\"{alias}\".\"{column2}\" IS DISTINCT FROM {fieldPath}";
             default:
-                return $"\"{alias}\".\"{column2}\" {conditionType} {fieldPath}";
+                return $"\"{alias}\".\"{column2}\" {SqlOperator(conditionType)} {fieldPath}";
         }
     }
 
@@ -842,14 +878,14 @@ internal static class FilterQueryBuilder
                         case "contains":
                             return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric = {filterValue}";
                         case "notContains":
-                        case "not сontains":
+                        case "not contains":
                             return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric !={filterValue}";
                         case "is":
-                            return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric IS {filterValue}";
+                            return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric IS NOT DISTINCT FROM {filterValue}";
                         case "is not":
-                            return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric IS NOT {filterValue}";
+                            return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric IS DISTINCT FROM {filterValue}";
                         default:
-                            return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric {conditionType} {filterValue}";
+                            return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->'{normalizedField}'->>'{items[2]}')::numeric {SqlOperator(conditionType)} {filterValue}";
                     }    
                 }
             }
@@ -873,14 +909,14 @@ internal static class FilterQueryBuilder
                 case "contains":
                     return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric = {filterValue}";
                 case "notContains":
-                case "not сontains":
+                case "not contains":
                     return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric !={filterValue}";
                 case "is":
-                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric IS {filterValue}";
+                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric IS NOT DISTINCT FROM {filterValue}";
                 case "is not":
-                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric IS NOT {filterValue}";
+                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric IS DISTINCT FROM {filterValue}";
                 default:
-                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric {conditionType} {filterValue}";
+                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::numeric {SqlOperator(conditionType)} {filterValue}";
             }
         }
 
@@ -906,14 +942,14 @@ internal static class FilterQueryBuilder
             case "contains":
                 return $"(\"{alias}\".\"{column}\")::numeric = {filterValue}";
             case "notContains":
-            case "not сontains":
+            case "not contains":
                 return $"(\"{alias}\".\"{column}\")::numeric != {filterValue}";
             case "is":
-                return $"\"{alias}\".\"{column}\" IS {filterValue}";
+                return $"\"{alias}\".\"{column}\" IS NOT DISTINCT FROM {filterValue}";
             case "is not":
-                return $"\"{alias}\".\"{column}\" IS NOT {filterValue}";
+                return $"\"{alias}\".\"{column}\" IS DISTINCT FROM {filterValue}";
             default:
-                return $"(\"{alias}\".\"{column}\")::numeric {conditionType} {filterValue}";
+                return $"(\"{alias}\".\"{column}\")::numeric {SqlOperator(conditionType)} {filterValue}";
         }
     }
 
@@ -960,11 +996,11 @@ internal static class FilterQueryBuilder
                 case "!=":
                     return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::bool != {filterValue}";
                 case "is":
-                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::bool IS {filterValue}";
+                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::bool IS NOT DISTINCT FROM {filterValue}";
                 case "is not":
-                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::bool IS NOT {filterValue}";
+                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::bool IS DISTINCT FROM {filterValue}";
                 default:
-                    return string.Empty;
+                    return $"(\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::bool {SqlOperator(conditionType)} {filterValue}";
             }
         }
         
@@ -981,11 +1017,11 @@ internal static class FilterQueryBuilder
             case "!=":
                 return $"(\"{alias}\".\"{column}\")::bool != {filterValue}";
             case "is":
-                return $"\"{alias}\".\"{column}\" IS {filterValue}";
+                return $"\"{alias}\".\"{column}\" IS NOT DISTINCT FROM {filterValue}";
             case "is not":
-                return $"\"{alias}\".\"{column}\" IS NOT {filterValue}";
+                return $"\"{alias}\".\"{column}\" IS DISTINCT FROM {filterValue}";
             default:
-                return $"(\"{alias}\".\"{column}\")::bool {conditionType} {filterValue}";
+                return $"(\"{alias}\".\"{column}\")::bool {SqlOperator(conditionType)} {filterValue}";
         }        
     }
 
@@ -1047,6 +1083,7 @@ internal static class FilterQueryBuilder
                 var indexToPartAwayFrom = pathField.Length + 1;
                 pathortionToAdd = normalizedFieldPath.Substring(indexToPartAwayFrom,
                     normalizedFieldPath.Length - indexToPartAwayFrom);
+                pathortionToAdd = Utils.GetResourceHelper.IsTypeAllowed(pathortionToAdd) ? "::" + pathortionToAdd : string.Empty;
             }
             
             if (pathresourceKey.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(pathField))
@@ -1076,12 +1113,12 @@ internal static class FilterQueryBuilder
                 "equal" => $"{jsonbField} = {filterValue}",
                 "notEqual" or "not equal" => $"{jsonbField} != {filterValue}",
                 "contains" => $"{jsonbField} = {filterValue}",
-                "notContains" or "not сontains" => $"{jsonbField} != {filterValue}",
-                "is" => $"{jsonbField} IS {filterValue}",
-                "is not" => $"{jsonbField} IS NOT {filterValue}",
+                "notContains" or "not contains" => $"{jsonbField} != {filterValue}",
+                "is" => $"{jsonbField} IS NOT DISTINCT FROM {filterValue}",
+                "is not" => $"{jsonbField} IS DISTINCT FROM {filterValue}",
                 "between" => $"{jsonbField} between @{field}_paramStart AND @{field}_paramEnd",
                 "not between" => $"{jsonbField} not between @{field}_paramStart AND @{field}_paramEnd",
-                _ => $"{jsonbField} {condition.Type} {filterValue}"
+                _ => $"{jsonbField} {SqlOperator(condition.Type)} {filterValue}"
             };
         }
 
@@ -1096,12 +1133,12 @@ internal static class FilterQueryBuilder
             "equal" => $"(\"{alias}\".\"{column}\")::{castType} = {filterValue}",
             "notEqual" or "not equal" => $"(\"{alias}\".\"{column}\")::{castType} != {filterValue}",
             "contains" => $"(\"{alias}\".\"{column}\")::{castType} = {filterValue}",
-            "notContains" or "not сontains" => $"(\"{alias}\".\"{column}\")::{castType} != {filterValue}",
-            "is" => $"\"{alias}\".\"{column}\" IS {filterValue}",
-            "is not" => $"\"{alias}\".\"{column}\" IS NOT {filterValue}",
+            "notContains" or "not contains" => $"(\"{alias}\".\"{column}\")::{castType} != {filterValue}",
+            "is" => $"\"{alias}\".\"{column}\" IS NOT DISTINCT FROM {filterValue}",
+            "is not" => $"\"{alias}\".\"{column}\" IS DISTINCT FROM {filterValue}",
             "between" => $"\"{alias}\".\"{column}\" between @{field}_paramStart AND @{field}_paramEnd",
             "not between" => $"\"{alias}\".\"{column}\" not between @{field}_paramStart AND @{field}_paramEnd",
-            _ => $"(\"{alias}\".\"{column}\")::{castType} {condition.Type} {filterValue}"
+            _ => $"(\"{alias}\".\"{column}\")::{castType} {SqlOperator(condition.Type)} {filterValue}"
         };
     }
 
@@ -1165,11 +1202,11 @@ internal static class FilterQueryBuilder
             
             if (pathresourceKey.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(pathField))
             {
-                filterValue = $"(\"{pathAlias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedFieldPath}')::{castType}";
+                filterValue = $"EXTRACT(YEAR FROM (\"{pathAlias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedFieldPath}')::{castType})";
             }
             else
             {
-                filterValue = $"(\"{pathAlias}\".\"{pathField}\")::{castType}";
+                filterValue = $"EXTRACT(YEAR FROM (\"{pathAlias}\".\"{char.ToUpper(pathField[0]) + pathField.Substring(1)}\")::{castType})";
             }
             
         }
@@ -1187,12 +1224,12 @@ internal static class FilterQueryBuilder
                 "equal" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) = {filterValue}",
                 "notEqual" or "not equal" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) != {filterValue}",
                 "contains" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) = {filterValue}",
-                "notContains" or "not сontains" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) != {filterValue}",
-                "is" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) IS {filterValue}",
-                "is not" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) IS NOT {filterValue}",
+                "notContains" or "not contains" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) != {filterValue}",
+                "is" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) IS NOT DISTINCT FROM {filterValue}",
+                "is not" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) IS DISTINCT FROM {filterValue}",
                 "between" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) between @{field}_paramStart AND @{field}_paramEnd",
                 "not between" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) not between @{field}_paramStart AND @{field}_paramEnd",
-                _ => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) {condition.Type} {filterValue}"
+                _ => $"EXTRACT(YEAR FROM (\"{alias}\".\"{StaticColumns.JsonbFieldName}\"->>'{normalizedField}')::{castType}) {SqlOperator(condition.Type)} {filterValue}"
             };
         }
 
@@ -1201,22 +1238,37 @@ internal static class FilterQueryBuilder
         return condition.Type
             switch
             {
-                "greater" => $"(\"{alias}\".\"{column}\")::{castType} >{filterValue}",
-                "less" => $"(\"{alias}\".\"{column}\")::{castType} < {filterValue}",
-                "greaterOrEqual" or "greater or equal" => $"(\"{alias}\".\"{column}\")::{castType} >= {filterValue}",
-                "lessOrEqual" or "less or equal" => $"(\"{alias}\".\"{column}\")::{castType} <= {filterValue}",
-                "equal" => $"(\"{alias}\".\"{column}\")::{castType} = {filterValue}",
-                "notEqual" or "not equal" => $"(\"{alias}\".\"{column}\")::{castType} != {filterValue}",
-                "contains" => $"(\"{alias}\".\"{column}\")::{castType} = {filterValue}",
-                "notContains" or "not сontains" => $"(\"{alias}\".\"{column}\")::{castType} != {filterValue}",
-                "is" => $"\"{alias}\".\"{column}\" IS {filterValue}",
-                "is not" => $"\"{alias}\".\"{column}\" IS NOT {filterValue}",
-                "between" => $"\"{alias}\".\"{column}\" between @{field}_paramStart AND @{field}_paramEnd",
-                "not between" => $"\"{alias}\".\"{column}\" not between @{field}_paramStart AND @{field}_paramEnd",
-                _ => $"(\"{alias}\".\"{column}\")::{castType} {condition.Type} {filterValue}"
+                "greater" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) >{filterValue}",
+                "less" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) < {filterValue}",
+                "greaterOrEqual" or "greater or equal" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) >= {filterValue}",
+                "lessOrEqual" or "less or equal" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) <= {filterValue}",
+                "equal" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) = {filterValue}",
+                "notEqual" or "not equal" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) != {filterValue}",
+                "contains" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) = {filterValue}",
+                "notContains" or "not contains" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) != {filterValue}",
+                "is" => $"\"{alias}\".\"{column}\" IS NOT DISTINCT FROM {filterValue}",
+                "is not" => $"\"{alias}\".\"{column}\" IS DISTINCT FROM {filterValue}",
+                "between" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) between @{field}_paramStart AND @{field}_paramEnd",
+                "not between" => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) not between @{field}_paramStart AND @{field}_paramEnd",
+                _ => $"EXTRACT(YEAR FROM (\"{alias}\".\"{column}\")::{castType}) {SqlOperator(condition.Type)} {filterValue}"
             };
     }
     
+    /// <summary>
+    /// The SQL operators a condition type may name directly; any other type is refused, so no
+    /// request text becomes SQL.
+    /// </summary>
+    private static readonly HashSet<string> SqlOperators = new() { "=", "<>", "!=", "<", "<=", ">", ">=", "like", "ilike", "not like", "not ilike" };
+
+    private static string SqlOperator(string conditionType)
+    {
+        var sqlOperator = conditionType?.Trim().ToLowerInvariant();
+        if (sqlOperator == null || !SqlOperators.Contains(sqlOperator))
+            throw new Abp.UI.UserFriendlyException("Unsupported filter operator: " + conditionType);
+
+        return sqlOperator;
+    }
+
     private static string L(string name, object[] args = null)
     {
         return LocalizationHelper.GetSource("Bpm").GetString(name, args);

@@ -109,7 +109,7 @@ namespace Bpm.DynamicQL.Tests
             var definition = await DefinitionAsync();
             var tenant = await TenantAsync();
             var deletedTenant = await TenantAsync(deleted: true);
-            await RecordAsync(definition.Id, tenant, """{ "name": "Desk", "bought": "2024-03-01" }""");
+            await RecordAsync(definition.Id, tenant, """{ "name": "Desk", "bought": "2024-03-01", "seen": "2024-03-05T09:30:00" }""");
             await RecordAsync(definition.Id, tenant, """{ "name": "Chair", "bought": "2019-03-01" }""");
             await RecordAsync(definition.Id, null, """{ "name": "Printer", "bought": "2024-03-01" }""");
             await RecordAsync(definition.Id, deletedTenant, """{ "name": "Lamp", "bought": "2024-03-01" }""");
@@ -122,6 +122,22 @@ namespace Bpm.DynamicQL.Tests
             var item = Assert.Single(items);
             Assert.Equal("Desk", (string?)item.SelectToken($"{definition.Key}.name"));
             Assert.Equal(tenant, (int)item["tenant"]!["Id"]!);
+
+            var k = definition.Key;
+            Task<JArray> Global(string query) => CallAsync("GlobalResourcesQueryManager", "GlobalResources", $$"""{ "Key": "{{k}}", {{query}} }""", tenant);
+            foreach (var rules in new[]
+            {
+                """{ "Field": "bought", "Type": "date", "Includes": ["2024-03-01"] }""",
+                $$"""{ "Field": "{{k}}.bought", "Type": "date", "Condition": { "Type": "not contains", "Filter": "2019-03-01" } }""",
+                $$"""{ "Field": "{{k}}.bought", "Type": "year", "Condition": { "Type": "between", "Filter": { "start": 2020, "end": 2030 } } }""",
+                $$"""{ "Field": "{{k}}.bought", "Type": "year", "Condition": { "Type": "equal", "Filter": 2024 } }, { "Field": "{{k}}.creationTime", "Type": "year", "Condition": { "Type": "equal", "Filter": {{DateTime.Now.Year}} } }""",
+                $$"""{ "Field": "{{k}}.bought", "Type": "date", "Condition": { "Type": "greater", "Filter": "2020-01-01" } }, { "Field": "{{k}}.bought", "Type": "date", "Condition": { "Type": "less", "Field": "{{k}}.CreationTime date" } }""",
+            })
+            {
+                Assert.Equal("Desk", (string?)Assert.Single(await Global($$""" "Query": { "Glue": "and", "Rules": [ {{rules}} ] } """)).SelectToken($"{k}.name"));
+            }
+            Assert.Equal("Desk", (string?)Assert.Single(await Global($$""" "Filter": ["{{k}}.seen", "=", "2024-03-05T09:30:00"] """)).SelectToken($"{k}.name"));
+            await Assert.ThrowsAsync<UserFriendlyException>(() => Global($$""" "Query": { "Glue": "and", "Rules": [ { "Field": "{{k}}.name", "Type": "text", "Condition": { "Type": "resembles", "Filter": "Desk" } } ] } """));
         }
 
         [Fact]
