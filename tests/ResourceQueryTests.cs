@@ -87,6 +87,7 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { 20m, 30m, 40.5m }, Amounts(await Query("""  "filter": ["o.placed", ">=", "2024-02-01"] """)));
             Assert.Equal(new[] { 20m }, Amounts(await Query("""  "query": { "glue": "and", "rules": [ { "field": "o.status", "type": "text", "condition": { "type": "equal", "filter": "closed" } } ] } """)));
             Assert.Equal(new[] { 20m }, Amounts(await Query("""  "searchExpr": ["o.status"], "searchValue": "LOS" """)));
+            Assert.Equal(new[] { 20m }, Amounts(await Query("""  "filter": ["o.status", "is", "closed"] """)));
         }
 
         [Fact]
@@ -103,6 +104,8 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { "open", "closed" }, groups.Select(g => (string)g["status"]!));
             Assert.Equal(new[] { 3, 1 }, groups.Select(g => (int)g["__dx_group_count"]!));
             Assert.Equal(80.5m, (decimal)groups[0]["__gs_0"]!);
+            var counted = await CallAsync("Resources", $$"""{ "key": "{{orders}} o", "columns": ["count"], "filter": ["count", "isnotblank"] }""");
+            Assert.Equal(4, (int)counted["Items"]![0]!["count"]!);
         }
 
         [Fact]
@@ -214,7 +217,7 @@ namespace Bpm.DynamicQL.Tests
         {
             var (_, orders) = await DataAsync();
             await fixture.DbAsync(db => db.Database.ExecuteSqlRawAsync("""
-                INSERT INTO "AbpUsers" ("Id", "TenantId", "UserName", "Name") VALUES (9101, 11, 'eve', 'Eve'), (9102, 11, 'fay', 'Fay');
+                INSERT INTO "AbpUsers" ("Id", "TenantId", "UserName", "Name") VALUES (9101, 11, 'eve', 'Eve'), (9102, 11, 'fay', 'Fay'), (9103, 11, 'gus', 'Gus Lee');
                 INSERT INTO "AbpRoles" ("Id", "TenantId", "Name", "DisplayName") VALUES (9101, 11, 'Admin', 'Admin');
                 INSERT INTO "AbpUserRoles" ("TenantId", "UserId", "RoleId") VALUES (11, 9102, 9101);
                 """));
@@ -225,6 +228,10 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { 40.5m, 30m }, (await Get(orders, """filter=[["amount",">",15],"and",["status","=","open"]]""")).Select(r => (decimal)r["data"]!["amount"]!));
             Assert.Equal("Eve", (string?)(await Get("users", "Name=Eve")).Single()["data"]!["name"]);
             Assert.Equal("Fay", (string?)(await Get("users", "role=Admin")).Single()["data"]!["name"]);
+            Assert.Equal("Gus Lee", (string?)(await Get("users", "Name=Gus%20Lee")).Single()["data"]!["name"]);
+            Assert.Equal(new[] { 40.5m, 30m, 10m }, (await Get(orders, "status=open&amount=")).Select(r => (decimal)r["data"]!["amount"]!));
+            Assert.Equal(4, (await Get(orders, "status__in=open%2Cclosed")).Count);
+            Assert.Empty(await Get(orders, "amount__gt=abc"));
         }
 
         [Fact]
