@@ -33,6 +33,12 @@ namespace Bpm.DynamicQL.InputDto
 
         public void Normalize()
         {
+            // Field lands in the SQL as a column name and a document key, so it is cleaned as
+            // QueryCondition.Field is.
+            if (!Field.IsNullOrWhiteSpace())
+            {
+                Field = Regex.Replace(Field, CommonHelper.TextNumberDotUnderline_Regex, string.Empty);
+            }
             // Null entries are kept in place so list positions stay the same.
             if (Includes != null)
             {
