@@ -82,8 +82,8 @@ internal static class SortBuilder
     // A cast is taken only from the types a key may be cast to (JsonbTypes).
     private static string CastType(string type)
     {
-        var cast = typeof(JsonbTypes).GetFields().Select(f => (string)f.GetRawConstantValue()).FirstOrDefault(t => t.Equals(type.Trim(), StringComparison.OrdinalIgnoreCase));
-        return cast ?? throw new UserFriendlyException(type + " is not a sort type");
+        var cast = type.Trim().ToLowerInvariant(); // the JsonbTypes names are lower case
+        return GetResourceHelper.IsTypeAllowed(cast) ? cast : throw new UserFriendlyException(type + " is not a sort type");
     }
 
     private static bool IsNotStaticColumn(string columnName)
