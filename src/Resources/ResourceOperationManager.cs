@@ -730,7 +730,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
         {
             return await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
             {
-                ProcessedDocument splitDate = new ProcessedDocument();
+                ProcessedDocument processedDocument = new ProcessedDocument();
                 var tenantId = _unitOfWorkManager.Current.GetTenantId();
                 var suppressedDefaults = suppressedDefaultPaths is { Count: > 0 }
                     ? new HashSet<string>(
@@ -1021,10 +1021,10 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
                     throw new UserFriendlyException(errors);
                 }
 
-                splitDate.Document = dynamicEntity.Document;
-                splitDate.Files = indexedDbFiles;
+                processedDocument.Document = dynamicEntity.Document;
+                processedDocument.Files = indexedDbFiles;
 
-                return splitDate;
+                return processedDocument;
             });
         }
 
