@@ -844,8 +844,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
                         var isEncrypted = EncryptionManager.IsEncrypted(documentValue);
                         if (!string.IsNullOrEmpty(documentValue) && !isEncrypted)
                         {
-                            var encyptedValue = _encryptionManager.Encrypt(documentValue);
-                            dynamicEntity.Document[item.Key] = encyptedValue;
+                            dynamicEntity.Document[item.Key] = _encryptionManager.Encrypt(documentValue);
                         }
                     }
 
