@@ -1118,8 +1118,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
                 };
 
                 var contextQuery = DbContext.DynamicEntities.FromSqlRaw(rawSql, parameters.ToArray());
-                var ids = await contextQuery.Select(e => e.Id).ToListAsync();
-                return ids;
+                return await contextQuery.Select(e => e.Id).ToListAsync();
             });
         }
 
@@ -1593,8 +1592,7 @@ LIMIT 1";
                     await command.Connection.OpenAsync();
                 }
 
-                var rowsAffected = await command.ExecuteNonQueryAsync();
-                return rowsAffected;
+                return await command.ExecuteNonQueryAsync();
             });
         }
 
@@ -1646,8 +1644,7 @@ LIMIT 1";
                     command.Connection.Open();
                 }
 
-                var rowsAffected = command.ExecuteNonQuery();
-                return rowsAffected;
+                return command.ExecuteNonQuery();
             });
         }
     }
