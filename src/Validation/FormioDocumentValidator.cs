@@ -211,8 +211,8 @@ public static class FormioDocumentValidator
         var conditionToken = TryGetValue(document, rule.ConditionalWhen);
         var actual = TokenToString(conditionToken);
         var expected = rule.ConditionalEq ?? string.Empty;
-        // Compares as text ignoring case; a missing "when" value becomes null and matches only
-        // if... never equals a non-null expected, so the field is then optional.
+        // Compares as text ignoring case; a missing "when" value becomes null, which never equals
+        // the expected text (empty at least), so the field is then optional.
         return string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -314,7 +314,7 @@ public static class FormioDocumentValidator
         }
 
         var text = TokenToString(token);
-        // Strings like "12.0" fail with NumberStyles.Any, while integer JSON tokens pass within the long range.
+        // With NumberStyles.Any, text like "12.0" passes (its fraction is zero) and "12.5" fails; integer JSON tokens pass within the long range.
         return long.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
     }
 
