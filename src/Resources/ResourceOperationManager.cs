@@ -730,7 +730,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
         {
             return await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
             {
-                ProcessedDocument splitDate = new ProcessedDocument();
+                ProcessedDocument processedDocument = new ProcessedDocument();
                 var tenantId = _unitOfWorkManager.Current.GetTenantId();
                 var suppressedDefaults = suppressedDefaultPaths is { Count: > 0 }
                     ? new HashSet<string>(
@@ -844,8 +844,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
                         var isEncrypted = EncryptionManager.IsEncrypted(documentValue);
                         if (!string.IsNullOrEmpty(documentValue) && !isEncrypted)
                         {
-                            var encyptedValue = _encryptionManager.Encrypt(documentValue);
-                            dynamicEntity.Document[item.Key] = encyptedValue;
+                            dynamicEntity.Document[item.Key] = _encryptionManager.Encrypt(documentValue);
                         }
                     }
 
@@ -1021,10 +1020,10 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
                     throw new UserFriendlyException(errors);
                 }
 
-                splitDate.Document = dynamicEntity.Document;
-                splitDate.Files = indexedDbFiles;
+                processedDocument.Document = dynamicEntity.Document;
+                processedDocument.Files = indexedDbFiles;
 
-                return splitDate;
+                return processedDocument;
             });
         }
 
@@ -1119,8 +1118,7 @@ WHERE ""{nameof(DynamicEntity.Id)}"" = @p_id
                 };
 
                 var contextQuery = DbContext.DynamicEntities.FromSqlRaw(rawSql, parameters.ToArray());
-                var ids = await contextQuery.Select(e => e.Id).ToListAsync();
-                return ids;
+                return await contextQuery.Select(e => e.Id).ToListAsync();
             });
         }
 
@@ -1594,8 +1592,7 @@ LIMIT 1";
                     await command.Connection.OpenAsync();
                 }
 
-                var rowsAffected = await command.ExecuteNonQueryAsync();
-                return rowsAffected;
+                return await command.ExecuteNonQueryAsync();
             });
         }
 
@@ -1647,8 +1644,7 @@ LIMIT 1";
                     command.Connection.Open();
                 }
 
-                var rowsAffected = command.ExecuteNonQuery();
-                return rowsAffected;
+                return command.ExecuteNonQuery();
             });
         }
     }
