@@ -191,8 +191,8 @@ namespace Bpm.DynamicQL.Resources
                 if (input.Group != null && input.Group.Count > 0)
                 {
                     string groupCols;
-                    string ctz;
-                    groupsInSelect = GroupBuilder.GroupBuild(input.Group, tableNames, out groupCols, out ctz, mainKeyAs, fieldCatalog, isDateHeaderFilterGroupRequest);
+                    string groupOrderBy;
+                    groupsInSelect = GroupBuilder.GroupBuild(input.Group, tableNames, out groupCols, out groupOrderBy, mainKeyAs, fieldCatalog, isDateHeaderFilterGroupRequest);
                     groupQuery = " GROUP BY " + groupCols;
                 }
 
