@@ -317,20 +317,20 @@ namespace Bpm.DynamicQL.Resources
                     mainWhere += $@"
                 AND EXISTS (
                     SELECT 1
-                    FROM ""AbpUserOrganizationUnits"" AS {"assignedOu"}
+                    FROM ""AbpUserOrganizationUnits"" AS assignedOu
                     WHERE 
-                    {"assignedOu"}.""{nameof(Abp.Authorization.Users.UserOrganizationUnit.IsDeleted)}"" = false AND
-                    {"assignedOu"}.""UserId"" = (
+                    assignedOu.""{nameof(Abp.Authorization.Users.UserOrganizationUnit.IsDeleted)}"" = false AND
+                    assignedOu.""UserId"" = (
                         CASE
                             WHEN (""{mainkeyAs}"".""{nameof(DynamicEntity.Document)}""->>@p_ou_user_id_field) ~ '^\d+$'
                             THEN (""{mainkeyAs}"".""{nameof(DynamicEntity.Document)}""->>@p_ou_user_id_field)::bigint
                             ELSE NULL
                         END
                     )
-                    AND {"assignedOu"}.""OrganizationUnitId"" IN (
-                        SELECT {"myOu"}.""OrganizationUnitId""
-                        FROM ""AbpUserOrganizationUnits"" AS {"myOu"}
-                        WHERE {"myOu"}.""UserId"" = @p_my_user_id
+                    AND assignedOu.""OrganizationUnitId"" IN (
+                        SELECT myOu.""OrganizationUnitId""
+                        FROM ""AbpUserOrganizationUnits"" AS myOu
+                        WHERE myOu.""UserId"" = @p_my_user_id
                     )
                 )
             ";
