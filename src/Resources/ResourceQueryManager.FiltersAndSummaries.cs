@@ -502,7 +502,7 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
         if (includeGroupCount)
         {
             // The group row count comes first, under its own key, before the requested summaries.
-            columns.Add("'__dx_group_count', COUNT(*)");
+            columns.Add($"'{GroupCountAlias}', COUNT(*)");
         }
 
         foreach (var projection in projections)
