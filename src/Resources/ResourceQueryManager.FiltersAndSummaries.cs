@@ -276,7 +276,7 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
 
     private static List<string> RemoveEmptyFilterValues(IEnumerable<string> values)
     {
-        return values.Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value).ToList();
+        return values.Where(value => !string.IsNullOrWhiteSpace(value)).ToList();
     }
 
     private static bool IsEmptyFilterValue(object filter)
@@ -313,7 +313,7 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
             }
             // An empty array is empty. A non-empty array is a value, even if its elements are
             // blank.
-            if (token.Type == JTokenType.Array && !((JArray)token).HasValues)
+            if (token.Type == JTokenType.Array && !token.HasValues)
             {
                 return true;
             }
