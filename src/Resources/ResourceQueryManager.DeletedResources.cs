@@ -219,7 +219,7 @@ namespace Bpm.DynamicQL.Resources
                     groupQuery = " GROUP BY " + groupQuery;
                 }
 
-                // Always closes the outer jsonb_build_object opened at 62 or 71. Joined aliases
+                // Always closes the outer jsonb_build_object opened above for the main alias. Joined aliases
                 // add their key/value pairs inside that same call, so all of them must be appended
                 // before this line. When grouping has cleared buildObject, the string is built but
                 // never used.
