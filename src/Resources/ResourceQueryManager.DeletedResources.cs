@@ -576,7 +576,7 @@ namespace Bpm.DynamicQL.Resources
         private static List<string> NormalizeResourceInputValues(IEnumerable<string> resourceInput, bool normalize)
         {
             var normalizedValues = new List<string>();
-            var seen = new HashSet<string>(normalize ? StringComparer.Ordinal : StringComparer.Ordinal);
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var raw in resourceInput)
             {
                 if (string.IsNullOrWhiteSpace(raw))
