@@ -600,9 +600,9 @@ namespace Bpm.DynamicQL.Resources
         {
             // A JSON round trip gives an independent copy, so changes below never reach the
             // caller's input.
-            var lookupFilter = JsonConvert.SerializeObject(input);
+            var inputJson = JsonConvert.SerializeObject(input);
 
-            var query = JsonConvert.DeserializeObject<ResourceQueryInput>(lookupFilter)
+            var query = JsonConvert.DeserializeObject<ResourceQueryInput>(inputJson)
                         ?? throw new UserFriendlyException("Invalid resource query input.");
 
             // Restricts the query to rows whose LookupField is one of the given values, combined
