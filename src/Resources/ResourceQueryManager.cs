@@ -328,8 +328,7 @@ LIMIT {input.Take} OFFSET {input.Skip}";
                 // Skip and Take are applied by EF Core on top of the raw SQL, so paging is
                 // composed into the outer query.
                 var resourcesQuery = await contextQuery.Skip(input.Skip).Take(input.Limit).ToListAsync();
-                var resources = resourcesQuery.Select(deq => deq.DocumentObject).ToList();
-                return resources;
+                return resourcesQuery.Select(deq => deq.DocumentObject).ToList();
             });
         }
 
