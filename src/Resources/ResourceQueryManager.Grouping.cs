@@ -517,10 +517,9 @@ namespace Bpm.DynamicQL.Resources
                 var resourcesQuery = await contextQuery
                 .Skip(input.Skip)
                 .Take(input.Limit).ToListAsync();
-                List<JObject> resources = resourcesQuery
+                return resourcesQuery
                 .Select(deq => deq.DocumentObject)
                 .ToList();
-                return resources;
 
             });
         }
