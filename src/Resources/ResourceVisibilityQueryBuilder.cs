@@ -222,10 +222,10 @@ WHERE e.""DynamicEntityDefinitionId"" = @p_def_id
   AND st.""SharedTenantId"" = @p_tenant_id
   AND coalesce(e.""OwnerTenantId"", e.""TenantId"") <> @p_tenant_id
   AND (st.""ExpiresAt"" IS NULL OR st.""ExpiresAt"" > now())
-  {BuildHideResourceFilter(new int?(0), input)}
-  {BuildUseCustomOnlyFilter(new int?(0), input)}
-  {BuildReplacePreferenceFilter(new int?(0), input)}
-  {BuildOverrideFilter(new int?(0), input)}";
+  {BuildHideResourceFilter(0, input)}
+  {BuildUseCustomOnlyFilter(0, input)}
+  {BuildReplacePreferenceFilter(0, input)}
+  {BuildOverrideFilter(0, input)}";
     }
 
     /// <summary>
