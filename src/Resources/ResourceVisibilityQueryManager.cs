@@ -195,7 +195,7 @@ public class ResourceVisibilityQueryManager : BpmDomainServiceBase, ITransientDe
             }
         }
 
-        // The merged order is tenant rows first, then host rows, and skip and take apply only
+        // The merged rows are ordered by id, newest first, and skip and take apply only
         // after merging. As a result, the total counts both branches up to their caps.
         var merged = ResourceVisibilityMerger.Merge(tenantRows, hostRows);
         var total = merged.Count;
