@@ -93,7 +93,7 @@ namespace Bpm.DynamicQL
 
 
         /// <summary>
-        /// Visibility mode: 1=system+shared+tenant, 2=tenant+shared, null=automatic based on tenant
+        /// Visibility mode: TenantOnly, TenantGlobal, TenantShared, TenantGlobalShared, GlobalOnly, SharedOnly or HostAll; null=TenantGlobalShared
         /// </summary>
         [DefaultValue((string)null)]
         public string VisibilityMode { get; set; } = null;
