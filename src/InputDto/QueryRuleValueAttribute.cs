@@ -13,8 +13,7 @@ namespace Bpm.DynamicQL.InputDto
         public QueryRuleValueAttribute(string value)
         {
             // Uses the current culture; a null value throws here.
-            var lower = value.ToLower();
-            Value = lower;
+            Value = value.ToLower();
         }
     }
 }
