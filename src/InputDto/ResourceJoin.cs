@@ -62,8 +62,7 @@ namespace Bpm.DynamicQL.InputDto
 
             if (parts.Length == 1)
             {
-                var table = RemoveDisallowedChars(parts[0]);
-                return table;
+                return RemoveDisallowedChars(parts[0]);
             }
 
             // "as" is matched without case; with just two tokens like "t as", the second branch
