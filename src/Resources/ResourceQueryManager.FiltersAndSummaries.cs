@@ -276,7 +276,7 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
 
     private static List<string> RemoveEmptyFilterValues(IEnumerable<string> values)
     {
-        return values.Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value).ToList();
+        return values.Where(value => !string.IsNullOrWhiteSpace(value)).ToList();
     }
 
     private static bool IsEmptyFilterValue(object filter)
@@ -313,7 +313,7 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
             }
             // An empty array is empty. A non-empty array is a value, even if its elements are
             // blank.
-            if (token.Type == JTokenType.Array && !((JArray)token).HasValues)
+            if (token.Type == JTokenType.Array && !token.HasValues)
             {
                 return true;
             }
@@ -502,7 +502,7 @@ public partial class ResourceQueryManager : BpmDomainServiceBase, IResourceQuery
         if (includeGroupCount)
         {
             // The group row count comes first, under its own key, before the requested summaries.
-            columns.Add("'__dx_group_count', COUNT(*)");
+            columns.Add($"'{GroupCountAlias}', COUNT(*)");
         }
 
         foreach (var projection in projections)

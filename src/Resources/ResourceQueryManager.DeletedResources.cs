@@ -219,7 +219,7 @@ namespace Bpm.DynamicQL.Resources
                     groupQuery = " GROUP BY " + groupQuery;
                 }
 
-                // Always closes the outer jsonb_build_object opened at 62 or 71. Joined aliases
+                // Always closes the outer jsonb_build_object opened above for the main alias. Joined aliases
                 // add their key/value pairs inside that same call, so all of them must be appended
                 // before this line. When grouping has cleared buildObject, the string is built but
                 // never used.
@@ -576,7 +576,7 @@ namespace Bpm.DynamicQL.Resources
         private static List<string> NormalizeResourceInputValues(IEnumerable<string> resourceInput, bool normalize)
         {
             var normalizedValues = new List<string>();
-            var seen = new HashSet<string>(normalize ? StringComparer.Ordinal : StringComparer.Ordinal);
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var raw in resourceInput)
             {
                 if (string.IsNullOrWhiteSpace(raw))
@@ -600,9 +600,9 @@ namespace Bpm.DynamicQL.Resources
         {
             // A JSON round trip gives an independent copy, so changes below never reach the
             // caller's input.
-            var lookupFilter = JsonConvert.SerializeObject(input);
+            var inputJson = JsonConvert.SerializeObject(input);
 
-            var query = JsonConvert.DeserializeObject<ResourceQueryInput>(lookupFilter)
+            var query = JsonConvert.DeserializeObject<ResourceQueryInput>(inputJson)
                         ?? throw new UserFriendlyException("Invalid resource query input.");
 
             // Restricts the query to rows whose LookupField is one of the given values, combined
