@@ -298,12 +298,11 @@ namespace Bpm.DynamicQL.TenantResources
                     filterQuery = filterQuery.TrimEnd();
                     if (filterQuery.EndsWith(" and") || filterQuery.EndsWith(" or"))
                     {
-                        var cui =filterQuery;
-                        var cuj = filterQuery.EndsWith("or") ? 2 : 3; // 2 characters in "or", 3 in "and"
+                        var conjunctionLength = filterQuery.EndsWith("or") ? 2 : 3; // 2 characters in "or", 3 in "and"
 
                         // Remove the trailing conjunction
                         
-                        filterQuery = cui.Substring(0, filterQuery.Length - cuj);
+                        filterQuery = filterQuery.Substring(0, filterQuery.Length - conjunctionLength);
                     }
 
                     if (!string.IsNullOrWhiteSpace(filterQuery))
@@ -317,12 +316,11 @@ namespace Bpm.DynamicQL.TenantResources
                         havingFilter = havingFilter.TrimEnd();
                         if (havingFilter.EndsWith(" and") || havingFilter.EndsWith(" or"))
                         {
-                            var cui =havingFilter;
-                            var cuj = havingFilter.EndsWith("or") ? 2 : 3; // 2 characters in "or", 3 in "and"
+                            var conjunctionLength = havingFilter.EndsWith("or") ? 2 : 3; // 2 characters in "or", 3 in "and"
 
                             // Remove the trailing conjunction
                     
-                            havingFilter = cui.Substring(0, havingFilter.Length - cuj);
+                            havingFilter = havingFilter.Substring(0, havingFilter.Length - conjunctionLength);
                         }
                     }
                 }
