@@ -397,7 +397,7 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
             {
                 // The tenant is widened to long? to match the signature of the scope helper. The
                 // helper may add NpgsqlParameters to the shared list.
-                long? tenantIdForScope = TenantId.HasValue ? (long?)TenantId.Value : null;
+                long? tenantIdForScope = TenantId.HasValue ? TenantId.Value : null;
                 string ouClause = CommonHelper.BuildOuScopeClause(
                     mainkeyAs, tenantIdForScope, parameters, input.OuId, input.IncludeChildren, userId);
                 where += ouClause;
@@ -429,9 +429,8 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
                 // characters and "a = 1 and" loses three.
                 if (filterQuery.EndsWith(" and") || filterQuery.EndsWith(" or"))
                 {
-                    string str = filterQuery;
-                    int num = filterQuery.EndsWith("or") ? 2 : 3;
-                    filterQuery = str.Substring(0, str.Length - num);
+                    int conjunctionLength = filterQuery.EndsWith("or") ? 2 : 3;
+                    filterQuery = filterQuery.Substring(0, filterQuery.Length - conjunctionLength);
                 }
 
                 if (!string.IsNullOrWhiteSpace(filterQuery))
@@ -453,9 +452,8 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
 
                     if (havingFilter.EndsWith(" and") || havingFilter.EndsWith(" or"))
                     {
-                        string str = havingFilter;
-                        int num = havingFilter.EndsWith("or") ? 2 : 3;
-                        havingFilter = str.Substring(0, str.Length - num);
+                        int conjunctionLength = havingFilter.EndsWith("or") ? 2 : 3;
+                        havingFilter = havingFilter.Substring(0, havingFilter.Length - conjunctionLength);
                     }
                 }
             }
