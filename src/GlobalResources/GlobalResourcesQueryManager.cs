@@ -341,8 +341,8 @@ namespace Bpm.DynamicQL.GlobalResources
             {
                 //check Source
                 var sidKey = CommonHelper.GetKey(join.Sid, out string sidKeyAs);
-                bool istableExists = tableNames.TryAdd(sidKeyAs, sidKey);
-                if (istableExists)
+                bool isTableAdded = tableNames.TryAdd(sidKeyAs, sidKey);
+                if (isTableAdded)
                 {
                     //if id does not exist and is dynamic
                     if (sidKey.IsDynamic && sidKey.Id is null)
@@ -354,8 +354,8 @@ namespace Bpm.DynamicQL.GlobalResources
                 }
                 //check target
                 var tidKey = CommonHelper.GetKey(join.Tid, out string tidKeyAs);
-                istableExists = tableNames.TryAdd(tidKeyAs, tidKey);
-                if (istableExists)
+                isTableAdded = tableNames.TryAdd(tidKeyAs, tidKey);
+                if (isTableAdded)
                 {
                     //if id does not exist and is dynamic
                     if (tidKey.IsDynamic && tidKey.Id is null)
