@@ -322,7 +322,7 @@ namespace Bpm.DynamicQL.Tasks
                 else if (string.IsNullOrEmpty(groupQuery))
                     orderBy = $"ORDER BY \"{taskAs}\".\"{DbConsts.CreationTime}\" DESC";
 
-                if (input.Key != null!)
+                if (input.Key != null)
                 {
                     parameters.Add(new Npgsql.NpgsqlParameter("tq_app_code", NpgsqlTypes.NpgsqlDbType.Unknown) { Value = input.Key });
                     filter += " AND " + $"\"{mainkeyAs}\".\"{DbConsts.AppCode}\" = @tq_app_code ";
@@ -684,7 +684,7 @@ namespace Bpm.DynamicQL.Tasks
                 else if (string.IsNullOrEmpty(groupQuery))
                     orderBy = $"ORDER BY \"{taskAs}\".\"{DbConsts.CreationTime}\" DESC";
 
-                if (input.Key != null!)
+                if (input.Key != null)
                 {
                     parameters.Add(new Npgsql.NpgsqlParameter("tq_app_code", NpgsqlTypes.NpgsqlDbType.Unknown) { Value = input.Key });
                     filter += " AND " + $"\"{mainkeyAs}\".\"{DbConsts.AppCode}\" = @tq_app_code ";
@@ -997,7 +997,7 @@ namespace Bpm.DynamicQL.Tasks
                 else
                     orderBy = $"ORDER BY \"{taskAs}\".\"{DbConsts.CreationTime}\" DESC";
 
-                if (input.Key != null!)
+                if (input.Key != null)
                 {
                     parameters.Add(new Npgsql.NpgsqlParameter("tq_app_code", NpgsqlTypes.NpgsqlDbType.Unknown) { Value = input.Key });
                     filter += " AND " + $"\"{mainkeyAs}\".\"{DbConsts.AppCode}\" = @tq_app_code ";
