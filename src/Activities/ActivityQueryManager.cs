@@ -87,7 +87,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
 
 
 
-            var runtimeRuleJsonField = false;
+            var buildObject = false;
             var jsonFieldswithObjStr = "";
             if (input.Columns == null || input.Columns.Count == 0)
             {
@@ -97,7 +97,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
 
                 jsonFieldswithObjStr += $", {CommonHelper.GetJonBuildObjectActivity(WorkflowActivityInstance)}";
 
-                runtimeRuleJsonField = true;
+                buildObject = true;
             }
 
 
@@ -129,7 +129,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                     }
 
                     //1. We will first do Json select statement and If Json select is not present in select then we will use json_build_object to build json 
-                    if (runtimeRuleJsonField)
+                    if (buildObject)
                     {
                         if (target.IsDynamic)
                         {
@@ -241,44 +241,44 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                                  ON ""{appInstanceKey}"".""Id"" = ""assignedTask"".""{"AppInstanceId"}"" 
                                  AND  ""assignedTask"".""{"AssignedToUserId"}"" = {input.AssignedToUserId} ";
 
-            string sortClause = string.Empty;
+            string columns = string.Empty;
             Dictionary<string, string> columnAliasMap = new Dictionary<string, string>();
 
 
 
             //Columns Select
-            if (!runtimeRuleJsonField)
+            if (!buildObject)
             {
-                sortClause = ColumnBuilder.ColumnBuild(input.Columns, tableNames, ref columnAliasMap);
+                columns = ColumnBuilder.ColumnBuild(input.Columns, tableNames, ref columnAliasMap);
             }
 
             //Group Select
-            var groupBuilder = "";
+            var groupsInSelect = "";
             var groupByClause = "";
             if (input.Group != null && input.Group.Count > 0)
             {
 
-                groupBuilder = GroupBuilder.GroupBuild(input.Group, tableNames, out groupByClause);
-                if (string.IsNullOrEmpty(sortClause))
+                groupsInSelect = GroupBuilder.GroupBuild(input.Group, tableNames, out groupByClause);
+                if (string.IsNullOrEmpty(columns))
                 {
-                    sortClause = groupBuilder;
+                    columns = groupsInSelect;
                 }
                 else
                 {
-                    sortClause += "," + groupBuilder;
+                    columns += "," + groupsInSelect;
                 }
 
-                runtimeRuleJsonField = false;
+                buildObject = false;
             }
             jsonFieldswithObjStr = $"{jsonFieldswithObjStr})";
             var selectClause = "SELECT ";
-            if (runtimeRuleJsonField)
+            if (buildObject)
             {
                 selectClause += jsonFieldswithObjStr + $" AS \"{CommonHelper.DocumentColumn}\" FROM ";
             }
             else
             {
-                selectClause += $"jsonb_build_object({sortClause}) AS \"{CommonHelper.DocumentColumn}\" FROM ";
+                selectClause += $"jsonb_build_object({columns}) AS \"{CommonHelper.DocumentColumn}\" FROM ";
             }
 
             string tenantClause;
