@@ -58,8 +58,8 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             int? tenantId = _unitOfWorkManager.Current.GetTenantId();
             var appInstanceKey = "processAppData";
 
-            string WorkflowProcessInstance = "AbpWorkflowProcessInstance";
-            string WorkflowActivityInstance = "processActivity";
+            string processInstanceAs = "AbpWorkflowProcessInstance";
+            string activityInstanceAs = "processActivity";
             ResourceKey appInstance = new ResourceKey
             {
                 IsDynamic = true,
@@ -70,19 +70,19 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             {
                 IsDynamic = false,
                 TableName = "WorkflowActivityInstance",
-                Key = WorkflowActivityInstance
+                Key = activityInstanceAs
             };
             ResourceKey processInstance = new ResourceKey
             {
                 IsDynamic = false,
-                TableName = WorkflowProcessInstance,
-                Key = WorkflowProcessInstance
+                TableName = processInstanceAs,
+                Key = processInstanceAs
             };
             Dictionary<string, ResourceKey> tableNames = new Dictionary<string, ResourceKey>
         {
             { appInstanceKey, appInstance },
-            { WorkflowActivityInstance, activityInstance },
-            { WorkflowProcessInstance, processInstance }
+            { activityInstanceAs, activityInstance },
+            { processInstanceAs, processInstance }
         };
 
 
@@ -95,7 +95,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
 
                 jsonFieldswithObjStr += $", {CommonHelper.GetJonBuildObjectAppInstance(appInstanceKey)}";
 
-                jsonFieldswithObjStr += $", {CommonHelper.GetJonBuildObjectActivity(WorkflowActivityInstance)}";
+                jsonFieldswithObjStr += $", {CommonHelper.GetJonBuildObjectActivity(activityInstanceAs)}";
 
                 buildObject = true;
             }
@@ -296,16 +296,16 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
 
             if (input.ActivityType != null)
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"ActivityType\" = {(int)input.ActivityType} ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)input.ActivityType} ";
             }
             else
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"ActivityType\" = {(int)ActivityType.SysTask} "; //must be sysTask
+                tenantClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)ActivityType.SysTask} "; //must be sysTask
             }
 
             if (input.ActivityState != null)
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"{WorkflowActivityInstanceConsts.ActivityState}\" = {(int)input.ActivityState} ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityState}\" = {(int)input.ActivityState} ";
             }
             if (input.ProcessState != null)
             {
@@ -313,18 +313,18 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             }
             if (!String.IsNullOrWhiteSpace(input.ActivityCode))
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"{WorkflowActivityInstanceConsts.ActivityCode}\" = @activityQueryActivityCode ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityCode}\" = @activityQueryActivityCode ";
                 parameters.Add(new NpgsqlParameter("activityQueryActivityCode", input.ActivityCode));
             }
             if (!String.IsNullOrWhiteSpace(input.ActivityGuid))
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"{WorkflowActivityInstanceConsts.ActivityGuid}\" = @activityQueryActivityGuid ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityGuid}\" = @activityQueryActivityGuid ";
                 parameters.Add(new NpgsqlParameter("activityQueryActivityGuid", input.ActivityGuid));
             }
 
             selectClause += $@"""{"WorkflowAppInstance"}"" AS ""{appInstanceKey}"" " +
-                            $@"INNER JOIN ""{"WorkflowProcessInstance"}"" AS ""{WorkflowProcessInstance}"" ON ""{WorkflowProcessInstance}"".""{"AppInstanceId"}"" = ""{appInstanceKey}"".""{"Id"}"" " +
-                            $@"INNER JOIN ""{"WorkflowActivityInstance"}"" AS ""{WorkflowActivityInstance}"" ON ""{appInstanceKey}"".""{"Id"}"" = ""{WorkflowActivityInstance}"".""{"AppInstanceId"}"" ";
+                            $@"INNER JOIN ""{"WorkflowProcessInstance"}"" AS ""{processInstanceAs}"" ON ""{processInstanceAs}"".""{"AppInstanceId"}"" = ""{appInstanceKey}"".""{"Id"}"" " +
+                            $@"INNER JOIN ""{"WorkflowActivityInstance"}"" AS ""{activityInstanceAs}"" ON ""{appInstanceKey}"".""{"Id"}"" = ""{activityInstanceAs}"".""{"AppInstanceId"}"" ";
 
 
 
@@ -370,7 +370,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                 }
             }else {
                 if (string.IsNullOrEmpty(groupByClause)) {
-                    sortDataWithQuery = $"ORDER BY \"{WorkflowActivityInstance}\".\"{CommonHelper.CreationTimeColumn}\" DESC";
+                    sortDataWithQuery = $"ORDER BY \"{activityInstanceAs}\".\"{CommonHelper.CreationTimeColumn}\" DESC";
                 }
             }
 
