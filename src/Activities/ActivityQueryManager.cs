@@ -128,7 +128,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                         target.Id = targetResource.Id;
                     }
 
-                    //1. We will first do Json select statement and If Json select is not present in select then we will use json_build_object to build json 
+                    // We will first do Json select statement and If Json select is not present in select then we will use json_build_object to build json 
                     if (buildObject)
                     {
                         if (target.IsDynamic)
@@ -141,7 +141,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                         }
                     }
 
-                    //2 Filter Condition
+                    // Filter Condition
                     var filterQuery = string.Empty;
                     if (join.Query != null && join.Query.Rules != null && join.Query.Rules.Count > 0)
                     {
@@ -151,7 +151,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                     }
 
 
-                    //3. Join Build
+                    // Join Build
                     if (target.IsDynamic)
                     {
                         if (source.IsDynamic)
@@ -292,7 +292,6 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                 tenantClause =
                 $" WHERE \"{appInstanceKey}\".\"{CommonHelper.TenantIdColumn}\"={tenantId} AND \"{appInstanceKey}\".\"IsDeleted\"=false";
             }
-            ;
 
             if (input.ActivityType != null)
             {
