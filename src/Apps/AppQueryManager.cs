@@ -348,12 +348,9 @@ public AppQueryManager(
             // in between can make them disagree.
             var resourceCount = contextQuery.Count();
             var resources = await contextQuery.Skip(input.Skip).Take(input.Take).ToListAsync();
-            var result = new PagedResultDto<DynamicEntityQuery>(
+            return new PagedResultDto<DynamicEntityQuery>(
                    resourceCount, resources
                );
-
-
-            return result;
         });
     }
 
@@ -1239,8 +1236,7 @@ public AppQueryManager(
 
             string command = $"{selectQuery} {joins} {where} {filter} {groupQuery} {orderBy}";
             var contextQuery = DbContext.DynamicEntitiesQuery.FromSqlRaw(command, parameters.ToArray());
-            var resourceCount = await contextQuery.CountAsync();
-            return resourceCount;
+            return await contextQuery.CountAsync();
         });
     }
 
@@ -1498,10 +1494,9 @@ public AppQueryManager(
             // in between can make them disagree.
             var resourceCount = contextQuery.Count();
             var resources = await contextQuery.Skip(input.Skip).Take(input.Take).ToListAsync();
-            var result = new PagedResultDto<DynamicEntityQuery>(
+            return new PagedResultDto<DynamicEntityQuery>(
                    resourceCount, resources
                );
-            return result;
         });
     }
     /// <summary>
