@@ -115,7 +115,6 @@ public AppQueryManager(
                 {processInstanceAs,processInstanceAsKey}
             };
 
-            string mainWhere = string.Empty;
             bool buildObject = false;
             string jsonBuildObject = string.Empty;
             if (input.Columns == null || input.Columns.Count == 0)
@@ -1283,7 +1282,6 @@ public AppQueryManager(
                 {processInstanceAs,processInstanceAsKey}
             };
 
-            string mainWhere = string.Empty;
             bool buildObject = false;
             string jsonBuildObject = string.Empty;
             if (input.Columns == null || input.Columns.Count == 0)

@@ -63,7 +63,6 @@ namespace Bpm.DynamicQL.GlobalResources
                 {
                     { mainkeyAs,mainKey}
                 };
-                string mainWhere = string.Empty;
                 if (mainKey.IsDynamic)
                 {
                     ResourceDefinitionCacheItem mainResource = await _resourceDefinitionManager.GetByKeyAsync(mainKey.Key) ??

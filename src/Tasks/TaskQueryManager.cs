@@ -468,7 +468,6 @@ namespace Bpm.DynamicQL.Tasks
 
                 // select clause
 
-                string mainWhere = string.Empty;
                 bool buildObject = false;
                 string jsonBuildObject = string.Empty;
                 if (input.Columns == null || input.Columns.Count == 0)

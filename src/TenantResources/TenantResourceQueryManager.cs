@@ -82,8 +82,6 @@ namespace Bpm.DynamicQL.TenantResources
                     {mainkeyAs, mainKey }
                 };
 
-                string mainWhere = string.Empty;
-
                 if (mainKey.IsDynamic)
                 {
                     
