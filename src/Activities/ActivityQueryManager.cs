@@ -58,8 +58,8 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             int? tenantId = _unitOfWorkManager.Current.GetTenantId();
             var appInstanceKey = "processAppData";
 
-            string WorkflowProcessInstance = "AbpWorkflowProcessInstance";
-            string WorkflowActivityInstance = "processActivity";
+            string processInstanceAs = "AbpWorkflowProcessInstance";
+            string activityInstanceAs = "processActivity";
             ResourceKey appInstance = new ResourceKey
             {
                 IsDynamic = true,
@@ -70,24 +70,24 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             {
                 IsDynamic = false,
                 TableName = "WorkflowActivityInstance",
-                Key = WorkflowActivityInstance
+                Key = activityInstanceAs
             };
             ResourceKey processInstance = new ResourceKey
             {
                 IsDynamic = false,
-                TableName = WorkflowProcessInstance,
-                Key = WorkflowProcessInstance
+                TableName = processInstanceAs,
+                Key = processInstanceAs
             };
             Dictionary<string, ResourceKey> tableNames = new Dictionary<string, ResourceKey>
         {
             { appInstanceKey, appInstance },
-            { WorkflowActivityInstance, activityInstance },
-            { WorkflowProcessInstance, processInstance }
+            { activityInstanceAs, activityInstance },
+            { processInstanceAs, processInstance }
         };
 
 
 
-            var runtimeRuleJsonField = false;
+            var buildObject = false;
             var jsonFieldswithObjStr = "";
             if (input.Columns == null || input.Columns.Count == 0)
             {
@@ -95,9 +95,9 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
 
                 jsonFieldswithObjStr += $", {CommonHelper.GetJonBuildObjectAppInstance(appInstanceKey)}";
 
-                jsonFieldswithObjStr += $", {CommonHelper.GetJonBuildObjectActivity(WorkflowActivityInstance)}";
+                jsonFieldswithObjStr += $", {CommonHelper.GetJonBuildObjectActivity(activityInstanceAs)}";
 
-                runtimeRuleJsonField = true;
+                buildObject = true;
             }
 
 
@@ -128,8 +128,8 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                         target.Id = targetResource.Id;
                     }
 
-                    //1. We will first do Json select statement and If Json select is not present in select then we will use json_build_object to build json 
-                    if (runtimeRuleJsonField)
+                    // We will first do Json select statement and If Json select is not present in select then we will use json_build_object to build json 
+                    if (buildObject)
                     {
                         if (target.IsDynamic)
                         {
@@ -141,7 +141,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                         }
                     }
 
-                    //2 Filter Condition
+                    // Filter Condition
                     var filterQuery = string.Empty;
                     if (join.Query != null && join.Query.Rules != null && join.Query.Rules.Count > 0)
                     {
@@ -151,7 +151,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                     }
 
 
-                    //3. Join Build
+                    // Join Build
                     if (target.IsDynamic)
                     {
                         if (source.IsDynamic)
@@ -241,44 +241,44 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                                  ON ""{appInstanceKey}"".""Id"" = ""assignedTask"".""{"AppInstanceId"}"" 
                                  AND  ""assignedTask"".""{"AssignedToUserId"}"" = {input.AssignedToUserId} ";
 
-            string sortClause = string.Empty;
+            string columns = string.Empty;
             Dictionary<string, string> columnAliasMap = new Dictionary<string, string>();
 
 
 
             //Columns Select
-            if (!runtimeRuleJsonField)
+            if (!buildObject)
             {
-                sortClause = ColumnBuilder.ColumnBuild(input.Columns, tableNames, ref columnAliasMap);
+                columns = ColumnBuilder.ColumnBuild(input.Columns, tableNames, ref columnAliasMap);
             }
 
             //Group Select
-            var groupBuilder = "";
+            var groupsInSelect = "";
             var groupByClause = "";
             if (input.Group != null && input.Group.Count > 0)
             {
 
-                groupBuilder = GroupBuilder.GroupBuild(input.Group, tableNames, out groupByClause);
-                if (string.IsNullOrEmpty(sortClause))
+                groupsInSelect = GroupBuilder.GroupBuild(input.Group, tableNames, out groupByClause);
+                if (string.IsNullOrEmpty(columns))
                 {
-                    sortClause = groupBuilder;
+                    columns = groupsInSelect;
                 }
                 else
                 {
-                    sortClause += "," + groupBuilder;
+                    columns += "," + groupsInSelect;
                 }
 
-                runtimeRuleJsonField = false;
+                buildObject = false;
             }
             jsonFieldswithObjStr = $"{jsonFieldswithObjStr})";
             var selectClause = "SELECT ";
-            if (runtimeRuleJsonField)
+            if (buildObject)
             {
                 selectClause += jsonFieldswithObjStr + $" AS \"{CommonHelper.DocumentColumn}\" FROM ";
             }
             else
             {
-                selectClause += $"jsonb_build_object({sortClause}) AS \"{CommonHelper.DocumentColumn}\" FROM ";
+                selectClause += $"jsonb_build_object({columns}) AS \"{CommonHelper.DocumentColumn}\" FROM ";
             }
 
             string tenantClause;
@@ -292,20 +292,19 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                 tenantClause =
                 $" WHERE \"{appInstanceKey}\".\"{CommonHelper.TenantIdColumn}\"={tenantId} AND \"{appInstanceKey}\".\"IsDeleted\"=false";
             }
-            ;
 
             if (input.ActivityType != null)
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"ActivityType\" = {(int)input.ActivityType} ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)input.ActivityType} ";
             }
             else
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"ActivityType\" = {(int)ActivityType.SysTask} "; //must be sysTask
+                tenantClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)ActivityType.SysTask} "; //must be sysTask
             }
 
             if (input.ActivityState != null)
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"{WorkflowActivityInstanceConsts.ActivityState}\" = {(int)input.ActivityState} ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityState}\" = {(int)input.ActivityState} ";
             }
             if (input.ProcessState != null)
             {
@@ -313,18 +312,18 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             }
             if (!String.IsNullOrWhiteSpace(input.ActivityCode))
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"{WorkflowActivityInstanceConsts.ActivityCode}\" = @activityQueryActivityCode ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityCode}\" = @activityQueryActivityCode ";
                 parameters.Add(new NpgsqlParameter("activityQueryActivityCode", input.ActivityCode));
             }
             if (!String.IsNullOrWhiteSpace(input.ActivityGuid))
             {
-                tenantClause += $" AND \"{WorkflowActivityInstance}\".\"{WorkflowActivityInstanceConsts.ActivityGuid}\" = @activityQueryActivityGuid ";
+                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityGuid}\" = @activityQueryActivityGuid ";
                 parameters.Add(new NpgsqlParameter("activityQueryActivityGuid", input.ActivityGuid));
             }
 
             selectClause += $@"""{"WorkflowAppInstance"}"" AS ""{appInstanceKey}"" " +
-                            $@"INNER JOIN ""{"WorkflowProcessInstance"}"" AS ""{WorkflowProcessInstance}"" ON ""{WorkflowProcessInstance}"".""{"AppInstanceId"}"" = ""{appInstanceKey}"".""{"Id"}"" " +
-                            $@"INNER JOIN ""{"WorkflowActivityInstance"}"" AS ""{WorkflowActivityInstance}"" ON ""{appInstanceKey}"".""{"Id"}"" = ""{WorkflowActivityInstance}"".""{"AppInstanceId"}"" ";
+                            $@"INNER JOIN ""{"WorkflowProcessInstance"}"" AS ""{processInstanceAs}"" ON ""{processInstanceAs}"".""{"AppInstanceId"}"" = ""{appInstanceKey}"".""{"Id"}"" " +
+                            $@"INNER JOIN ""{"WorkflowActivityInstance"}"" AS ""{activityInstanceAs}"" ON ""{appInstanceKey}"".""{"Id"}"" = ""{activityInstanceAs}"".""{"AppInstanceId"}"" ";
 
 
 
@@ -370,7 +369,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                 }
             }else {
                 if (string.IsNullOrEmpty(groupByClause)) {
-                    sortDataWithQuery = $"ORDER BY \"{WorkflowActivityInstance}\".\"{CommonHelper.CreationTimeColumn}\" DESC";
+                    sortDataWithQuery = $"ORDER BY \"{activityInstanceAs}\".\"{CommonHelper.CreationTimeColumn}\" DESC";
                 }
             }
 

@@ -115,7 +115,6 @@ public AppQueryManager(
                 {processInstanceAs,processInstanceAsKey}
             };
 
-            string mainWhere = string.Empty;
             bool buildObject = false;
             string jsonBuildObject = string.Empty;
             if (input.Columns == null || input.Columns.Count == 0)
@@ -348,12 +347,9 @@ public AppQueryManager(
             // in between can make them disagree.
             var resourceCount = contextQuery.Count();
             var resources = await contextQuery.Skip(input.Skip).Take(input.Take).ToListAsync();
-            var result = new PagedResultDto<DynamicEntityQuery>(
+            return new PagedResultDto<DynamicEntityQuery>(
                    resourceCount, resources
                );
-
-
-            return result;
         });
     }
 
@@ -1239,8 +1235,7 @@ public AppQueryManager(
 
             string command = $"{selectQuery} {joins} {where} {filter} {groupQuery} {orderBy}";
             var contextQuery = DbContext.DynamicEntitiesQuery.FromSqlRaw(command, parameters.ToArray());
-            var resourceCount = await contextQuery.CountAsync();
-            return resourceCount;
+            return await contextQuery.CountAsync();
         });
     }
 
@@ -1287,7 +1282,6 @@ public AppQueryManager(
                 {processInstanceAs,processInstanceAsKey}
             };
 
-            string mainWhere = string.Empty;
             bool buildObject = false;
             string jsonBuildObject = string.Empty;
             if (input.Columns == null || input.Columns.Count == 0)
@@ -1498,10 +1492,9 @@ public AppQueryManager(
             // in between can make them disagree.
             var resourceCount = contextQuery.Count();
             var resources = await contextQuery.Skip(input.Skip).Take(input.Take).ToListAsync();
-            var result = new PagedResultDto<DynamicEntityQuery>(
+            return new PagedResultDto<DynamicEntityQuery>(
                    resourceCount, resources
                );
-            return result;
         });
     }
     /// <summary>
