@@ -25,8 +25,8 @@ namespace Bpm.DynamicQL.Common
         {
             // ToUpper depends on the current culture; the keys here are ASCII, but some cultures
             // map 'i' to a different uppercase letter, so the switch misses it.
-            var upperCache = Column.ToUpper();
-            var normalizedColumn = upperCache switch
+            var upperColumn = Column.ToUpper();
+            var normalizedColumn = upperColumn switch
             {
                 "ID" => "Id",
                 "NAME" => "Name",
@@ -53,8 +53,8 @@ namespace Bpm.DynamicQL.Common
 
         private static string NormalizeOrganizationUnitColumnNames(string Column)
         {
-            var upperCache = Column.ToUpper();
-            var normalizedColumn = upperCache switch
+            var upperColumn = Column.ToUpper();
+            var normalizedColumn = upperColumn switch
             {
                 "ID" => "Id",
                 "TENANTID" => "TenantId",
@@ -79,8 +79,8 @@ namespace Bpm.DynamicQL.Common
         /// </summary>
         internal static string NormalizeDefaultColumnNames(string Column)
         {
-            var upperCache = Column.ToUpper();
-            var normalizedColumn = upperCache switch
+            var upperColumn = Column.ToUpper();
+            var normalizedColumn = upperColumn switch
             {
                 "ID" => "Id",
                 "TENANTID" => "TenantId",
