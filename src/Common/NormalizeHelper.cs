@@ -8,24 +8,24 @@ namespace Bpm.DynamicQL.Common
         /// The table name is matched exactly and with case; any other name, or a different casing,
         /// falls to the default mapping.
         /// </summary>
-        internal static string ColumnNames(string Column, string tableName)
+        internal static string ColumnNames(string column, string tableName)
         {
             return tableName switch
             {
-                "AbpUsers" => NormalizeUserColumnNames(Column),
-                "AbpOrganizationUnits" => NormalizeOrganizationUnitColumnNames(Column),
-                "WorkflowTasks" => NormalizeStaticTableColumnNames(Column),
-                "processTask" => NormalizeStaticTableColumnNames(Column),
-                "processApp" => NormalizeStaticTableColumnNames(Column),
-                _ => NormalizeDefaultColumnNames(Column)
+                "AbpUsers" => NormalizeUserColumnNames(column),
+                "AbpOrganizationUnits" => NormalizeOrganizationUnitColumnNames(column),
+                "WorkflowTasks" => NormalizeStaticTableColumnNames(column),
+                "processTask" => NormalizeStaticTableColumnNames(column),
+                "processApp" => NormalizeStaticTableColumnNames(column),
+                _ => NormalizeDefaultColumnNames(column)
             };
         }
 
-        private static string NormalizeUserColumnNames(string Column)
+        private static string NormalizeUserColumnNames(string column)
         {
             // ToUpper depends on the current culture; the keys here are ASCII, but some cultures
             // map 'i' to a different uppercase letter, so the switch misses it.
-            var upperColumn = Column.ToUpper();
+            var upperColumn = column.ToUpper();
             var normalizedColumn = upperColumn switch
             {
                 "ID" => "Id",
@@ -46,14 +46,14 @@ namespace Bpm.DynamicQL.Common
                 "PHONENUMBER" => "PhoneNumber",
                 "ISEMAILCONFIRMED" => "IsEmailConfirmed",
                 "ISACTIVE" => "IsActive",
-                _ => throw new UserFriendlyException(Column + " doesn't exists in user")
+                _ => throw new UserFriendlyException(column + " doesn't exists in user")
             };
             return normalizedColumn;
         }
 
-        private static string NormalizeOrganizationUnitColumnNames(string Column)
+        private static string NormalizeOrganizationUnitColumnNames(string column)
         {
-            var upperColumn = Column.ToUpper();
+            var upperColumn = column.ToUpper();
             var normalizedColumn = upperColumn switch
             {
                 "ID" => "Id",
@@ -68,7 +68,7 @@ namespace Bpm.DynamicQL.Common
                 "DELETERUSERID" => "DeleterUserId",
                 "DELETIONTIME" => "DeletionTime",
                 "ISDELETED" => "IsDeleted",
-                _ => throw new UserFriendlyException(Column + " doesn't exists in Organization Unit")
+                _ => throw new UserFriendlyException(column + " doesn't exists in Organization Unit")
             };
             return normalizedColumn;
         }
@@ -77,9 +77,9 @@ namespace Bpm.DynamicQL.Common
         /// Known audit columns get their stored spelling; any other name is returned unchanged, in
         /// its original case.
         /// </summary>
-        internal static string NormalizeDefaultColumnNames(string Column)
+        internal static string NormalizeDefaultColumnNames(string column)
         {
-            var upperColumn = Column.ToUpper();
+            var upperColumn = column.ToUpper();
             var normalizedColumn = upperColumn switch
             {
                 "ID" => "Id",
@@ -91,7 +91,7 @@ namespace Bpm.DynamicQL.Common
                 "DELETERUSERID" => "DeleterUserId",
                 "DELETIONTIME" => "DeletionTime",
                 "ISDELETED" => "IsDeleted",
-                _ => Column,
+                _ => column,
             };
             return normalizedColumn;
 
