@@ -274,12 +274,12 @@ namespace Bpm.DynamicQL.Fields
         {
             // The index hint casts the same way the query does, so the expression matches the one
             // an index would cover.
-            var castSuffix = string.IsNullOrWhiteSpace(cast)
+            var indexExpression = string.IsNullOrWhiteSpace(cast)
                 ? "(\"Document\"->>'" + field + "')"
                 : $"((\"Document\"->>'{field}'){cast})";
 
             // X is a placeholder in the hint text only; nothing substitutes it here.
-            return $"CREATE INDEX ... ON \"DynamicEntity\" ({castSuffix}) "
+            return $"CREATE INDEX ... ON \"DynamicEntity\" ({indexExpression}) "
                 + $"WHERE \"DynamicEntityDefinitionId\"=X AND \"IsDeleted\"=false";
         }
 
