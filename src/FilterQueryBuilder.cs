@@ -25,11 +25,11 @@ internal static class FilterQueryBuilder
 
         filter.Append('(');
 
-        var emptyParam = true;
+        var isFirstRule = true;
 
         foreach (var rule in query.Rules)
         {
-            if (!emptyParam)
+            if (!isFirstRule)
                 filter.Append($" {query.Glue} ");
 
             if (rule.Query != null)
@@ -384,7 +384,7 @@ internal static class FilterQueryBuilder
                 }
             }
 
-            emptyParam = false;
+            isFirstRule = false;
         }
 
         filter.Append(')');
