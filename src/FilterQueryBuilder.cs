@@ -725,15 +725,15 @@ internal static class FilterQueryBuilder
             
         var normalizedFieldPath = NormalizeHelper.NormalizeDefaultColumnNames(fieldNamecolumn);
         var pathField = normalizedFieldPath;
-        var pathortionToAdd = string.Empty;
+        var castSuffix = string.Empty;
         
         if (pathField.Contains(' '))
         {
             pathField = pathField.Split(' ')[0];
-            var indexToPartAwayFrom = pathField.Length + 1;
-            pathortionToAdd = normalizedFieldPath.Substring(indexToPartAwayFrom,
-                normalizedFieldPath.Length - indexToPartAwayFrom);
-            pathortionToAdd = Utils.GetResourceHelper.IsTypeAllowed(pathortionToAdd) ? "::" + pathortionToAdd : string.Empty;
+            var typeStart = pathField.Length + 1;
+            castSuffix = normalizedFieldPath.Substring(typeStart,
+                normalizedFieldPath.Length - typeStart);
+            castSuffix = Utils.GetResourceHelper.IsTypeAllowed(castSuffix) ? "::" + castSuffix : string.Empty;
         }
         
         if (fieldPathresourceKey.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(pathField))
@@ -743,7 +743,7 @@ internal static class FilterQueryBuilder
         else
         {
             var column = char.ToUpper(pathField[0]) + pathField.Substring(1, pathField.Length - 1);
-            fieldPath = $"\"{fieldPathAlias}\".\"{column}\" {pathortionToAdd}";
+            fieldPath = $"\"{fieldPathAlias}\".\"{column}\" {castSuffix}";
         }
        
         
@@ -1075,15 +1075,15 @@ internal static class FilterQueryBuilder
             
             var normalizedFieldPath = NormalizeHelper.NormalizeDefaultColumnNames(pathFieldName);
             var pathField = normalizedFieldPath;
-            var pathortionToAdd = string.Empty;
+            var castSuffix = string.Empty;
             
             if (pathField.Contains(' '))
             {
                 pathField = pathField.Split(' ')[0];
-                var indexToPartAwayFrom = pathField.Length + 1;
-                pathortionToAdd = normalizedFieldPath.Substring(indexToPartAwayFrom,
-                    normalizedFieldPath.Length - indexToPartAwayFrom);
-                pathortionToAdd = Utils.GetResourceHelper.IsTypeAllowed(pathortionToAdd) ? "::" + pathortionToAdd : string.Empty;
+                var typeStart = pathField.Length + 1;
+                castSuffix = normalizedFieldPath.Substring(typeStart,
+                    normalizedFieldPath.Length - typeStart);
+                castSuffix = Utils.GetResourceHelper.IsTypeAllowed(castSuffix) ? "::" + castSuffix : string.Empty;
             }
             
             if (pathresourceKey.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(pathField))
@@ -1093,7 +1093,7 @@ internal static class FilterQueryBuilder
             else
             {
                 var pathColumn = char.ToUpper(pathField[0]) + pathField.Substring(1, pathField.Length - 1);
-                filterValue = $"(\"{pathAlias}\".\"{pathColumn}\" {pathortionToAdd})::{castType}";
+                filterValue = $"(\"{pathAlias}\".\"{pathColumn}\" {castSuffix})::{castType}";
             }
             
         }
