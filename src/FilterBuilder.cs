@@ -288,7 +288,7 @@ namespace Bpm.DynamicQL
 
                         // Wildcards are added to the bound value, never to the SQL text. For "ab",
                         // startswith sends "ab%" and contains sends "%ab%".
-                        var raw = ((p.Value ?? string.Empty).ToString());
+                        var raw = (p.Value ?? string.Empty).ToString();
                         p.Value = op == "startswith"
                             ? raw + "%"
                             : op == "endswith"
@@ -557,7 +557,7 @@ namespace Bpm.DynamicQL
             return arr.Count >= 2
                    && arr[0].Type == JTokenType.String
                    && arr[1].Type == JTokenType.String
-                   && ((string)arr[0]).ToString() != "!";
+                   && (string)arr[0] != "!";
         }
 
         private static string NormalizeOperator(string op)
