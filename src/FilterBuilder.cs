@@ -310,7 +310,7 @@ namespace Bpm.DynamicQL
                             return $"{expression} {op.ToUpperInvariant()} NULL";
 
                         // IS takes no parameter, so a value is compared null-safely instead.
-                        var p = CreateParameter(selector, value, descriptor?.DataType ?? FieldDataType.String, ref filterParams, out var pName);
+                        CreateParameter(selector, value, descriptor?.DataType ?? FieldDataType.String, ref filterParams, out var pName);
                         return $"{expression} {(op == "is" ? "IS NOT DISTINCT FROM" : "IS DISTINCT FROM")} @{pName}";
                     }
 
@@ -325,7 +325,7 @@ namespace Bpm.DynamicQL
                         // Without a descriptor, the JSON value picks the parameter type. For
                         // example, 5 binds as bigint and "2x" binds as text.
                         var dataType = descriptor?.DataType ?? GuessDataType(value);
-                        var p = CreateParameter(selector, value, dataType, ref filterParams, out var pName);
+                        CreateParameter(selector, value, dataType, ref filterParams, out var pName);
                         return $"{expression} {sqlOp} @{pName}";
                     }
             }
@@ -408,7 +408,7 @@ namespace Bpm.DynamicQL
             {
                 // One parameter per item. Every item is converted to the column type, and any item
                 // that fails conversion aborts the whole filter.
-                var p = CreateParameter(selector, item, dataType, ref filterParams, out var pName);
+                CreateParameter(selector, item, dataType, ref filterParams, out var pName);
                 names.Add("@" + pName);
             }
 
@@ -451,8 +451,8 @@ namespace Bpm.DynamicQL
 
             // The _start and _end suffixes only make the names easier to read. Uniqueness comes
             // from the ordinal that NextParamName appends.
-            var p1 = CreateParameter(selector + "_start", start, dataType, ref filterParams, out var n1);
-            var p2 = CreateParameter(selector + "_end", end, dataType, ref filterParams, out var n2);
+            CreateParameter(selector + "_start", start, dataType, ref filterParams, out var n1);
+            CreateParameter(selector + "_end", end, dataType, ref filterParams, out var n2);
 
             var expr = $"{expression} BETWEEN @{n1} AND @{n2}";
             return notBetween ? "NOT (" + expr + ")" : expr;
