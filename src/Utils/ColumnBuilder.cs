@@ -19,8 +19,8 @@ namespace Bpm.DynamicQL.Utils
         private const string AvgRegex = @"^avg\s+(.+)$";
         private const string MaxRegex = @"^max\s+(.+)$";
         private const string MinRegex = @"^min\s+(.+)$";
-        private const string FunctiondRegex2 = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
-        private const string FunctiondRegex = @"^(.*)\sAS\s(.*)$";
+        private const string FunctionCallAsRegex = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
+        private const string FunctionAsRegex = @"^(.*)\sAS\s(.*)$";
         #region Column-independent logic
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace Bpm.DynamicQL.Utils
                 || Regex.IsMatch(column, AvgRegex, RegexOptions.IgnoreCase)
                 || Regex.IsMatch(column, MaxRegex, RegexOptions.IgnoreCase)
                 || Regex.IsMatch(column, MinRegex, RegexOptions.IgnoreCase)
-                || Regex.IsMatch(column, FunctiondRegex2, RegexOptions.IgnoreCase);
+                || Regex.IsMatch(column, FunctionCallAsRegex, RegexOptions.IgnoreCase);
         }
 
 
@@ -90,8 +90,8 @@ namespace Bpm.DynamicQL.Utils
                     _ when Regex.IsMatch(column, MinRegex, RegexOptions.IgnoreCase) =>
                         PopulateMinColumn(Regex.Match(column, MinRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column,  FunctiondRegex) =>
-                        PopulateFunctionColumn(Regex.Match(column, FunctiondRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column,  FunctionAsRegex) =>
+                        PopulateFunctionColumn(Regex.Match(column, FunctionAsRegex), tableNames, ref aggrColumns),
 
                     _ => PopulateCommonColumn(column, tableNames)
                 };
