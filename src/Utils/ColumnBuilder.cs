@@ -369,18 +369,18 @@ namespace Bpm.DynamicQL.Utils
 
             if (tableAndColumnName.IsDynamic)
             {
-                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string DataType);
+                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string alias);
                 if ("ID".Equals(columnName.ToUpper()))
-                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{"Id"}\" ";
+                    return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{"Id"}\" ";
                 else if (Bpm.Common.ColumnNames.DynamicEntityStaticColumns.Contains(columnName))
-                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{columnName}\" ";
+                    return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{columnName}\" ";
                 else
-                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{"Document"}\"->'{columnName}' ";
+                    return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{"Document"}\"->'{columnName}' ";
             }
             else
             {
-                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string DataType);
-                return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{NormalizeHelper.ColumnNames(columnName,tableAndColumnName.Key).Replace("\"", "\"\"")}\" ";
+                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string alias);
+                return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{NormalizeHelper.ColumnNames(columnName,tableAndColumnName.Key).Replace("\"", "\"\"")}\" ";
             }
 
         }
