@@ -271,12 +271,12 @@ namespace Bpm.DynamicQL.Utils
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in max");
 
-            string _dataType = "numeric";
+            string castType = "numeric";
             string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
 
             if (dataType.ToLower().Equals("date"))
             {
-                _dataType = "date";
+                castType = "date";
             }
             else if (dataType.ToLower().Equals("datetime"))
             {
@@ -296,7 +296,7 @@ namespace Bpm.DynamicQL.Utils
                 return $" '{key2}', {value2} ";
             }
             string key = "max_" + tableAndColumnName.TableName + "_" + dataType;
-            string value = $"MAX((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{_dataType})";
+            string value = $"MAX((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{castType})";
 
             if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
             {
@@ -325,12 +325,12 @@ namespace Bpm.DynamicQL.Utils
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in min");
 
-            string _dataType = "numeric";
+            string castType = "numeric";
             string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
 
             if (dataType.ToLower().Equals("date"))
             {
-                _dataType = "date";
+                castType = "date";
             }
             else if (dataType.ToLower().Equals("datetime"))
             {
@@ -351,7 +351,7 @@ namespace Bpm.DynamicQL.Utils
                 return $" '{key2}', {value2} ";
             }
             string key = "min_" + tableAndColumnName.TableName + "_" + dataType;
-            string value = $"MIN((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{_dataType})";
+            string value = $"MIN((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{castType})";
 
             if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
             {
