@@ -280,20 +280,20 @@ namespace Bpm.DynamicQL.Utils
             }
             else if (dataType.ToLower().Equals("datetime"))
             {
-                string key2 = "max_" + tableAndColumnName.TableName + "_" + columnName;
-                string value2;
+                string dateTimeKey = "max_" + tableAndColumnName.TableName + "_" + columnName;
+                string dateTimeValue;
 
                 if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    value2 = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
+                    dateTimeValue = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
                     columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
-                    value2 = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+                    dateTimeValue = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
-                aggrColumns.TryAdd(key2, value2);
-                return $" '{key2}', {value2} ";
+                aggrColumns.TryAdd(dateTimeKey, dateTimeValue);
+                return $" '{dateTimeKey}', {dateTimeValue} ";
             }
             string key = "max_" + tableAndColumnName.TableName + "_" + dataType;
             string value = $"MAX((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{castType})";
@@ -334,21 +334,21 @@ namespace Bpm.DynamicQL.Utils
             }
             else if (dataType.ToLower().Equals("datetime"))
             {
-                string key2 = "min_" + tableAndColumnName.TableName + "_" + columnName;
-                string value2;
+                string dateTimeKey = "min_" + tableAndColumnName.TableName + "_" + columnName;
+                string dateTimeValue;
 
                 if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    value2 = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
+                    dateTimeValue = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
                     columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
-                    value2 = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+                    dateTimeValue = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
 
-                aggrColumns.TryAdd(key2, value2);
-                return $" '{key2}', {value2} ";
+                aggrColumns.TryAdd(dateTimeKey, dateTimeValue);
+                return $" '{dateTimeKey}', {dateTimeValue} ";
             }
             string key = "min_" + tableAndColumnName.TableName + "_" + dataType;
             string value = $"MIN((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{castType})";
