@@ -197,11 +197,10 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'sum' function.");
             }
 
-            var cln = sumColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (sumColumn == null || !sumColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  Sum function syntax: \n 'sum tableName.ColumnName' ");
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(sumColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in sum");
@@ -229,11 +228,10 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'avg' function.");
             }
 
-            var cln = avgColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (avgColumn == null || !avgColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  avg function syntax: \n 'avg tableName.ColumnName' ");
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(avgColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in avg");
@@ -261,12 +259,11 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'max' function.");
             }
 
-            var cln = maxColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (maxColumn == null || !maxColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  max function syntax: \n 'max tableName.ColumnName' ");
 
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(maxColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in max");
@@ -316,11 +313,10 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'min' function.");
             }
             
-            var cln = minColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (minColumn == null || !minColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  min function syntax: \n 'min tableName.ColumnName' ");
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(minColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in min");
