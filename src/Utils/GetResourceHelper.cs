@@ -22,25 +22,25 @@ namespace Bpm.DynamicQL.Utils
 
         public static string RegexBuilder(string expression, string data, ref List<NpgsqlParameter> parameters, ILogger logger, IDictionary<string, SchemaInfo>? schema = null)
         {
-            var andTotal = new List<string>();
-            var regexes = expression.Split("||", StringSplitOptions.RemoveEmptyEntries);
+            var clauses = new List<string>();
+            var rawFieldNames = expression.Split("||", StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (var regex in regexes)
+            foreach (var rawFieldName in rawFieldNames)
             {
-                var rawFieldName = NormalizeFieldName(regex);
-                if (!IsValidFieldName(rawFieldName))
+                var fieldName = NormalizeFieldName(rawFieldName);
+                if (!IsValidFieldName(fieldName))
                 {
-                    logger.Warn($"[RegexBuilder] Rejected invalid field name: {regex}");
+                    logger.Warn($"[RegexBuilder] Rejected invalid field name: {rawFieldName}");
                     continue;
                 }
 
-                if (TryBuildMatchClause(rawFieldName, data, ref parameters, schema, logger, out var clause))
+                if (TryBuildMatchClause(fieldName, data, ref parameters, schema, logger, out var clause))
                 {
-                    andTotal.Add(clause);
+                    clauses.Add(clause);
                 }
             }
 
-            return andTotal.Count > 0 ? $" ({string.Join(" OR ", andTotal)})" : " (1=0)";
+            return clauses.Count > 0 ? $" ({string.Join(" OR ", clauses)})" : " (1=0)";
         }
         /// <summary>
         /// Builds one WHERE fragment from a raw query string. Bracketed expressions are routed to
