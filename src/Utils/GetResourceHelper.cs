@@ -84,15 +84,15 @@ namespace Bpm.DynamicQL.Utils
                     if (convertedExpression.Contains('['))
                     {
 
-                        var query2 = ExpressionToPostgreConverter.Convert(convertedExpression.ToString(), logger);
-                        logger.Info($"convertedfilter: {query2}");
-                        if (!string.IsNullOrWhiteSpace(query2))
+                        var convertedFilter = ExpressionToPostgreConverter.Convert(convertedExpression, logger);
+                        logger.Info($"convertedfilter: {convertedFilter}");
+                        if (!string.IsNullOrWhiteSpace(convertedFilter))
                         {
                             if (!string.IsNullOrWhiteSpace(csonCondition))
                             {
                                 csonCondition += " AND ";
                             }
-                            csonCondition += query2;
+                            csonCondition += convertedFilter;
                         }
                         continue;
                     }
@@ -704,8 +704,7 @@ namespace Bpm.DynamicQL.Utils
                     if (convertedExpression.Contains('['))
                     {
 
-                        var query2 = ExpressionToPostgreConverter.Convert(convertedExpression.ToString(), null);
-                        return query2;
+                        return ExpressionToPostgreConverter.Convert(convertedExpression, null);
                     }
 
 
