@@ -61,8 +61,8 @@ namespace Bpm.DynamicQL.Utils
             // any URL decoding.
             string[] queryParts = querystring.Split("&");
 
-            string csonCondition = string.Empty;
-            string ppCondition = string.Empty;
+            string converterCondition = string.Empty;
+            string fieldCondition = string.Empty;
             // These reserved names control paging and projection elsewhere and must never turn
             // into document filters.
             string[] defaultArgs = { "id", "limit", "skip", "field", "sort" };
@@ -88,11 +88,11 @@ namespace Bpm.DynamicQL.Utils
                         logger.Info($"convertedfilter: {convertedFilter}");
                         if (!string.IsNullOrWhiteSpace(convertedFilter))
                         {
-                            if (!string.IsNullOrWhiteSpace(csonCondition))
+                            if (!string.IsNullOrWhiteSpace(converterCondition))
                             {
-                                csonCondition += " AND ";
+                                converterCondition += " AND ";
                             }
-                            csonCondition += convertedFilter;
+                            converterCondition += convertedFilter;
                         }
                         continue;
                     }
@@ -132,9 +132,9 @@ namespace Bpm.DynamicQL.Utils
 
                         // The AND separator is appended before the switch runs; a case that adds
                         // nothing has it taken off again after the switch.
-                        if (!string.IsNullOrWhiteSpace(ppCondition))
+                        if (!string.IsNullOrWhiteSpace(fieldCondition))
                         {
-                            ppCondition += " AND ";
+                            fieldCondition += " AND ";
 
                         }
                         switch (op)
@@ -149,7 +149,7 @@ namespace Bpm.DynamicQL.Utils
                                         // example qs_age_0 and qs_age_2.
                                         var neParameterName = NextParameterName(key, parameters.Count);
                                         parameters.Add(new NpgsqlParameter(neParameterName, decodeValue));
-                                        ppCondition += $" (\"Document\"->>'{key}') != @{neParameterName}";
+                                        fieldCondition += $" (\"Document\"->>'{key}') != @{neParameterName}";
                                     }
                                     else
                                     {
@@ -162,13 +162,13 @@ namespace Bpm.DynamicQL.Utils
 
                                     if (!isNumber)
                                     {
-                                        ppCondition += " 1=0";
+                                        fieldCondition += " 1=0";
                                     }
                                     else if (IsValidFieldName(key))
                                     {
                                         var gtParameterName = NextParameterName(key, parameters.Count);
                                         parameters.Add(new NpgsqlParameter(gtParameterName, number));
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric > @{gtParameterName}";
+                                        fieldCondition += $" (\"Document\"->>'{key}')::numeric > @{gtParameterName}";
                                     }
                                     else
                                     {
@@ -181,13 +181,13 @@ namespace Bpm.DynamicQL.Utils
 
                                     if (!isNumber)
                                     {
-                                        ppCondition += " 1=0";
+                                        fieldCondition += " 1=0";
                                     }
                                     else if (IsValidFieldName(key))
                                     {
                                         var gteParameterName = NextParameterName(key, parameters.Count);
                                         parameters.Add(new NpgsqlParameter(gteParameterName, number));
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric >= @{gteParameterName}";
+                                        fieldCondition += $" (\"Document\"->>'{key}')::numeric >= @{gteParameterName}";
                                     }
                                     else
                                     {
@@ -200,13 +200,13 @@ namespace Bpm.DynamicQL.Utils
 
                                     if (!isNumber)
                                     {
-                                        ppCondition += " 1=0";
+                                        fieldCondition += " 1=0";
                                     }
                                     else if (IsValidFieldName(key))
                                     {
                                         var ltParameterName = NextParameterName(key, parameters.Count);
                                         parameters.Add(new NpgsqlParameter(ltParameterName, number));
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric < @{ltParameterName}";
+                                        fieldCondition += $" (\"Document\"->>'{key}')::numeric < @{ltParameterName}";
                                     }
                                     else
                                     {
@@ -219,13 +219,13 @@ namespace Bpm.DynamicQL.Utils
 
                                     if (!isNumber)
                                     {
-                                        ppCondition += " 1=0";
+                                        fieldCondition += " 1=0";
                                     }
                                     else if (IsValidFieldName(key))
                                     {
                                         var lteParameterName = NextParameterName(key, parameters.Count);
                                         parameters.Add(new NpgsqlParameter(lteParameterName, number));
-                                        ppCondition += $" (\"Document\"->>'{key}')::numeric <= @{lteParameterName}";
+                                        fieldCondition += $" (\"Document\"->>'{key}')::numeric <= @{lteParameterName}";
                                     }
                                     else
                                     {
@@ -243,7 +243,7 @@ namespace Bpm.DynamicQL.Utils
                                         // keeps the number of placeholders fixed however many
                                         // values are given.
                                         parameters.Add(new NpgsqlParameter(inParameterName, SplitListValue(decodeValue)));
-                                        ppCondition += $" (\"Document\"->>'{key}') = ANY(@{inParameterName})";
+                                        fieldCondition += $" (\"Document\"->>'{key}') = ANY(@{inParameterName})";
                                     }
                                     else
                                     {
@@ -260,7 +260,7 @@ namespace Bpm.DynamicQL.Utils
                                         parameters.Add(new NpgsqlParameter(ninParameterName, SplitListValue(decodeValue)));
                                         // "<> ALL" of an empty array is true, so an empty or
                                         // all-comma list matches every row.
-                                        ppCondition += $" (\"Document\"->>'{key}') <> ALL(@{ninParameterName})";
+                                        fieldCondition += $" (\"Document\"->>'{key}') <> ALL(@{ninParameterName})";
                                     }
                                     else
                                     {
@@ -271,7 +271,7 @@ namespace Bpm.DynamicQL.Utils
                             case "regex":
                                 {
 
-                                    ppCondition += RegexBuilder(convertedExpression, decodeValue, ref parameters, logger, schema);
+                                    fieldCondition += RegexBuilder(convertedExpression, decodeValue, ref parameters, logger, schema);
                                     break;
                                 }
 
@@ -279,7 +279,7 @@ namespace Bpm.DynamicQL.Utils
                                 {
                                     if (IsValidFieldName(key))
                                     {
-                                        ppCondition += $" (\"Document\"->>'{key}') IS NOT NULL";
+                                        fieldCondition += $" (\"Document\"->>'{key}') IS NOT NULL";
                                     }
                                     else
                                     {
@@ -305,11 +305,11 @@ namespace Bpm.DynamicQL.Utils
                                 // blank value adds nothing at all.
                                 if (TryBuildMatchClause(key, decodeValue, ref parameters, schema, logger, out var fieldClause))
                                 {
-                                    ppCondition += fieldClause;
+                                    fieldCondition += fieldClause;
                                 }
                                 else if (isNumber || isDateTime || isBool || !string.IsNullOrWhiteSpace(decodeValue))
                                 {
-                                    ppCondition += " 1=0";
+                                    fieldCondition += " 1=0";
                                 }
 
                                 break;
@@ -318,24 +318,24 @@ namespace Bpm.DynamicQL.Utils
 
                         }
 
-                        if (ppCondition.EndsWith(" AND "))
-                            ppCondition = ppCondition[..^" AND ".Length];
+                        if (fieldCondition.EndsWith(" AND "))
+                            fieldCondition = fieldCondition[..^" AND ".Length];
                     }
                 }
 
             }
 
             // Converter conditions come first and field conditions after them, joined by AND.
-            if (!string.IsNullOrWhiteSpace(ppCondition))
+            if (!string.IsNullOrWhiteSpace(fieldCondition))
             {
-                if (!string.IsNullOrWhiteSpace(csonCondition))
+                if (!string.IsNullOrWhiteSpace(converterCondition))
                 {
-                    csonCondition += " AND ";
+                    converterCondition += " AND ";
                 }
-                csonCondition += ppCondition;
+                converterCondition += fieldCondition;
             }
 
-            return csonCondition;
+            return converterCondition;
         }
         /// <summary>
         /// Splits "a,'b', c" into a, b and c. Empty entries are dropped and surrounding quotes are
