@@ -63,9 +63,9 @@ internal static class SortBuilder
             }
         }
 
-        var ksort = tableNames.First();
+        var mainTable = tableNames.First();
         var isCustomColumn = IsNotStaticColumn(sort.Selector);
-        if (ksort.Value.IsDynamic && isCustomColumn)
+        if (mainTable.Value.IsDynamic && isCustomColumn)
         {
             if (string.IsNullOrEmpty(sort.Type))
                 return $@"""{DynamicEntity.DocumentColumn}"" ->> '{sort.Selector.Replace("'", "''")}' {sortMod}";
@@ -74,7 +74,7 @@ internal static class SortBuilder
         }
         else
         {
-            var keyName = NormalizeHelper.ColumnNames(sort.Selector, ksort.Value.Key).Replace("\"", "\"\"");
+            var keyName = NormalizeHelper.ColumnNames(sort.Selector, mainTable.Value.Key).Replace("\"", "\"\"");
             return $@"""{keyName}"" {sortMod}";
         }
     }
