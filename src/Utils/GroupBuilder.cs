@@ -75,27 +75,27 @@ namespace Bpm.DynamicQL.Utils
                 }
 
                 var name = group.Selector;
-                string nextTable = string.Empty;
+                string tableAlias = string.Empty;
                 var names = group.Selector.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                 if (names.Length >= 2)
                 {
-                    nextTable = names[0];
+                    tableAlias = names[0];
                     name = names[1];
                 }
 
-                ResourceKey namekey;
-                if (!string.IsNullOrEmpty(nextTable))
+                ResourceKey tableKey;
+                if (!string.IsNullOrEmpty(tableAlias))
                 {
-                    if (!tableNames.ContainsKey(nextTable)) throw new UserFriendlyException(nextTable + " not found in select Group");
-                    namekey = tableNames[nextTable];
+                    if (!tableNames.ContainsKey(tableAlias)) throw new UserFriendlyException(tableAlias + " not found in select Group");
+                    tableKey = tableNames[tableAlias];
                 }
                 else
                 {
-                    namekey = tableNames.First().Value;
-                    nextTable = tableNames.First().Key;
+                    tableKey = tableNames.First().Value;
+                    tableAlias = tableNames.First().Key;
                 }
 
-                query += BuildFallbackField(namekey, nextTable, name, group.GroupInterval, out var groupExpr);
+                query += BuildFallbackField(tableKey, tableAlias, name, group.GroupInterval, out var groupExpr);
                 groupQuery += groupExpr;
                 if (headerFilterMode)
                 {
