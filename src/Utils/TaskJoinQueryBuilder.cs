@@ -95,19 +95,19 @@ internal static string JoinQueryBuilder_TargetIsMappedSourceIsProcessTask(
     var tenantWhere = tenantId.HasValue
         ? $" (\"{sourceKeyAs}\".\"{DynamicEntity.TenantIdColumn}\" = {tenantId})"
         : $"\"{sourceKeyAs}\".\"{DynamicEntity.TenantIdColumn}\" IS NULL";
-    string overrideField;
+    string sourceField;
     if (sourceKeyAs.Equals("processAppData", StringComparison.OrdinalIgnoreCase) && IsStaticDynamicEntityColumn(keyFromSource))
-        overrideField = $"\"{sourceKeyAs}\".\"{NormalizeDynamicEntityStaticColumnName(keyFromSource)}\"";
+        sourceField = $"\"{sourceKeyAs}\".\"{NormalizeDynamicEntityStaticColumnName(keyFromSource)}\"";
     else if (IsStaticDynamicEntityColumn(keyFromSource))
-        overrideField = $"\"{sourceKeyAs}\".\"{NormalizeDynamicEntityStaticColumnName(keyFromSource)}\"";
+        sourceField = $"\"{sourceKeyAs}\".\"{NormalizeDynamicEntityStaticColumnName(keyFromSource)}\"";
     else
-        overrideField = DynamicEntityDocumentFieldExpr(sourceKeyAs, keyFromSource, keyFromType);
+        sourceField = DynamicEntityDocumentFieldExpr(sourceKeyAs, keyFromSource, keyFromType);
 
     var targetForeignKey = IsReferenceIdColumn(keyToTarget)
         ? "ReferenceId"
         : keyToTarget;
 
-    var query = $"{join.Type} \"{targetKey}\" AS \"{targetKeyAs}\" ON {overrideField} {join.On} \"{targetKeyAs}\".\"{targetForeignKey}\"  " +
+    var query = $"{join.Type} \"{targetKey}\" AS \"{targetKeyAs}\" ON {sourceField} {join.On} \"{targetKeyAs}\".\"{targetForeignKey}\"  " +
         $"AND {tenantWhere} AND \"{sourceKeyAs}\".\"AppCode\"='{appCode}' " +
         $"{WhereBuilder.MappedWhereOnJoin(tenantId, targetKey, targetKeyAs)} ";
     return query;

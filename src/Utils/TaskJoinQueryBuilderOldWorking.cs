@@ -96,11 +96,11 @@ internal class TaskJoinQueryBuilderOldWorking
             ? $" (\"{sourceKeyAs}\".\"{DynamicEntity.TenantIdColumn}\" = {tenantId})"
             : $"\"{sourceKeyAs}\".\"{DynamicEntity.TenantIdColumn}\" IS NULL";
 
-        var overrideField = keyFromSource.ToUpper().Equals("ID")
+        var sourceField = keyFromSource.ToUpper().Equals("ID")
             ? $"\"{sourceKeyAs}\".\"{keyFromSource}\""
             : $"(\"{sourceKeyAs}\".\"{DynamicEntity.DocumentColumn}\"->>'{keyFromSource}')::{keyFromType}";
 
-    var query = $"{join.Type} \"{targetKey}\" AS \"{targetKeyAs}\" ON {overrideField} {join.On} \"{targetKeyAs}\".\"{keyToTarget}\"  " +
+    var query = $"{join.Type} \"{targetKey}\" AS \"{targetKeyAs}\" ON {sourceField} {join.On} \"{targetKeyAs}\".\"{keyToTarget}\"  " +
         $"AND {tenantWhere} AND \"{sourceKeyAs}\".\"AppCode\"='{appCode}' " +
         $"{WhereBuilder.MappedWhereOnJoin(tenantId, targetKey, targetKeyAs)} ";
     return query;
