@@ -19,8 +19,8 @@ namespace Bpm.DynamicQL.Utils
         private const string AvgRegex = @"^avg\s+(.+)$";
         private const string MaxRegex = @"^max\s+(.+)$";
         private const string MinRegex = @"^min\s+(.+)$";
-        private const string FunctiondRegex2 = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
-        private const string FunctiondRegex = @"^(.*)\sAS\s(.*)$";
+        private const string FunctionCallAsRegex = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
+        private const string FunctionAsRegex = @"^(.*)\sAS\s(.*)$";
         #region Column-independent logic
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace Bpm.DynamicQL.Utils
                 || Regex.IsMatch(column, AvgRegex, RegexOptions.IgnoreCase)
                 || Regex.IsMatch(column, MaxRegex, RegexOptions.IgnoreCase)
                 || Regex.IsMatch(column, MinRegex, RegexOptions.IgnoreCase)
-                || Regex.IsMatch(column, FunctiondRegex2, RegexOptions.IgnoreCase);
+                || Regex.IsMatch(column, FunctionCallAsRegex, RegexOptions.IgnoreCase);
         }
 
 
@@ -90,8 +90,8 @@ namespace Bpm.DynamicQL.Utils
                     _ when Regex.IsMatch(column, MinRegex, RegexOptions.IgnoreCase) =>
                         PopulateMinColumn(Regex.Match(column, MinRegex, RegexOptions.IgnoreCase), tableNames, ref aggrColumns),
 
-                    _ when Regex.IsMatch(column,  FunctiondRegex) =>
-                        PopulateFunctionColumn(Regex.Match(column, FunctiondRegex), tableNames, ref aggrColumns),
+                    _ when Regex.IsMatch(column,  FunctionAsRegex) =>
+                        PopulateFunctionColumn(Regex.Match(column, FunctionAsRegex), tableNames, ref aggrColumns),
 
                     _ => PopulateCommonColumn(column, tableNames)
                 };
@@ -197,11 +197,10 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'sum' function.");
             }
 
-            var cln = sumColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (sumColumn == null || !sumColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  Sum function syntax: \n 'sum tableName.ColumnName' ");
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(sumColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in sum");
@@ -229,11 +228,10 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'avg' function.");
             }
 
-            var cln = avgColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (avgColumn == null || !avgColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  avg function syntax: \n 'avg tableName.ColumnName' ");
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(avgColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in avg");
@@ -261,42 +259,41 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'max' function.");
             }
 
-            var cln = maxColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (maxColumn == null || !maxColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  max function syntax: \n 'max tableName.ColumnName' ");
 
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(maxColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in max");
 
-            string _dataType = "numeric";
+            string castType = "numeric";
             string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
 
             if (dataType.ToLower().Equals("date"))
             {
-                _dataType = "date";
+                castType = "date";
             }
             else if (dataType.ToLower().Equals("datetime"))
             {
-                string key2 = "max_" + tableAndColumnName.TableName + "_" + columnName;
-                string value2;
+                string dateTimeKey = "max_" + tableAndColumnName.TableName + "_" + columnName;
+                string dateTimeValue;
 
                 if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    value2 = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
+                    dateTimeValue = $"MAX(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
                     columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
-                    value2 = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+                    dateTimeValue = $"MAX(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
-                aggrColumns.TryAdd(key2, value2);
-                return $" '{key2}', {value2} ";
+                aggrColumns.TryAdd(dateTimeKey, dateTimeValue);
+                return $" '{dateTimeKey}', {dateTimeValue} ";
             }
             string key = "max_" + tableAndColumnName.TableName + "_" + dataType;
-            string value = $"MAX((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{_dataType})";
+            string value = $"MAX((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{castType})";
 
             if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
             {
@@ -316,42 +313,41 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("Please specify the table and column name in the 'min' function.");
             }
             
-            var cln = minColumn;
-            if (cln == null || !cln.Contains('.'))
+            if (minColumn == null || !minColumn.Contains('.'))
                 throw new UserFriendlyException("Please follow  min function syntax: \n 'min tableName.ColumnName' ");
 
-            var tableAndColumnName = SplitTableAndColumnName(cln, tableNames);
+            var tableAndColumnName = SplitTableAndColumnName(minColumn, tableNames);
 
             if (!tableNames.ContainsKey(tableAndColumnName.TableName))
                 throw new UserFriendlyException("table " + tableAndColumnName.Key + " not found in min");
 
-            string _dataType = "numeric";
+            string castType = "numeric";
             string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string dataType);
 
             if (dataType.ToLower().Equals("date"))
             {
-                _dataType = "date";
+                castType = "date";
             }
             else if (dataType.ToLower().Equals("datetime"))
             {
-                string key2 = "min_" + tableAndColumnName.TableName + "_" + columnName;
-                string value2;
+                string dateTimeKey = "min_" + tableAndColumnName.TableName + "_" + columnName;
+                string dateTimeValue;
 
                 if (!Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))  //some native columns such as Id, ApplicationId is not in Document
                 {
-                    value2 = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
+                    dateTimeValue = $"MIN(to_char((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::timestamp,'yyyy-MM-dd HH24:MI'))";
                 }
                 else
                 {
                     columnName = Char.ToUpper(columnName[0]) + columnName.Substring(1);
-                    value2 = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
+                    dateTimeValue = $"MIN(\"{tableAndColumnName.TableName}\".\"{columnName}\")";
                 }
 
-                aggrColumns.TryAdd(key2, value2);
-                return $" '{key2}', {value2} ";
+                aggrColumns.TryAdd(dateTimeKey, dateTimeValue);
+                return $" '{dateTimeKey}', {dateTimeValue} ";
             }
             string key = "min_" + tableAndColumnName.TableName + "_" + dataType;
-            string value = $"MIN((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{_dataType})";
+            string value = $"MIN((\"{tableAndColumnName.TableName}\".\"{"Document"}\"->>'{columnName}')::{castType})";
 
             if (Enumerable.Contains(StaticColumns.ResourceTableColumns, columnName, StringComparer.OrdinalIgnoreCase))
             {
@@ -369,18 +365,18 @@ namespace Bpm.DynamicQL.Utils
 
             if (tableAndColumnName.IsDynamic)
             {
-                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string DataType);
+                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string alias);
                 if ("ID".Equals(columnName.ToUpper()))
-                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{"Id"}\" ";
+                    return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{"Id"}\" ";
                 else if (Bpm.Common.ColumnNames.DynamicEntityStaticColumns.Contains(columnName))
-                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{columnName}\" ";
+                    return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{columnName}\" ";
                 else
-                    return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{"Document"}\"->'{columnName}' ";
+                    return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{"Document"}\"->'{columnName}' ";
             }
             else
             {
-                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string DataType);
-                return $" '{DataType}',\"{tableAndColumnName.TableName}\".\"{NormalizeHelper.ColumnNames(columnName,tableAndColumnName.Key).Replace("\"", "\"\"")}\" ";
+                string columnName = CommonHelper.GetAlternateColumnName(tableAndColumnName.ColumnName, out string alias);
+                return $" '{alias}',\"{tableAndColumnName.TableName}\".\"{NormalizeHelper.ColumnNames(columnName,tableAndColumnName.Key).Replace("\"", "\"\"")}\" ";
             }
 
         }
