@@ -211,7 +211,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                             }
                             else
                             {
-                                joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(
+                                joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(
                                     tenantId, sourceId: source.Id.Value, targetKey: target.Key, targetKeyAs: tidKeyAs, sourceKeyAs: sidKeyAs, join: join,
                                     extraJoinQuery: filterQuery
                                 );
@@ -219,7 +219,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                         }
                         else
                         {
-                            joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(tenantId, targetKey: target.Key, targetKeyAs: tidKeyAs,
+                            joinClause += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(tenantId, targetKey: target.Key, targetKeyAs: tidKeyAs,
                                 sourceKey: source.Key, sourceKeyAs: sidKeyAs, join: join, extraJoinQuery: filterQuery);
                         }
                     }

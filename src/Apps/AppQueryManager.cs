@@ -225,11 +225,11 @@ public AppQueryManager(
                             if (sidKey.IsDynamic)
                             {
                                 Logger.Info("target is static source is dynamic.. this should print" + sidKey.Id);
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             }
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
 
                             }
 
@@ -514,9 +514,9 @@ public AppQueryManager(
                         else
                         {
                             if (sidKey.IsDynamic)
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
 
                         }
                     }
@@ -902,9 +902,9 @@ public AppQueryManager(
                         else
                         {
                             if (sidKey.IsDynamic)
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                         }
                     }
                 }
@@ -1119,9 +1119,9 @@ public AppQueryManager(
                         else
                         {
                             if (sidKey.IsDynamic)
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                         }
                     }
                 }
@@ -1383,11 +1383,11 @@ public AppQueryManager(
                             if (sidKey.IsDynamic)
                             {
                                 Logger.Info("target is static source is dynamic.. this should print" + sidKey.Id);
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             }
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
 
                             }
 

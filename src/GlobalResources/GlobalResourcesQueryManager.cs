@@ -164,13 +164,13 @@ namespace Bpm.DynamicQL.GlobalResources
 
                             if (sidKey.IsDynamic)
                             {
-                                Logger.Info("We have JoinQueryBuilder_TargetIsMappedSourceIdDynamic..");
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                Logger.Info("We have JoinQueryBuilder_TargetIsMappedSourceIsDynamic..");
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                                 Logger.Info("joins" + joins);
                             }
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                             }
                         }
                     }

@@ -248,7 +248,7 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
                     {
                         if (sidKey.IsDynamic)
                         {
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(
                                 TenantId,
                                 sidKey.Id!.Value,
                                 tidKey.Key,
@@ -260,7 +260,7 @@ public class OrganizationResourceQueryManager : BpmDomainServiceBase
                         }
                         else
                         {
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(
                                 TenantId,
                                 tidKey.Key,
                                 tidKeyAs,

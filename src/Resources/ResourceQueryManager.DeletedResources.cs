@@ -171,13 +171,13 @@ namespace Bpm.DynamicQL.Resources
                         {
                             if (sidKey.IsDynamic)
 
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId,
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId,
                                     sidKey.Id.Value,
                                     tidKey.Key,
                                     tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId,
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId,
                                     tidKey.Key,
                                     tidKeyAs,
                                     sidKey.Key, sidKeyAs, join, extraJoinQuery);

@@ -190,7 +190,7 @@ namespace Bpm.DynamicQL.Resources
                         else
                         {
                             if (sidKey.IsDynamic) // join with mapped target and dynamic source
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(
                                     TenantId,
                                     sidKey.Id.Value,
                                     tidKey.Key,
@@ -201,7 +201,7 @@ namespace Bpm.DynamicQL.Resources
                                 );
                             else // join with mapped target and mapped source
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                             }
                         }
                     }

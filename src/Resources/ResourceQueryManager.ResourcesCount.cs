@@ -114,10 +114,10 @@ namespace Bpm.DynamicQL.Resources
                         else
                         {
                             if (sidKey.IsDynamic)
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(tenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(tenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(tenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(tenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                             }
                         }
                     }

@@ -189,10 +189,10 @@ namespace Bpm.DynamicQL.TenantResources
                             else
                             {
                                 if (sidKey.IsDynamic)
-                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                                 else
                                 {
-                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                                 }
                             }
 

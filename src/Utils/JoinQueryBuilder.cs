@@ -119,7 +119,7 @@ namespace Bpm.DynamicQL.Utils
             return joinQuery;
         }
 
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdDynamic(int? tenantId, int sourceId,string targetKey, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsDynamic(int? tenantId, int sourceId,string targetKey, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
             join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
@@ -133,7 +133,7 @@ namespace Bpm.DynamicQL.Utils
             return joinQuery;
 
         }
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdMapped(int? tenantId, string targetKey, string targetKeyAs, string sourceKey, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsMapped(int? tenantId, string targetKey, string targetKeyAs, string sourceKey, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
             join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);

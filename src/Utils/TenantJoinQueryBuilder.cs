@@ -91,7 +91,7 @@ namespace Bpm.DynamicQL.Utils
             return joinQuery;
         }
 
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdDynamic(int sourceId, string targetKey, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsDynamic(int sourceId, string targetKey, string targetKeyAs, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
             join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
@@ -105,7 +105,7 @@ namespace Bpm.DynamicQL.Utils
             return joinQuery;
 
         }
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdMapped(string targetKey, string targetKeyAs, string sourceKey, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsMapped(string targetKey, string targetKeyAs, string sourceKey, string sourceKeyAs, ResourceJoin join, string extraJoinQuery)
         {
             join.Normalize(); // Type and On from the known join types and operators
             var sourceTableColumnName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
