@@ -281,43 +281,43 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
                 selectClause += $"jsonb_build_object({columns}) AS \"{CommonHelper.DocumentColumn}\" FROM ";
             }
 
-            string tenantClause;
+            string whereClause;
             if (tenantId == null)
             {
-                tenantClause =
+                whereClause =
                 $" WHERE \"{appInstanceKey}\".\"{CommonHelper.TenantIdColumn}\" IS NULL AND \"{appInstanceKey}\".\"IsDeleted\"=false ";
             }
             else
             {
-                tenantClause =
+                whereClause =
                 $" WHERE \"{appInstanceKey}\".\"{CommonHelper.TenantIdColumn}\"={tenantId} AND \"{appInstanceKey}\".\"IsDeleted\"=false";
             }
 
             if (input.ActivityType != null)
             {
-                tenantClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)input.ActivityType} ";
+                whereClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)input.ActivityType} ";
             }
             else
             {
-                tenantClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)ActivityType.SysTask} "; //must be sysTask
+                whereClause += $" AND \"{activityInstanceAs}\".\"ActivityType\" = {(int)ActivityType.SysTask} "; //must be sysTask
             }
 
             if (input.ActivityState != null)
             {
-                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityState}\" = {(int)input.ActivityState} ";
+                whereClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityState}\" = {(int)input.ActivityState} ";
             }
             if (input.ProcessState != null)
             {
-                tenantClause += $" AND \"{processInstance.Key}\".\"{WorkflowActivityInstanceConsts.ProcessState}\" = {(int)input.ProcessState} ";
+                whereClause += $" AND \"{processInstance.Key}\".\"{WorkflowActivityInstanceConsts.ProcessState}\" = {(int)input.ProcessState} ";
             }
             if (!String.IsNullOrWhiteSpace(input.ActivityCode))
             {
-                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityCode}\" = @activityQueryActivityCode ";
+                whereClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityCode}\" = @activityQueryActivityCode ";
                 parameters.Add(new NpgsqlParameter("activityQueryActivityCode", input.ActivityCode));
             }
             if (!String.IsNullOrWhiteSpace(input.ActivityGuid))
             {
-                tenantClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityGuid}\" = @activityQueryActivityGuid ";
+                whereClause += $" AND \"{activityInstanceAs}\".\"{WorkflowActivityInstanceConsts.ActivityGuid}\" = @activityQueryActivityGuid ";
                 parameters.Add(new NpgsqlParameter("activityQueryActivityGuid", input.ActivityGuid));
             }
 
@@ -408,7 +408,7 @@ public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
             {
                 groupByClause = " GROUP BY " + groupByClause;
             }
-            var readCommand = $"{selectClause} {joinClause} {tenantClause} {filterClause} {groupByClause} {sortDataWithQuery}";
+            var readCommand = $"{selectClause} {joinClause} {whereClause} {filterClause} {groupByClause} {sortDataWithQuery}";
             var paramArray = parameters.ToArray();
 
             foreach (var param in paramArray)
